@@ -1,0 +1,43 @@
+using System;
+using System.Security.Principal;
+
+namespace Common {
+    public static class SignalRHub {
+        /// <summary>
+        /// The lookup runs once, on first use, and the result is cached for the life of the
+        /// process.
+        /// </summary>
+        private static Lazy<string> _userSidInitializer = new Lazy<string>(() => {
+            var userSid = System.String.Empty;
+            try {
+                System.Security.Principal.WindowsIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                if (identity != null) {
+                    userSid = identity.User.Value;
+                }
+            }
+            catch (Exception) {
+                userSid = System.String.Empty;
+            }
+
+            // If the SID can't be read, "all" is used so that a value is still returned.
+            if (System.String.IsNullOrWhiteSpace(userSid)) {
+                return "all";
+            }
+
+            return userSid;
+        });
+
+        public static string UserSid {
+            get {
+                return _userSidInitializer.Value;
+            }
+        }
+
+        public static string HubUrl {
+            get {
+                // The port is fixed, so the hub is always expected on this machine at port 5050.
+                return string.Format("http://localhost:{0}", "5050");
+            }
+        }
+    }
+}

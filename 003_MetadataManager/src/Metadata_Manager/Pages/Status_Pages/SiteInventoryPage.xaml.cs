@@ -1,0 +1,43 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Web;
+using System.Windows.Controls.Primitives;
+
+using Microsoft.SharePoint.Client;
+using Pelvera.Windows;
+using Pelvera.Windows.Logging;
+using Pelvera.SharePoint.Core;
+
+using DMMCommon;
+using System.Windows.Automation.Peers;
+using System.Windows.Automation.Provider;
+using System.ServiceModel;
+using DMMJobRunner;
+using Pelvera.SharePoint.Core.Data;
+
+using Metadata_Manager.Mapping;
+using Metadata_Manager.Explorer;
+using Metadata_Manager.Properties;
+using Metadata_Mananger;
+using System.Runtime.Serialization.Formatters;
+
+
+
+namespace Metadata_Manager.Pages.Status_Pages
+{
+    /// <summary>
+    /// Interaction logic for SiteInventoryPage.xaml
+    /// </summary>
+    public partial class SiteInventoryPage : Page
+    {
+        /// <summary>
+        /// This page has no logic of its own. It only builds its XAML, whose single element is the
+        /// empty ProgressGrid.
+        /// </summary>
+        public SiteInventoryPage()
+        {
+            InitializeComponent();
+
+        }
+    }
+}
