@@ -9,6 +9,7 @@ namespace Common {
     public partial class ProductLicenseManager {
         private bool _isLicenseActivated = false;
         private EvalTypes _evalType = EvalTypes.Expired;
+        private VssLicense _license;
 
         /// <summary>
         /// Every instance loads and activates the licence as soon as it is created, so constructing

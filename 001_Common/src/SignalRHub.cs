@@ -33,10 +33,16 @@ namespace Common {
             }
         }
 
+        public static string PortNo {
+            get {
+                return "5050";
+            }
+        }
+
         public static string HubUrl {
             get {
                 // The port is fixed, so the hub is always expected on this machine at port 5050.
-                return string.Format("http://localhost:{0}", "5050");
+                return string.Format("http://localhost:{0}", PortNo);
             }
         }
     }

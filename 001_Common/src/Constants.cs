@@ -1,0 +1,36 @@
+namespace Common
+{
+    /// <summary>
+    /// Names the runner and the GUI's hub share: the runner's hub client sends these, and the
+    /// GUI's hub reads them back to register the runner under its job folder.
+    /// </summary>
+    public static class Constants
+    {
+        public const string GradientColor = "#FF0078D7";
+
+        // Query-string pairs of the runner's hub connection.
+        public const string JobIdHeader = "UserType";
+        public const string JobIdValue = "JobRunner";
+        public const string AppId = "AppName";
+        public const string AppIdValue = "Brivolix";
+
+        // Request headers of the runner's hub connection: its job folder and its job id.
+        public const string Product = "NodeName";
+        public const string JobId = "NodeJobId";
+
+        // The client adds "/signalr" to the hub URL itself.
+        public const string HubString = "/";
+        public const string BrivolixHub = "DMSHub";
+        public const string Request = "UpdateStatus";
+        public const string CompleteRequest = "RemoveCompletedJob";
+        public const string JobCancel = "Terminate";
+    }
+
+    public static class Defaults
+    {
+        /// <summary>
+        /// The job's items file that the GUI writes into the job folder and the runner reads.
+        /// </summary>
+        public const string InputFileName = "JobItems.xml";
+    }
+}
