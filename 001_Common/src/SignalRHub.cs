@@ -33,9 +33,9 @@ namespace Common {
             }
         }
 
-        public static string PortNo {
+        public static int PortNo {
             get {
-                return "5050";
+                return 5050;
             }
         }
 

@@ -68,6 +68,10 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             DefaultNamespaces.AddNamespace("dt", "uuid:C2F41010-65B3-11d1-A29F-00AA00C14882");
             DefaultNamespaces.AddNamespace("rs", "urn:schemas-microsoft-com:rowset");
             DefaultNamespaces.AddNamespace("sv", "schemas-microsoft-com:xml-sql");
+            DefaultNamespaces.AddNamespace("d", "http://schemas.microsoft.com/ado/2007/08/dataservices");
+            DefaultNamespaces.AddNamespace("m", "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata");
+            DefaultNamespaces.AddNamespace("gp", "http://schemas.microsoft.com/ado/2007/08/dataservices");
+            DefaultNamespaces.AddNamespace("a", "http://www.w3.org/2005/Atom");
         }
 
         private async Task MountAsync() {
@@ -249,6 +253,10 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             DefaultNamespaces.AddNamespace("dt", "uuid:C2F41010-65B3-11d1-A29F-00AA00C14882");
             DefaultNamespaces.AddNamespace("rs", "urn:schemas-microsoft-com:rowset");
             DefaultNamespaces.AddNamespace("sv", "schemas-microsoft-com:xml-sql");
+            DefaultNamespaces.AddNamespace("d", "http://schemas.microsoft.com/ado/2007/08/dataservices");
+            DefaultNamespaces.AddNamespace("m", "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata");
+            DefaultNamespaces.AddNamespace("gp", "http://schemas.microsoft.com/ado/2007/08/dataservices");
+            DefaultNamespaces.AddNamespace("a", "http://www.w3.org/2005/Atom");
         }
 
         public string FullVersion {
@@ -263,7 +271,16 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             }
         }
 
-        public static async Task<SPOnlineClaimsContext> CreateContextAsync(string url, CookieContainer cookieContainer) {
+        /// <summary>
+        /// Windows sign-in: the credentials go with every request.
+        /// </summary>
+        public static async Task<SPOnlineClaimsContext> CreateContextAsync(string url, ICredentials credentials) {
+            SPOnlineClaimsContext context = await CreateContextAsync(url, new CookieContainer(), credentials);
+            context._credentials = credentials;
+            return context;
+        }
+
+        public static async Task<SPOnlineClaimsContext> CreateContextAsync(string url, CookieContainer cookieContainer, ICredentials credentials = null) {
             // TLS 1.0, 1.1 and 1.2 are enabled for the whole process, since ServicePointManager
             // settings are global.
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -283,12 +300,13 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             siteUrl = siteUrl.TrimEnd(new char[] { '/' });
 
             // Reset the final site USL to include the server relative Url path
-            string serverRelativeUrl = await GetServerRelativeUrlAsync(siteUrl, cookieContainer);
+            string serverRelativeUrl = await GetServerRelativeUrlAsync(siteUrl, cookieContainer, credentials);
             if(!string.IsNullOrWhiteSpace(serverRelativeUrl)) {
                 siteUrl = authority + serverRelativeUrl;
             }
             HttpClientHandler handler = new HttpClientHandler() {
                 CookieContainer = cookieContainer,
+                Credentials = credentials,
             };
 
             SPOnlineClaimsContext context = new SPOnlineClaimsContext(new Uri(siteUrl), handler);
@@ -432,10 +450,10 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             return container;
         }
 
-        private static async Task<string> GetServerRelativeUrlAsync(string url, CookieContainer container) {
+        private static async Task<string> GetServerRelativeUrlAsync(string url, CookieContainer container, ICredentials credentials = null) {
             string serverRelativeUrl = string.Empty;
 
-            using(HttpClientHandler handler = new HttpClientHandler() { CookieContainer = container })
+            using(HttpClientHandler handler = new HttpClientHandler() { CookieContainer = container, Credentials = credentials })
             using(HttpClient client = new HttpClient(handler)) {
                 do {
                     string requestUrl = string.Format("{0}/_api/Web?$select=id,ServerRelativeUrl,Title", url);
@@ -754,6 +772,116 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                 return _siteCache;
             }
         }
+
+        public HttpClientHandler Handler {
+            get {
+                return _handler;
+            }
+        }
+
+        /// <summary>
+        /// A freshly mounted cache of the site's users and groups on every read; null when it
+        /// cannot be mounted.
+        /// </summary>
+        public Task<SPUserInformationCache> SiteUserInfoList {
+            get {
+                return MountSiteUserInfoListAsync();
+            }
+        }
+
+        private async Task<SPUserInformationCache> MountSiteUserInfoListAsync() {
+            SPUserInformationCache userInformationCache = new SPUserInformationCache(this);
+            return await userInformationCache.MountAsync() ? userInformationCache : null;
+        }
+
+        /// <summary>
+        /// QueryUserID off the calling thread, since a cache miss resolves the user on the server.
+        /// </summary>
+        public Task<SPUserQueryResult> QueryUserIDAsync(string value) {
+            return Task.Run(() => QueryUserID(value));
+        }
+
+        /// <summary>
+        /// Blocks while the server has asked callers to back off.
+        /// </summary>
+        public static void WaitIfThrottled() {
+            TimeSpan wait = _throttledUntil - DateTime.UtcNow;
+            if(wait > TimeSpan.Zero) {
+                System.Threading.Thread.Sleep(wait);
+            }
+        }
+
+        /// <summary>
+        /// GET that waits and tries again while the server answers 429 or 503, for as long as its
+        /// Retry-After header says, or a growing pause without one.
+        /// </summary>
+        public async Task<HttpResponseMessage> GetAsyncWithRetry(string url, HttpCompletionOption option, System.Threading.CancellationToken token) {
+            for(int attempt = 1; ; attempt++) {
+                WaitIfThrottled();
+                HttpResponseMessage response = await GetAsync(url, option, token);
+                if(attempt >= MaxRequestAttempts || ((int)response.StatusCode != 429 && response.StatusCode != HttpStatusCode.ServiceUnavailable)) {
+                    return response;
+                }
+                TimeSpan? retryAfter = response.Headers.RetryAfter == null ? null : response.Headers.RetryAfter.Delta;
+                _throttledUntil = DateTime.UtcNow + (retryAfter ?? TimeSpan.FromSeconds(attempt * 2));
+                LogService.ActiveLogWriter.WriteWarning(Guid.Empty, "SPContext", "GetAsyncWithRetry", "Throttled on {0}, attempt {1}", url, attempt);
+                response.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Like GetDocumentAsync with throttling retries; null when the request fails.
+        /// </summary>
+        public async Task<XPathDocument> GetDocumentAsyncWithRetry(string url, System.Threading.CancellationToken token) {
+            try {
+                using(HttpResponseMessage response = await GetAsyncWithRetry(url, HttpCompletionOption.ResponseContentRead, token)) {
+                    if(response.IsSuccessStatusCode) {
+                        using(Stream stream = await response.Content.ReadAsStreamAsync()) {
+                            return new XPathDocument(stream);
+                        }
+                    }
+                    LogService.ActiveLogWriter.WriteError(Guid.Empty, "SPContext", "GetDocumentAsyncWithRetry", "Error in request {0} : {1} {2}", url, response.StatusCode.ToString(), response.ReasonPhrase);
+                }
+            } catch(Exception ex) {
+                LogService.ActiveLogWriter.WriteError(Guid.Empty, "SPContext", "GetDocumentAsyncWithRetry", "Error during request {0} : {1}", url, ex.Message);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Forms sign-in through the authentication web service, or Office 365 sign-in for
+        /// MsOnline; gives the FedAuth cookie, or null when the sign-in is refused.
+        /// </summary>
+        public static Cookie GetCookie(string url, SPAuthenticationMode mode, ICredentials credentials) {
+            string authority = GetLeftPart(UnescapeDataString(url));
+            NetworkCredential credential = credentials.GetCredential(new Uri(authority), "Basic");
+            CookieContainer container;
+            if(mode == SPAuthenticationMode.MsOnline) {
+                container = new MsOnlineClaimsHelper(authority, credential.UserName, credential.Password).CookieContainer;
+            } else {
+                container = new CookieContainer();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(authority + "/_vti_bin/authentication.asmx");
+                request.Method = "POST";
+                request.ContentType = "text/xml; charset=utf-8";
+                request.Headers.Add("SOAPAction", "http://schemas.microsoft.com/sharepoint/soap/Login");
+                request.CookieContainer = container;
+                byte[] body = Encoding.UTF8.GetBytes(string.Format(FormsLoginRequest,
+                    System.Security.SecurityElement.Escape(credential.UserName), System.Security.SecurityElement.Escape(credential.Password)));
+                using(Stream stream = request.GetRequestStream()) {
+                    stream.Write(body, 0, body.Length);
+                }
+                using(WebResponse response = request.GetResponse()) {
+                }
+            }
+            return container.GetCookies(new Uri(authority))["FedAuth"];
+        }
+
+        private const int MaxRequestAttempts = 5;
+        private static DateTime _throttledUntil = DateTime.MinValue;
+        private const string FormsLoginRequest =
+            "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+            "<Login xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\"><username>{0}</username><password>{1}</password></Login>" +
+            "</soap:Body></soap:Envelope>";
 
         public async Task<SPWebCache> GetWebAsync(string url) {
             SPWebCache spWeb = null;
@@ -1249,7 +1377,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
 
         #region Private Nested Structures
 
-        private sealed class SPUserInformationCache {
+        public sealed class SPUserInformationCache {
             private readonly SPOnlineClaimsContext _context;
             private readonly ConcurrentDictionary<string, int> _allUserLiteralsProcessed;
             public readonly ConcurrentDictionary<int, SPPrincipalCache> _allPrincipalsCache;
@@ -1485,6 +1613,12 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
 
             public string ServerRelativeUrl { get; private set; }
 
+            public IDictionary<int, SPPrincipalCache> ResolvedPrincipals {
+                get {
+                    return _allPrincipalsCache;
+                }
+            }
+
             private void LoadPrincipals(XPathDocument document) {
                 try {
                     XPathNodeIterator iterator = document.CreateNavigator().Select("//entry/content/m:properties", DefaultNamespaces);
@@ -1568,7 +1702,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                 this.Title = user.Title;
                 this.LoginName = user.Email;
                 this.Email = user.Email;
-                this.Type = user.PrincipalType;
+                this.Type = (SPPrincipalType)user.PrincipalType;
                 if(!string.IsNullOrEmpty(this.Name)) {
                     this.TrimmedLoginName = SPOnlineClaimsContext.GetTrimmedLoginName(this.Name);
                     // When the login name contains no '|', trimming leaves it unchanged; in that

@@ -36,23 +36,13 @@ namespace Pelvera.BrivoLix.Core.SharePoint
         private readonly Uri _url;
 
         /// <summary>
-        /// This constructor leaves every lazy initializer null, so RoleDefinitions,
-        /// WebTimeZoneDescription, TimeZone, WebTemplates and ListTemplates throw
-        /// NullReferenceException on an instance built this way.
+        /// The properties are loaded by MountAsync; the lazy values are fetched on first access,
+        /// after that.
         /// </summary>
         public SPWebCache(SPOnlineClaimsContext context, Uri url)
         {
             _context = context;
             _url = url;
-        }
-
-        public SPWebCache(SPOnlineClaimsContext context, Uri url, XPathDocument document)
-        {
-            _context = context;
-            _url = url;
-            // Properties load before the initializers are built because GetWebTemplatesAsync reads
-            // WebLanguage from them.
-            LoadProperties(document);
 
             // PublicationOnly lets concurrent callers each start the fetch while only the first
             // finished result is kept, so a request may be sent more than once.
@@ -75,6 +65,11 @@ namespace Pelvera.BrivoLix.Core.SharePoint
             _ListTemplatesInfoInitializer =
                 new Pelvera.SharePoint.Core.Utilities.AsyncLazy<List<ListTemplateInfo>>(() => GetListTemplatesAsync(),
                     System.Threading.LazyThreadSafetyMode.PublicationOnly);
+        }
+
+        public SPWebCache(SPOnlineClaimsContext context, Uri url, XPathDocument document) : this(context, url)
+        {
+            LoadProperties(document);
         }
 
         public async Task MountAsync()
