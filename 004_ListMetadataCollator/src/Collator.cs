@@ -16,6 +16,7 @@ using Common;
 using ListMetadataCollator.Model;
 using DocumentFormat.OpenXml;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using Pelvera.Windows;
 using Pelvera.Windows.Logging;
 
@@ -53,7 +54,7 @@ namespace ListMetadataCollator
         /// Any exception from the steps below is logged rather than rethrown, so callers only learn
         /// of a failure through the log. The "exited" line is written in either case.
         /// </summary>
-        public async Task StartExport(string targetLocation, SPClaimsContext context, CancellationTokenSource cts,
+        public async Task StartExport(string targetLocation, SPOnlineClaimsContext context, CancellationTokenSource cts,
             string listURL, string userName, string profileName, int authentication, IJobRunnerUpdate runnerUpdate,
             string taskName, bool isSearch, List<string> itemIds, int versionOption)
         {
@@ -201,7 +202,7 @@ namespace ListMetadataCollator
         /// system fields. Each field is pre-selected and has its mapped column type. Errors are
         /// logged and not rethrown.
         /// </summary>
-        private async Task ExportColumnsAsync(SPClaimsContext context, string listUrl)
+        private async Task ExportColumnsAsync(SPOnlineClaimsContext context, string listUrl)
         {
             try
             {
@@ -216,19 +217,19 @@ namespace ListMetadataCollator
                 if (lists != null)
                 {
                     XPathNavigator ListNode = lists.CreateNavigator().SelectSingleNode("*/List",
-                        SPClaimsContext.DefaultNamespaces);
+                        SPOnlineClaimsContext.DefaultNamespaces);
                     // An ExportList document without an ID attribute is treated as an invalid list
                     // URL.
                     if (ListNode.SelectSingleNode("@ID",
-                        SPClaimsContext.DefaultNamespaces) != null)
+                        SPOnlineClaimsContext.DefaultNamespaces) != null)
                     {
                         _listId = ListNode.SelectSingleNode("@ID",
-                            SPClaimsContext.DefaultNamespaces).ToString();
+                            SPOnlineClaimsContext.DefaultNamespaces).ToString();
                         if (ListNode.SelectSingleNode("@Title",
-                            SPClaimsContext.DefaultNamespaces) != null)
+                            SPOnlineClaimsContext.DefaultNamespaces) != null)
                         {
                             _listTitle = ListNode.SelectSingleNode("@Title",
-                                SPClaimsContext.DefaultNamespaces).ToString();
+                                SPOnlineClaimsContext.DefaultNamespaces).ToString();
                         }
 
                         // The cache is keyed by the GUID from the exported schema, not by the URL.

@@ -21,6 +21,7 @@ using System.Xml.XPath;
 using Common;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using Pelvera.SharePoint.Core.ContentDeploymentWebService;
 using Pelvera.SharePoint.Core.ListManagement;
 using Pelvera.SharePoint.Core.SiteManagement;
@@ -51,7 +52,7 @@ namespace ListMetadataCollator
         internal ListMetadataCollatorSettings _settings;
         internal ConcurrentDictionary<Guid, SPListCache> _allListsCache;
         internal string _taskName;
-        private Lists listservice = new Lists(SPClaimsContext.CurrentContext);
+        private Lists listservice = new Lists(SPOnlineClaimsContext.CurrentContext);
         /// <summary>
         /// Names of top-level folders recorded in TopLevelFoldersAndFilesOnly mode. Files whose
         /// path contains any of them are skipped.
@@ -115,7 +116,7 @@ namespace ListMetadataCollator
                         LogService.ActiveLogWriter.WriteLine(Guid.NewGuid(), TraceCategories.Custom.General, Constants.Custom.TechnicalDebugging, info.Splititemid);
 
 
-                        SPClaimsContext.WaitIfThrottled();
+                        SPOnlineClaimsContext.WaitIfThrottled();
                         await ExportFileOrFolder(info);
                     });
             // PropagateCompletion lets Completion() end the action block by completing only the
@@ -142,7 +143,7 @@ namespace ListMetadataCollator
             this._ListItemEnumerationActionBlock = new ActionBlock<EnumerateFileInfo>(
                 async info =>
                     {
-                        SPClaimsContext.WaitIfThrottled();
+                        SPOnlineClaimsContext.WaitIfThrottled();
                         await ExportFileOrFolder(info);
                     }, new ExecutionDataflowBlockOptions());
             this._ListItemEnumerationBufferBlock.LinkTo(this._ListItemEnumerationActionBlock, new DataflowLinkOptions { PropagateCompletion = true });
@@ -212,19 +213,19 @@ namespace ListMetadataCollator
             // The list item is fetched by list GUID and item ID through the REST API. Only FileRef
             // is kept.
             Uri link = new Uri(listitemInfo.URL.TrimEnd(new char[] { '/' }) + "/_api/web/Lists(guid'" + listitemInfo.ListID + "')/items(" + listitemInfo.Splititemid + ")");
-            XPathDocument document = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(link.AbsoluteUri, token);
+            XPathDocument document = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(link.AbsoluteUri, token);
             if (document != null)
                 {
                 XPathNavigator root = document.CreateNavigator();
 
-                XPathNodeIterator filenameiterator = root.Select("//entry", SPClaimsContext.DefaultNamespaces);
+                XPathNodeIterator filenameiterator = root.Select("//entry", SPOnlineClaimsContext.DefaultNamespaces);
 
                 foreach (XPathNavigator filenameCount in filenameiterator)
                     {
                     try
                         {
 
-                        string ServerUrl = filenameCount.SelectSingleNode("content/m:properties/d:FileRef", SPClaimsContext.DefaultNamespaces).Value;
+                        string ServerUrl = filenameCount.SelectSingleNode("content/m:properties/d:FileRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
                         listitemInfo.serverRelativeURL = ServerUrl;
                         }
                     catch (Exception ex)
@@ -244,19 +245,19 @@ namespace ListMetadataCollator
             string Path = string.Empty;
 
             Uri link = new Uri(listitemInfo.URL.TrimEnd(new char[] { '/' }) + "/_api/web/Lists(guid'" + listitemInfo.ListID + "')/items(" + listitemInfo.Splititemid + ")");
-            XPathDocument document = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(link.AbsoluteUri, token);
+            XPathDocument document = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(link.AbsoluteUri, token);
             if (document != null)
                 {
                 XPathNavigator root = document.CreateNavigator();
 
-                XPathNodeIterator filenameiterator = root.Select("//entry", SPClaimsContext.DefaultNamespaces);
+                XPathNodeIterator filenameiterator = root.Select("//entry", SPOnlineClaimsContext.DefaultNamespaces);
 
                 foreach (XPathNavigator filenameCount in filenameiterator)
                     {
                     try
                         {
 
-                        string ServerUrl = filenameCount.SelectSingleNode("content/m:properties/d:FileRef", SPClaimsContext.DefaultNamespaces).Value;
+                        string ServerUrl = filenameCount.SelectSingleNode("content/m:properties/d:FileRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
                         listitemInfo.serverRelativeURL = ServerUrl;
                         // FileRef without any "/" makes Substring throw. The catch logs this and
                         // Path stays empty.
@@ -317,7 +318,7 @@ namespace ListMetadataCollator
                 filenamespacemanager.AddNamespace("m", "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata");
                 filenamespacemanager.AddNamespace("ns0", "http://schemas.microsoft.com/ado/2001/SharepointCrawl/dsml");
 
-                XPathDocument latestversiondocument = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(fileInfo.URL + "/_api/web/lists(guid'" + fileInfo.ListID + "')/items(" + fileInfo.Splititemid + ")?$select=*,TimeCreated,TimeLastModified", token);
+                XPathDocument latestversiondocument = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(fileInfo.URL + "/_api/web/lists(guid'" + fileInfo.ListID + "')/items(" + fileInfo.Splititemid + ")?$select=*,TimeCreated,TimeLastModified", token);
                 if (latestversiondocument != null)
                     {
                     XPathNodeIterator filenameiterator = latestversiondocument.CreateNavigator().Select("//entry", filenamespacemanager);
@@ -353,7 +354,7 @@ namespace ListMetadataCollator
             try
                 {
 
-                SPClaimsContext.WaitIfThrottled();
+                SPOnlineClaimsContext.WaitIfThrottled();
                 await DownloadFolder(itemInfo);
 
                 }
@@ -368,7 +369,7 @@ namespace ListMetadataCollator
             {
             string folderUrl = string.Format(@"{0}/_api/web/Lists(guid'{1}')/Items({2})?$select=ID,Title,Folder,Modified,Editor,FileLeafRef,*,OData__UIVersion,FileSystemObjectType,FileRef", itemInfo.SiteURL, itemInfo.ListID, itemInfo.Splititemid);
 
-            var xmlDocument = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(folderUrl, default(CancellationToken));
+            var xmlDocument = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(folderUrl, default(CancellationToken));
             if (xmlDocument != null)
                 {
                 XPathNavigator foldernavigator = xmlDocument.CreateNavigator();
@@ -378,13 +379,13 @@ namespace ListMetadataCollator
 
                     // This is a POST-style endpoint used with the document helper. Any failure is
                     // logged, and VersionLabel is left as "".
-                    var versionXmlDocument = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(string.Format(@"{0}/_api/contextinfo", folderUrl), default(CancellationToken));
+                    var versionXmlDocument = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(string.Format(@"{0}/_api/contextinfo", folderUrl), default(CancellationToken));
 
                     if (versionXmlDocument != null)
                         {
                         var versionNavigator = versionXmlDocument.CreateNavigator();
-                        if (versionNavigator.SelectSingleNode("//FormDigestValue", SPClaimsContext.DefaultNamespaces) != null)
-                            folderVersion = versionNavigator.SelectSingleNode("//FormDigestValue", SPClaimsContext.DefaultNamespaces).Value;
+                        if (versionNavigator.SelectSingleNode("//FormDigestValue", SPOnlineClaimsContext.DefaultNamespaces) != null)
+                            folderVersion = versionNavigator.SelectSingleNode("//FormDigestValue", SPOnlineClaimsContext.DefaultNamespaces).Value;
                         }
 
                     }
@@ -394,7 +395,7 @@ namespace ListMetadataCollator
 
                     }
                 itemInfo.VersionLabel = folderVersion;
-                XPathNodeIterator folderiterator = foldernavigator.Select("//entry", SPClaimsContext.DefaultNamespaces);
+                XPathNodeIterator folderiterator = foldernavigator.Select("//entry", SPOnlineClaimsContext.DefaultNamespaces);
 
 
 
@@ -408,16 +409,16 @@ namespace ListMetadataCollator
                     try
                         {
 
-                        _FolderName = folder.SelectSingleNode("content/m:properties/d:FileLeafRef", SPClaimsContext.DefaultNamespaces).Value;
-                        foldernamelabel = folder.SelectSingleNode("content/m:properties/d:FileLeafRef", SPClaimsContext.DefaultNamespaces).Value;
+                        _FolderName = folder.SelectSingleNode("content/m:properties/d:FileLeafRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
+                        foldernamelabel = folder.SelectSingleNode("content/m:properties/d:FileLeafRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
                         itemInfo.Name = foldernamelabel;
-                        serverRelativeUrl = folder.SelectSingleNode("content/m:properties/d:FileRef", SPClaimsContext.DefaultNamespaces).Value;
+                        serverRelativeUrl = folder.SelectSingleNode("content/m:properties/d:FileRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
                         // In TopLevelFoldersAndFilesOnly, a folder whose parent path already
                         // contains a recorded folder name is removed again. Its URL is nulled, so
                         // only top-level folders produce rows.
                         if (_settings.FolderOptions.TraversalOption == FolderTraversalOption.TopLevelFoldersAndFilesOnly)
                             {
-                            fileLocation = folder.SelectSingleNode("content/m:properties/d:FileRef", SPClaimsContext.DefaultNamespaces).Value;
+                            fileLocation = folder.SelectSingleNode("content/m:properties/d:FileRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
                             fileLocation = fileLocation.Substring(0, fileLocation.LastIndexOf("/"));
 
                             // Folders is a List<string> that is shared by concurrent workers of
@@ -462,7 +463,7 @@ namespace ListMetadataCollator
                 namespacemanager.AddNamespace("ns0", "http://schemas.microsoft.com/ado/2001/SharepointCrawl/dsml");
 
 
-                SPClaimsContext.WaitIfThrottled();
+                SPOnlineClaimsContext.WaitIfThrottled();
 
                 XPathDocument document = null;
 
@@ -474,7 +475,7 @@ namespace ListMetadataCollator
                 int itemversionCount = 0;
                 if (_settings.VersionOption.VersionOption == VersionType.Allversions)
                     {
-                    document = (await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(fileinfo.URL + "/_api/web/lists(guid'" + fileinfo.ListID + "')/items(" + fileinfo.Splititemid + ")/?$expand=versions", token));
+                    document = (await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(fileinfo.URL + "/_api/web/lists(guid'" + fileinfo.ListID + "')/items(" + fileinfo.Splititemid + ")/?$expand=versions", token));
                     }
 
                 if (document != null)
@@ -488,11 +489,11 @@ namespace ListMetadataCollator
                         double exorstartformversion = fileinfo.versionCount - fileversionConditionCount;
                         string topval = string.Format("&amp;$top={0}", exorstartformversion);
 
-                        SPClaimsContext.WaitIfThrottled();
+                        SPOnlineClaimsContext.WaitIfThrottled();
 
                         string versionurl = fileinfo.URL + "/_api/web/lists(guid'" + fileinfo.ListID + "')/items(" + fileinfo.Splititemid + ")/?$expand=versions" + topval + "";
 
-                        XPathDocument newdocument = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(versionurl, token);
+                        XPathDocument newdocument = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(versionurl, token);
                         XPathNavigator newitemsNavigator = newdocument.CreateNavigator();
 
                         itemversioniterator = newitemsNavigator.Select("//entry", namespacemanager);
@@ -521,9 +522,9 @@ namespace ListMetadataCollator
                 filenamespacemanager.AddNamespace("ns0", "http://schemas.microsoft.com/ado/2001/SharepointCrawl/dsml");
 
 
-                SPClaimsContext.WaitIfThrottled();
+                SPOnlineClaimsContext.WaitIfThrottled();
 
-                XPathDocument latestversiondocument = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(fileinfo.URL + "/_api/web/lists(guid'" + fileinfo.ListID + "')/items(" + fileinfo.Splititemid + ")?$select=*,TimeCreated,TimeLastModified", token);
+                XPathDocument latestversiondocument = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(fileinfo.URL + "/_api/web/lists(guid'" + fileinfo.ListID + "')/items(" + fileinfo.Splititemid + ")?$select=*,TimeCreated,TimeLastModified", token);
                 if (latestversiondocument != null)
                     {
                     XPathNodeIterator filenameiterator = latestversiondocument.CreateNavigator().Select("//entry", filenamespacemanager);
@@ -617,7 +618,7 @@ namespace ListMetadataCollator
                             fileinfo.size = long.Parse(_versionsize);
                             string _createDate = multiversion.SelectSingleNode("content/m:properties/d:Created", namespacemanager).Value;
                             fileinfo.TimeLastModified = _createDate;
-                            if (multiversion.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", SPClaimsContext.DefaultNamespaces) != null)
+                            if (multiversion.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", SPOnlineClaimsContext.DefaultNamespaces) != null)
                                 {
                                 string File_x005f_x0020_x005f_Size = multiversion.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", filenamespacemanager).Value;
                                 filesizeforallversions = int.Parse(File_x005f_x0020_x005f_Size);
@@ -626,9 +627,9 @@ namespace ListMetadataCollator
 
                             fileinfo.VersionHistory = _versionHistory;
 
-                            string _versionLabel = multiversion.SelectSingleNode("content/m:properties/d:Version", SPClaimsContext.DefaultNamespaces).Value;
+                            string _versionLabel = multiversion.SelectSingleNode("content/m:properties/d:Version", SPOnlineClaimsContext.DefaultNamespaces).Value;
                             fileinfo.VersionLabel = _versionLabel;
-                            XPathDocument multiversiondocument = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(fileinfo.URL + "/_api/web/lists(guid'" + fileinfo.ListID + "')/items(" + fileinfo.Splititemid + ")/versions/getbyversionlabel(versionlabel'" + _versionHistory + "')?$select=id,versionlabel,url,istoporist,File_x005f_x0020_x005f_Size,Created,FileLeafRef", token);
+                            XPathDocument multiversiondocument = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(fileinfo.URL + "/_api/web/lists(guid'" + fileinfo.ListID + "')/items(" + fileinfo.Splititemid + ")/versions/getbyversionlabel(versionlabel'" + _versionHistory + "')?$select=id,versionlabel,url,istoporist,File_x005f_x0020_x005f_Size,Created,FileLeafRef", token);
                             XPathNavigator multiversionNavigator = multiversiondocument.CreateNavigator();
 
                             String id = String.Empty;
@@ -688,7 +689,7 @@ namespace ListMetadataCollator
                     // A new Lists client is created for each call and disposed at the end of the
                     // using block. This replaces the field instance, so the client from the
                     // constructor is no longer referenced.
-                    listservice = new Lists(SPClaimsContext.CurrentContext);
+                    listservice = new Lists(SPOnlineClaimsContext.CurrentContext);
                     using (listservice)
                         {
                         listservice.Url = metadatafileversionInfo.URL + @"/_vti_bin/lists.asmx";
@@ -899,7 +900,7 @@ namespace ListMetadataCollator
                 {
 
                 DateTime metaDatamodifiedValue = DateTime.MinValue;
-                if (!TryParse(metadataNode.Attributes["Modified"].Value, (await SPClaimsContext.CurrentContext.Web.LocaleId), out metaDatamodifiedValue))
+                if (!TryParse(metadataNode.Attributes["Modified"].Value, (await SPOnlineClaimsContext.CurrentContext.Web.LocaleId), out metaDatamodifiedValue))
                     {
                     // This is reached only when the locale cannot be used. The default culture's
                     // DateTime.Parse then applies, and it can throw.
@@ -1093,10 +1094,10 @@ namespace ListMetadataCollator
                 listitemnamespacemanager.AddNamespace("m", "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata");
                 listitemnamespacemanager.AddNamespace("o", "urn:schemas-microsoft-com:office:office");
                 string absoluteUrl = itemInfo.URL + "/_api/web/lists(guid'" + itemInfo.ListID + "')/items(" + itemInfo.Splititemid + ")/GetFile/$value";
-                SPClaimsContext.WaitIfThrottled();
+                SPOnlineClaimsContext.WaitIfThrottled();
                 // ResponseHeadersRead lets the body stream straight into XPathDocument instead of
                 // being buffered first.
-                using (HttpResponseMessage httpResponse = (await SPClaimsContext.CurrentContext.GetAsyncWithRetry(absoluteUrl, HttpCompletionOption.ResponseHeadersRead, token)))
+                using (HttpResponseMessage httpResponse = (await SPOnlineClaimsContext.CurrentContext.GetAsyncWithRetry(absoluteUrl, HttpCompletionOption.ResponseHeadersRead, token)))
                     {
                     if (httpResponse.IsSuccessStatusCode)
                         {
@@ -1156,7 +1157,7 @@ namespace ListMetadataCollator
 
                     // Walks every child of the first entry element in file order. Each child is
                     // one field, named by its local name.
-                    XPathNavigator itemversioncountiterator = metaDatanavigator.SelectSingleNode("//entry", SPClaimsContext.DefaultNamespaces);
+                    XPathNavigator itemversioncountiterator = metaDatanavigator.SelectSingleNode("//entry", SPOnlineClaimsContext.DefaultNamespaces);
                     // If the entry has no children, the navigator stays on the entry and the loop
                     // processes it once as a field.
                     itemversioncountiterator.MoveToFirstChild();
@@ -1180,7 +1181,7 @@ namespace ListMetadataCollator
                             // values do not change within one entry.
                             IList<SPFieldCache> fields = await _listCache.Fields;
 
-                            var localeId = await SPClaimsContext.CurrentContext.Web.LocaleId;
+                            var localeId = await SPOnlineClaimsContext.CurrentContext.Web.LocaleId;
                             int fieldType = (from m in fields where m.InternalName.Equals(internalFieldName) select m.FieldTypeKind).FirstOrDefault();
                             if (string.Equals(_fieldtoProcess, Constants.Schema.Created, StringComparison.InvariantCultureIgnoreCase) || string.Equals(_fieldtoProcess, Constants.Schema.Modified, StringComparison.InvariantCultureIgnoreCase) || fieldType == 4)
                                 {
@@ -1302,7 +1303,7 @@ namespace ListMetadataCollator
                                 if (string.Equals(field.InternalName, Constants.Schema.Created, StringComparison.InvariantCultureIgnoreCase) || string.Equals(field.InternalName, Constants.Schema.Modified, StringComparison.InvariantCultureIgnoreCase) || (field.FieldType == Constants.FieldType.DateTime && field.FieldTypeKind == 4))
                                     {
                                     DateTime modifiedValue = DateTime.MinValue;
-                                    if (!TryParse(childNode.Attributes[field.InternalName].Value, (await SPClaimsContext.CurrentContext.Web.LocaleId), out modifiedValue))
+                                    if (!TryParse(childNode.Attributes[field.InternalName].Value, (await SPOnlineClaimsContext.CurrentContext.Web.LocaleId), out modifiedValue))
                                         {
                                         modifiedValue = DateTime.Parse(childNode.Attributes[field.InternalName].Value);
 
@@ -1826,16 +1827,16 @@ namespace ListMetadataCollator
                     listInfo.ListName = listInfo.ListName.Replace("VirtualDiskTest", "VirtualDiskTest1");
                     }
                 LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.RetrieveFileWithVersions, Constants.Custom.URL, listInfo.URL);
-                XPathDocument document = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(listInfo.URL, token);
+                XPathDocument document = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(listInfo.URL, token);
                 if (document != null)
                     {
 
                     XPathNavigator navigator = document.CreateNavigator();
                     // first element load only 100 records if exists - skip token url
-                    XPathNavigator link = navigator.SelectSingleNode("//link[@rel='next']", SPClaimsContext.DefaultNamespaces);
+                    XPathNavigator link = navigator.SelectSingleNode("//link[@rel='next']", SPOnlineClaimsContext.DefaultNamespaces);
 
                     // iterate thr all entries
-                    XPathNodeIterator iterator = navigator.Select("//entry", SPClaimsContext.DefaultNamespaces);
+                    XPathNodeIterator iterator = navigator.Select("//entry", SPOnlineClaimsContext.DefaultNamespaces);
 
                     string folderName = "";
 
@@ -1851,9 +1852,9 @@ namespace ListMetadataCollator
                             if (cancellationToken.IsCancellationRequested)
                                 return;
 
-                            _fsobjectType = entry.SelectSingleNode("content/m:properties/d:FileSystemObjectType", SPClaimsContext.DefaultNamespaces).Value;
+                            _fsobjectType = entry.SelectSingleNode("content/m:properties/d:FileSystemObjectType", SPOnlineClaimsContext.DefaultNamespaces).Value;
 
-                            _itemid = entry.SelectSingleNode("content/m:properties/d:ID", SPClaimsContext.DefaultNamespaces).Value;
+                            _itemid = entry.SelectSingleNode("content/m:properties/d:ID", SPOnlineClaimsContext.DefaultNamespaces).Value;
 
                             // In search mode, only item IDs listed in ListItemIds are queued. All
                             // other entries on the page are skipped.
@@ -1862,16 +1863,16 @@ namespace ListMetadataCollator
                                 if (!listInfo.ListItemIds.Contains(_itemid))
                                     continue;
                                 }
-                            if (entry.SelectSingleNode("content/m:properties/d:FileLeafRef", SPClaimsContext.DefaultNamespaces) != null)
-                                folderName = entry.SelectSingleNode("content/m:properties/d:FileLeafRef", SPClaimsContext.DefaultNamespaces).Value;
-                            if (entry.SelectSingleNode("content/m:properties/d:Modified", SPClaimsContext.DefaultNamespaces) != null)
+                            if (entry.SelectSingleNode("content/m:properties/d:FileLeafRef", SPOnlineClaimsContext.DefaultNamespaces) != null)
+                                folderName = entry.SelectSingleNode("content/m:properties/d:FileLeafRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
+                            if (entry.SelectSingleNode("content/m:properties/d:Modified", SPOnlineClaimsContext.DefaultNamespaces) != null)
                                 {
-                                string modified = entry.SelectSingleNode("content/m:properties/d:Modified", SPClaimsContext.DefaultNamespaces).Value;
+                                string modified = entry.SelectSingleNode("content/m:properties/d:Modified", SPOnlineClaimsContext.DefaultNamespaces).Value;
                                 listInfo.TimeLastModified = modified;
                                 }
-                            if (entry.SelectSingleNode("content/m:properties/d:Created", SPClaimsContext.DefaultNamespaces) != null)
+                            if (entry.SelectSingleNode("content/m:properties/d:Created", SPOnlineClaimsContext.DefaultNamespaces) != null)
                                 {
-                                string created = entry.SelectSingleNode("content/m:properties/d:Created", SPClaimsContext.DefaultNamespaces).Value;
+                                string created = entry.SelectSingleNode("content/m:properties/d:Created", SPOnlineClaimsContext.DefaultNamespaces).Value;
                                 listInfo.TimeCreated = created;
                                 }
                             }
@@ -1935,7 +1936,7 @@ namespace ListMetadataCollator
 
                     // Paging is driven by the feed's "next" link. An empty string ends the
                     // recursion below, and every page is handled before the next one is requested.
-                    listInfo.URL = link != null ? link.GetAttribute("href", SPClaimsContext.DefaultNamespaces.DefaultNamespace) : "";
+                    listInfo.URL = link != null ? link.GetAttribute("href", SPOnlineClaimsContext.DefaultNamespaces.DefaultNamespace) : "";
                     if (listInfo.URL != "")
                         {
                         CancellationToken cancellationToken = _cts.Token;
@@ -1971,15 +1972,15 @@ namespace ListMetadataCollator
             try
                 {
                 userinfo = new Dictionary<string, int>();
-                string userInfoUrl = SPClaimsContext.CurrentContext.Web.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/_api/web/siteuser?$select=Title,Id";
+                string userInfoUrl = SPOnlineClaimsContext.CurrentContext.Web.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/_api/web/siteuser?$select=Title,Id";
                 while (true)
                     {
-                    XPathDocument queryDocument = await SPClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(userInfoUrl, default(CancellationToken));
+                    XPathDocument queryDocument = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(userInfoUrl, default(CancellationToken));
                     XPathNavigator navigator = queryDocument.CreateNavigator();
                     LoadPrincipals(queryDocument);
                     // When there is no next link, SelectSingleNode returns null and this line
                     // throws. The catch ends the loop with the users loaded so far kept.
-                    userInfoUrl = navigator.SelectSingleNode("//link[@rel='next']", SPClaimsContext.DefaultNamespaces).GetAttribute("href", SPClaimsContext.DefaultNamespaces.DefaultNamespace);
+                    userInfoUrl = navigator.SelectSingleNode("//link[@rel='next']", SPOnlineClaimsContext.DefaultNamespaces).GetAttribute("href", SPOnlineClaimsContext.DefaultNamespaces.DefaultNamespace);
 
                     if (string.IsNullOrWhiteSpace(userInfoUrl))
                         break;
@@ -1997,7 +1998,7 @@ namespace ListMetadataCollator
             try
                 {
                 XPathNavigator navigator = document.CreateNavigator();
-                XPathNodeIterator iterator = navigator.Select("//entry", SPClaimsContext.DefaultNamespaces);
+                XPathNodeIterator iterator = navigator.Select("//entry", SPOnlineClaimsContext.DefaultNamespaces);
                 foreach (XPathNavigator properties in iterator)
                     {
                     AddPrincipal(properties);
@@ -2013,9 +2014,9 @@ namespace ListMetadataCollator
             try
                 {
 
-                string _siteUserInfoTitle = properties.SelectSingleNode("content/m:properties/d:Title", SPClaimsContext.DefaultNamespaces).Value;
+                string _siteUserInfoTitle = properties.SelectSingleNode("content/m:properties/d:Title", SPOnlineClaimsContext.DefaultNamespaces).Value;
 
-                int UserId = int.Parse(properties.SelectSingleNode("content/m:properties/d:Id", SPClaimsContext.DefaultNamespaces).Value);
+                int UserId = int.Parse(properties.SelectSingleNode("content/m:properties/d:Id", SPOnlineClaimsContext.DefaultNamespaces).Value);
 
                 // Titles act as unique keys: a later user with the same Title is skipped, so the
                 // first ID wins.

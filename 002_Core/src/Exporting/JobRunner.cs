@@ -43,7 +43,7 @@ namespace Core.Exporting
         private ICredentials _iCreds;
         private CookieContainer cookieContainer;
         private int totallistCount;
-        private SPClaimsContext context;
+        private SPOnlineClaimsContext context;
         private List<string> Errorlist = new List<string>();
         private int currentlistCount = 1;
         private CancellationTokenSource _cancelTokenSource = new CancellationTokenSource();
@@ -348,7 +348,7 @@ namespace Core.Exporting
                 // so once it is set it stays set for later lists.
                 if (cookieContainer != null)
                 {
-                    context = await SPClaimsContext.CreateContextAsync(url, cookieContainer);
+                    context = await SPOnlineClaimsContext.CreateContextAsync(url, cookieContainer);
                     if (Application.Current == null)
                     {
                         Application apt = new Application();
@@ -357,7 +357,7 @@ namespace Core.Exporting
                 }
                 else
                 {
-                    context = await SPClaimsContext.CreateContextAsync(url, _iCreds);
+                    context = await SPOnlineClaimsContext.CreateContextAsync(url, _iCreds);
                 }
                 isConnected = true;
             }
@@ -437,7 +437,7 @@ lookupWebId, lookupList, lookupField, value));
                 XPathNavigator nav = xmlDoc.CreateNavigator();
                 // RequireNotNull throws when no entry matches. The catch below turns that into -1,
                 // the value callers treat as unresolved.
-                int itemID = XPathNavigatorExtension.RequireNotNull(nav.SelectSingleNode("//a:entry/a:content/m:properties/d:ID", SPClaimsContext.DefaultNamespaces), Metadata.ID).ValueAsInt;
+                int itemID = XPathNavigatorExtension.RequireNotNull(nav.SelectSingleNode("//a:entry/a:content/m:properties/d:ID", SPOnlineClaimsContext.DefaultNamespaces), Metadata.ID).ValueAsInt;
                 LogService.Trace(() => LogService.ActiveLogWriter.WriteLine(Guid.Empty, Messages.DiagnosticMessageSection, MethodInfo.GetCurrentMethod(), "ResultValue",
 lookupWebId, lookupList, lookupField, value, itemID.ToString()));
                 return itemID;

@@ -5,6 +5,7 @@ using System.Xml.XPath;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using Pelvera.SharePoint.Core.TaxonomyManagement;
 using Pelvera.Windows.Application.Data;
 using Pelvera.Windows.Logging;
@@ -24,7 +25,7 @@ namespace Core.Exporting
             SearchByAbsoluteTermPath
         }
 
-        SPClaimsContext context;
+        SPOnlineClaimsContext context;
         private readonly string TermStoreId;
         private readonly string TermSetId;
         /// <summary>
@@ -44,7 +45,7 @@ namespace Core.Exporting
         private readonly Guid pInvokeId;
         private string termSetXml = string.Empty;
 
-        public TaxonomyService(SPClaimsContext context, SPFieldCache field)
+        public TaxonomyService(SPOnlineClaimsContext context, SPFieldCache field)
         {
             this.context = context;
             parentWeb = field.ParentList.ParentWeb;
@@ -56,7 +57,7 @@ namespace Core.Exporting
             pInvokeId = Guid.NewGuid();
         }
 
-        public TaxonomyService(SPClaimsContext context, SPWebCache parentWeb, string termStoreId, string termSetId)
+        public TaxonomyService(SPOnlineClaimsContext context, SPWebCache parentWeb, string termStoreId, string termSetId)
         {
             this.context = context;
             this.parentWeb = parentWeb;

@@ -17,6 +17,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using System.Net;
 using Pelvera.Windows;
 using Pelvera.Windows.Logging;
@@ -26,7 +27,7 @@ namespace Metadata_Manager.Core
 {
     public static class TaxManager
     {
-        public static async Task Import(SPClaimsContext taxContext, TreeViewItem selectedItem, string filePath)
+        public static async Task Import(SPOnlineClaimsContext taxContext, TreeViewItem selectedItem, string filePath)
         {
             try
             {
@@ -178,7 +179,7 @@ namespace Metadata_Manager.Core
             }
         }
 
-        public static async Task Export(SPClaimsContext taxContext, TreeViewItem selectedItem, string fileName, string sheetName)
+        public static async Task Export(SPOnlineClaimsContext taxContext, TreeViewItem selectedItem, string fileName, string sheetName)
         {
 
             DataTable dt = new DataTable();
@@ -309,7 +310,7 @@ namespace Metadata_Manager.Core
         /// This returns true only after the server accepts the new content type. Errors are logged
         /// and reported as false.
         /// </summary>
-        public static bool CreateContentType(SPClaimsContext contentTypeContext, TreeViewItem selectedItem, string contentTypeName, string description, string group, string parentname)
+        public static bool CreateContentType(SPOnlineClaimsContext contentTypeContext, TreeViewItem selectedItem, string contentTypeName, string description, string group, string parentname)
         {
             if (contentTypeContext != null)
             {
@@ -345,7 +346,7 @@ namespace Metadata_Manager.Core
             return false;
         }
 
-        public static bool UpdateContentType(SPClaimsContext contentTypeContext, TreeViewItem selectedItem, string contentTypeName, string description, string group, string parentname)
+        public static bool UpdateContentType(SPOnlineClaimsContext contentTypeContext, TreeViewItem selectedItem, string contentTypeName, string description, string group, string parentname)
         {
             if (contentTypeContext != null)
             {
@@ -377,7 +378,7 @@ namespace Metadata_Manager.Core
             return false;
         }
 
-        public static bool CreateGroup(SPClaimsContext taxContext, TreeViewItem selectedItem, string groupName)
+        public static bool CreateGroup(SPOnlineClaimsContext taxContext, TreeViewItem selectedItem, string groupName)
         {
             if (taxContext != null)
             {
@@ -403,7 +404,7 @@ namespace Metadata_Manager.Core
             return false;
         }
 
-        public static bool CreateTermSet(SPClaimsContext taxContext, TreeViewItem selectedItem, string termSetName)
+        public static bool CreateTermSet(SPOnlineClaimsContext taxContext, TreeViewItem selectedItem, string termSetName)
         {
             if (taxContext != null)
             {
@@ -429,7 +430,7 @@ namespace Metadata_Manager.Core
             }
             return false;
         }
-        public static bool CreateTerm(SPClaimsContext taxContext, TreeViewItem selectedItem, string type, string termName)
+        public static bool CreateTerm(SPOnlineClaimsContext taxContext, TreeViewItem selectedItem, string type, string termName)
         {
             if (taxContext != null)
             {

@@ -18,6 +18,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using Pelvera.Windows.Logging;
 using Wf = System.Windows.Forms;
 
@@ -43,9 +44,9 @@ namespace Metadata_Manager.Pages
                 return Path.Combine(Common.Product.CommonApplicationDataFolderPath, HubFileName);
             }
         }
-        private SPClaimsContext _context;
+        private SPOnlineClaimsContext _context;
         private string _targetPath;
-        private SPClaimsContext context;
+        private SPOnlineClaimsContext context;
         private string _userName;
         private bool _isSignalRInitiated;
         private int _authentication;
@@ -223,7 +224,7 @@ namespace Metadata_Manager.Pages
         private string _actionName = "";
         private DispatcherTimer dispatcherTimer = new DispatcherTimer();
         private CancellationTokenSource cTokenSource = new CancellationTokenSource();
-        public ActionsPage(ExplorerPage explorerView, ActionsViewModel actionsViewModel, SPClaimsContext context, string userName,int authentication)
+        public ActionsPage(ExplorerPage explorerView, ActionsViewModel actionsViewModel, SPOnlineClaimsContext context, string userName,int authentication)
         {
             InitializeComponent();
             DataContext = actionsViewModel;
@@ -476,7 +477,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.CreateStore, e.Message);
             }
         }
-        public void Copy(TreeViewItem selectedItem, SPClaimsContext _spContext)
+        public void Copy(TreeViewItem selectedItem, SPOnlineClaimsContext _spContext)
         {
             try
             {
@@ -498,7 +499,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageCopy, e.Message);
             }
         }
-        public void Move(TreeViewItem selectedItem, SPClaimsContext _spContext)
+        public void Move(TreeViewItem selectedItem, SPOnlineClaimsContext _spContext)
         {
             try
             {
@@ -521,7 +522,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageCopy, e.Message);
             }
         }
-        public void TaxStoreSettingsPage(SPClaimsContext _spContext)
+        public void TaxStoreSettingsPage(SPOnlineClaimsContext _spContext)
         {
             try
             {
@@ -536,7 +537,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageTaxStoreSettingsPage, e.Message);
             }
         }
-        public void CTypesSettingpage(SPClaimsContext _spContext)
+        public void CTypesSettingpage(SPOnlineClaimsContext _spContext)
         {
             try
             {
@@ -552,7 +553,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageCTypesSettingpage, e.Message);
             }
         }
-        public void TaxGroupSettingpage(SPClaimsContext _spContext)
+        public void TaxGroupSettingpage(SPOnlineClaimsContext _spContext)
         {
             try
             {
@@ -567,7 +568,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageTaxGroupSettingpage, e.Message);
             }
         }
-        public void TaxTermSetpage(SPClaimsContext _spContext)
+        public void TaxTermSetpage(SPOnlineClaimsContext _spContext)
         {
             try
             {
@@ -582,7 +583,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageTaxTermSetpage, e.Message);
             }
         }
-        public void TaxTermSettingpage(SPClaimsContext _spContext)
+        public void TaxTermSettingpage(SPOnlineClaimsContext _spContext)
         {
             try
             {
@@ -597,7 +598,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageTaxTermSettingpage, e.Message);
             }
         }
-        internal void Import(String type,SPClaimsContext _spContext)
+        internal void Import(String type,SPOnlineClaimsContext _spContext)
         {
             try
             {
@@ -616,7 +617,7 @@ namespace Metadata_Manager.Pages
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.inport, e.Message);
             }
         }
-        internal void Export(String type, SPClaimsContext _spContext)
+        internal void Export(String type, SPOnlineClaimsContext _spContext)
         {
             try
             {

@@ -27,7 +27,7 @@ namespace Metadata_Manager.Windows
         private CookieContainer Cookies;
         private ICredentials Credentials;
         private List<string> _profilesList = new List<string>();
-        private SPClaimsContext _spContext;
+        private SPOnlineClaimsContext _spContext;
         private string _connectionError = "";
         private SPListCache _targetList;
         private string _url = string.Empty;
@@ -446,7 +446,7 @@ namespace Metadata_Manager.Windows
                 }
                 else if (authenticationMode == 1)
                 {
-                    Cookie cookie = SPClaimsContext.GetCookie(this._url, SPAuthenticationMode.Online, UserCredentials);
+                    Cookie cookie = SPOnlineClaimsContext.GetCookie(this._url, SPAuthenticationMode.Online, UserCredentials);
                     Cookies = new CookieContainer();
                     Cookies.Add(cookie);
                     NetworkCredential sCredentials = (NetworkCredential)UserCredentials;
@@ -493,11 +493,11 @@ namespace Metadata_Manager.Windows
                 {
                     if (Cookies != null)
                     {
-                        _spContext = await SPClaimsContext.CreateContextAsync(_url, Cookies);
+                        _spContext = await SPOnlineClaimsContext.CreateContextAsync(_url, Cookies);
                     }
                     else
                     {
-                        _spContext = await SPClaimsContext.CreateContextAsync(_url, Credentials);
+                        _spContext = await SPOnlineClaimsContext.CreateContextAsync(_url, Credentials);
                     }
                     // An empty web title is treated the same as a missing context and gives the
                     // verify-connection message.

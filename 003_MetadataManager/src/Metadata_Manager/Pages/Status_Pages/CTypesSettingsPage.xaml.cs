@@ -7,6 +7,7 @@ using System.Linq;
 using Pelvera.Windows.Logging;
 using Metadata_Manager.Core;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using System.Collections.Generic;
 
 namespace Metadata_Manager.Pages.Status_Pages
@@ -20,10 +21,10 @@ namespace Metadata_Manager.Pages.Status_Pages
 
         private ActionsViewModel _actionsViewModel;
         private TreeViewItem _settingsModel;
-        private readonly SPClaimsContext _context;
+        private readonly SPOnlineClaimsContext _context;
 
         private string cTypeMethName = string.Empty;
-        private SPClaimsContext context;
+        private SPOnlineClaimsContext context;
 
         #region -- Constructors --
 
@@ -54,7 +55,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         /// </summary>
         /// <param name="actionsViewModel"></param>
         /// <param name="context"></param>
-        public CTypesSettingsPage(ActionsViewModel actionsViewModel, SPClaimsContext context)
+        public CTypesSettingsPage(ActionsViewModel actionsViewModel, SPOnlineClaimsContext context)
         {
             // Any failure during construction is logged and swallowed, so the page can exist with
             // a null model.

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using Metadata_Manager.OpeningDocuments;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 
 namespace Metadata_Manager.Pages.Status_Pages
 {
@@ -24,7 +25,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         /// Data context of the page.
         /// </summary>
         TreeViewItem _settingsModel;
-        private readonly SPClaimsContext _context;
+        private readonly SPOnlineClaimsContext _context;
 
         /// <summary>
         /// Defaults to false (all versions) until a radio button is checked; neither button is
@@ -36,7 +37,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         /// <summary>
         /// jobFolder is accepted but not stored; construction errors are logged only.
         /// </summary>
-        public ExportMetadataUpdatePage(ActionsViewModel actionsViewModel, string jobFolder,SPClaimsContext context)
+        public ExportMetadataUpdatePage(ActionsViewModel actionsViewModel, string jobFolder,SPOnlineClaimsContext context)
         {
             try
             {

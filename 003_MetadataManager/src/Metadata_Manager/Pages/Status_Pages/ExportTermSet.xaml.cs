@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using Pelvera.Windows.Logging;
 using System.Windows.Forms;
 using Metadata_Manager.Core;
@@ -17,7 +18,7 @@ namespace Metadata_Manager.Pages.Status_Pages
     {
         private ActionsViewModel _actionsViewModel;
         private TreeViewItem _settingsModel;
-        private readonly SPClaimsContext _context;
+        private readonly SPOnlineClaimsContext _context;
 
         #region -- Constructors --
 
@@ -25,7 +26,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         /// Construction failures are logged and swallowed, leaving the page usable but possibly
         /// without a model.
         /// </summary>
-        public ExportTermSet(ActionsViewModel actionsViewModel, SPClaimsContext context)
+        public ExportTermSet(ActionsViewModel actionsViewModel, SPOnlineClaimsContext context)
         {
             try
             {

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using Metadata_Manager.OpeningDocuments;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 
 namespace Metadata_Manager.Pages.Status_Pages
 {
@@ -19,14 +20,14 @@ namespace Metadata_Manager.Pages.Status_Pages
         /// </summary>
         ActionsViewModel _actionsViewModel;
         TreeViewItem _settingsModel;
-        private readonly SPClaimsContext _context;
+        private readonly SPOnlineClaimsContext _context;
 
         #region Events/Constructors
         /// <summary>
         /// Any exception from InitializeComponent or the assignments is logged, so the page can be
         /// built with fields left unset.
         /// </summary>
-        public ImportTermSet(ActionsViewModel actionsViewModel, SPClaimsContext context)
+        public ImportTermSet(ActionsViewModel actionsViewModel, SPOnlineClaimsContext context)
         {
             try
             {

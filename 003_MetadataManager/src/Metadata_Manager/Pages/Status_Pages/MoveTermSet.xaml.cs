@@ -8,6 +8,7 @@ using Microsoft.SharePoint.Client.Taxonomy;
 using Pelvera.Windows;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using System.Windows.Controls.Primitives;
 
 
@@ -22,7 +23,7 @@ namespace Metadata_Manager.Pages.Status_Pages
 
 		private ActionsViewModel _actionsViewModel;
 		private TreeViewItem _settingsModel;
-		private readonly SPClaimsContext _context;
+		private readonly SPOnlineClaimsContext _context;
 		string _title;
 		#endregion
 
@@ -33,7 +34,7 @@ namespace Metadata_Manager.Pages.Status_Pages
 		/// term stores, a term set lists stores and groups, anything else lists every level down to
 		/// terms.
 		/// </summary>
-		public MoveTermSet(ActionsViewModel actionsViewModel, SPClaimsContext context, TreeViewItem selectedItem)
+		public MoveTermSet(ActionsViewModel actionsViewModel, SPOnlineClaimsContext context, TreeViewItem selectedItem)
 		{
 			try
 			{
@@ -82,7 +83,7 @@ namespace Metadata_Manager.Pages.Status_Pages
 		/// Builds one complete tree per term store off the UI thread, then hands it to the
 		/// TreeView. A null context loads nothing, and the tree stays empty.
 		/// </summary>
-		private async Task LoadTermSet(SPClaimsContext context)
+		private async Task LoadTermSet(SPOnlineClaimsContext context)
 		{
 
 			try

@@ -7,6 +7,7 @@ using Microsoft.SharePoint.Client.Taxonomy;
 using Pelvera.Windows;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using System.Windows.Controls.Primitives;
 
 using System.Data;
@@ -33,7 +34,7 @@ namespace Metadata_Manager.Pages.Status_Pages
 
         private ActionsViewModel _actionsViewModel;
         private TreeViewItem _settingsModel;
-        private readonly SPClaimsContext _context;
+        private readonly SPOnlineClaimsContext _context;
 
         #endregion
 
@@ -43,7 +44,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         /// The bindings for Title and Description read from this fresh TreeViewItem, which
         /// Page_Loaded fills in.
         /// </summary>
-        public TaxGroupSettingsPage(ActionsViewModel actionsViewModel, SPClaimsContext context)
+        public TaxGroupSettingsPage(ActionsViewModel actionsViewModel, SPOnlineClaimsContext context)
         {
             try
             {

@@ -7,6 +7,7 @@ using Microsoft.SharePoint.Client;
 using Pelvera.Windows;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using System.Windows.Controls.Primitives;
 
 using System.Diagnostics;
@@ -27,7 +28,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         int counttime;
         private ActionsViewModel _actionsViewModel;
         private TreeViewItem _settingsModel;
-        private readonly SPClaimsContext _context;
+        private readonly SPOnlineClaimsContext _context;
 
         #endregion
 
@@ -37,7 +38,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         /// DataContext is set before InitializeComponent, so the Username binding resolves against
         /// _settingsModel from the start.
         /// </summary>
-        public TaxStoreSettingsPage(ActionsViewModel actionsViewModel, SPClaimsContext context)
+        public TaxStoreSettingsPage(ActionsViewModel actionsViewModel, SPOnlineClaimsContext context)
         {
             try
             {

@@ -11,6 +11,7 @@ using System.ComponentModel;
 using System.Windows.Controls.Primitives;
 using Pelvera.SharePoint.TaxonomyManager.Common.Shared.ViewModels;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using Pelvera.SharePoint.TaxonomyManager.Common.Shared.Models;
 using Pelvera.Windows.Logging;
 
@@ -24,12 +25,12 @@ namespace Metadata_Manager.Pages.Status_Pages
         #region Class Level Declarations and constructor
         private ActionsViewModel _actionsViewModel;
         private TreeViewItem _settingsModel;
-        private readonly SPClaimsContext _context;
+        private readonly SPOnlineClaimsContext _context;
         /// <summary>
         /// Builds the term set page. Any exception from InitializeComponent or the assignments is
         /// logged and swallowed, so the page can come back without a DataContext.
         /// </summary>
-        public TaxTermSetPage(ActionsViewModel actionsViewModel, SPClaimsContext context)
+        public TaxTermSetPage(ActionsViewModel actionsViewModel, SPOnlineClaimsContext context)
         {
             try
             {

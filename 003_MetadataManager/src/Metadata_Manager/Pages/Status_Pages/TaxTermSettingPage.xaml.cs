@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using Pelvera.SharePoint.TaxonomyManager.Common.Shared.ViewModels;
 using Pelvera.SharePoint.Core;
+using Pelvera.BrivoLix.Core.SharePoint;
 using Pelvera.SharePoint.TaxonomyManager.Common.Shared.Models;
 using Pelvera.Windows.Logging;
 
@@ -23,8 +24,8 @@ namespace Metadata_Manager.Pages.Status_Pages
         #region Class Level Declarations and constructor
         private ActionsViewModel _actionsViewModel;
         private TreeViewItem _settingsModel;
-        private readonly SPClaimsContext _context;
-        public TaxTermSettingPage(ActionsViewModel actionsViewModel, SPClaimsContext context)
+        private readonly SPOnlineClaimsContext _context;
+        public TaxTermSettingPage(ActionsViewModel actionsViewModel, SPOnlineClaimsContext context)
         {
             // Exceptions here are not caught and reach the code creating the page.
             InitializeComponent();
