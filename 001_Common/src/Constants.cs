@@ -26,11 +26,19 @@ namespace Common
         public const string JobCancel = "Terminate";
     }
 
+    /// <summary>
+    /// The files the GUI writes into a job folder and the runner reads back.
+    /// </summary>
     public static class Defaults
     {
         /// <summary>
-        /// The job's items file that the GUI writes into the job folder and the runner reads.
+        /// The job's settings: the values the action's page collected.
         /// </summary>
-        public const string InputFileName = "JobItems.xml";
+        public const string InputFileName = "JobSettings.xml";
+
+        /// <summary>
+        /// The job's items: the lists and items chosen in the explorer.
+        /// </summary>
+        public const string ItemsFileName = "JobItems.xml";
     }
 }

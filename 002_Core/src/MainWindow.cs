@@ -80,6 +80,7 @@ namespace Core
 
             _serverConnection = new HubConnection(Common.SignalRHub.HubUrl + Constants.HubString, dict);
             _serverConnection.Headers.Add(Constants.Product, Startup.ProjectName);
+            _serverConnection.Headers.Add(Constants.JobId, Common.Product.JobId.ToString());
 
             _serverProxy = _serverConnection.CreateHubProxy(Constants.BrivolixHub);
 

@@ -1,6 +1,4 @@
-using Pelvera.Common;
 using Pelvera.Windows.Logging;
-using Pelvera.Common.Web;
 using System;
 using System.IO;
 using System.Collections.Generic;

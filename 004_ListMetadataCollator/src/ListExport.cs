@@ -22,10 +22,6 @@ using Common;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
 using Pelvera.BrivoLix.Core.SharePoint;
-using Pelvera.SharePoint.Core.ContentDeploymentWebService;
-using Pelvera.SharePoint.Core.ListManagement;
-using Pelvera.SharePoint.Core.SiteManagement;
-using Pelvera.SharePoint.Core.Soap;
 using Pelvera.SharePoint.SDK.Core;
 
 namespace ListMetadataCollator
@@ -1753,8 +1749,8 @@ namespace ListMetadataCollator
                 fileinformation.guid = _guid;
                 fileinformation.ListID = info.ListID;
                 fileinformation.path = info.path;
-                // urlProperty is joined after "/", so a leading "/" in it produces "//".
-                absoluteUrl = info.URL + "/" + info.urlProperty;
+                // urlProperty is server-relative, so it follows the site URL's scheme and host.
+                absoluteUrl = new Uri(info.URL).GetLeftPart(UriPartial.Authority) + info.urlProperty;
                 if (!_settings.ExportFile.ExportAbsolute)
                     absoluteUrl = absoluteUrl.Substring(0, absoluteUrl.LastIndexOf(@"/"));
 
@@ -1972,7 +1968,7 @@ namespace ListMetadataCollator
             try
                 {
                 userinfo = new Dictionary<string, int>();
-                string userInfoUrl = SPOnlineClaimsContext.CurrentContext.Web.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/_api/web/siteuser?$select=Title,Id";
+                string userInfoUrl = SPOnlineClaimsContext.CurrentContext.Web.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/_api/web/siteusers?$select=Title,Id";
                 while (true)
                     {
                     XPathDocument queryDocument = await SPOnlineClaimsContext.CurrentContext.GetDocumentAsyncWithRetry(userInfoUrl, default(CancellationToken));

@@ -55,12 +55,11 @@ namespace Microsoft.SharePoint.Client
         public ClientRuntimeContext(string webFullUrl)
         {
             Url = webFullUrl;
-            Credentials = CredentialCache.DefaultNetworkCredentials;
         }
 
         public string Url { get; private set; }
 
-        /// <summary>Sent with each request; the current Windows user's by default.</summary>
+        /// <summary>Sent with each request; null until the caller sets them, as in the real client.</summary>
         public ICredentials Credentials { get; set; }
 
         /// <summary>Raised for every request before it is sent, so the caller can adjust it (cookies ...).</summary>

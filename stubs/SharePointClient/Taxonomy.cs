@@ -5,6 +5,7 @@
 // TermStore.GetGroup/GetTermSet and TermSet.GetTerm give an object whose ServerObjectIsNull is true.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.SharePoint.Client.Taxonomy
 {
@@ -29,6 +30,9 @@ namespace Microsoft.SharePoint.Client.Taxonomy
 
         public Guid Id { get { return GetGuid("Id"); } }
         public string Name { get { return GetText("Name"); } set { SetValue("Name", value); } }
+
+        /// <summary>Deletes the group (which must hold no term set), term set or term (with its terms).</summary>
+        public void DeleteObject() { Call("DeleteObject"); }
     }
 
     public sealed class TermStoreCollection : ClientObjectCollection<TermStore>
@@ -45,6 +49,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
 
         public int DefaultLanguage { get { return GetInt("DefaultLanguage"); } }
         public int WorkingLanguage { get { return GetInt("WorkingLanguage"); } set { SetValue("WorkingLanguage", value); } }
+        public IEnumerable<int> Languages { get { return GetText("Languages").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse); } }
         public TermGroupCollection Groups { get { return Child("Groups", (c, p) => new TermGroupCollection(c, p)); } }
         public TermSet KeywordsTermSet { get { return Child("KeywordsTermSet", (c, p) => new TermSet(c, p)); } }
 

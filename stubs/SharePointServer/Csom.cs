@@ -231,6 +231,13 @@ namespace SharePointServer
             {
                 case TermStore s when name == "CommitAll" || name == "UpdateCache": return;
                 case Entity e when name == "Update": return;
+                case TermGroup g when name == "DeleteObject":
+                    if (g.TermSets.Count > 0)
+                        throw new CsomException("Microsoft.SharePoint.Taxonomy.TermStoreOperationException", "The group '" + g["Name"] + "' holds term sets and cannot be deleted.");
+                    g.Store.Groups.Remove(g);
+                    return;
+                case TermSet t when name == "DeleteObject": t.Group.TermSets.Remove(t); return;
+                case Term t when name == "DeleteObject": t.Parent.Terms.Remove(t); return;
                 case Marker m when m.Name == "ProfileLoader" && name == "CreatePersonalSiteEnqueueBulk":
                     _data.PersonalSiteRequests.AddRange(args[0].Elements("Item").Select(i => i.Value));
                     return;
@@ -422,6 +429,7 @@ namespace SharePointServer
                 case TermStore s:
                     values["DefaultLanguage"] = s.DefaultLanguage.ToString();
                     fallback("WorkingLanguage", values["DefaultLanguage"]);
+                    fallback("Languages", values["DefaultLanguage"]);
                     break;
                 case TermGroup g:
                     fallback("Description", "");

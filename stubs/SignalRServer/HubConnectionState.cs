@@ -231,9 +231,17 @@ namespace Microsoft.AspNet.SignalR
                 }
                 foreach (Type type in types)
                 {
-                    if (type != null && type.IsClass && !type.IsAbstract && typeof(Hub).IsAssignableFrom(type))
+                    try
                     {
-                        hubs[NameOf(type)] = type;
+                        if (type != null && type.IsClass && !type.IsAbstract && typeof(Hub).IsAssignableFrom(type))
+                        {
+                            hubs[NameOf(type)] = type;
+                        }
+                    }
+                    catch (TypeLoadException)
+                    {
+                        // A type this runtime cannot load (one whose fields need WPF under Mono,
+                        // say) is no hub the host can run.
                     }
                 }
             }

@@ -1,6 +1,6 @@
 using Common;
 using Common.Constant;
-using Common.FileReader;
+using static Common.FileReader;
 using ListMetadataCollator;
 using System;
 using System.Collections.Generic;
@@ -19,7 +19,6 @@ using System.Xml;
 using System.Xml.XPath;
 using Pelvera.BrivoLix.Core.SharePoint;
 using Pelvera.SharePoint.Core;
-using Pelvera.SharePoint.Core.Extensions;
 using Pelvera.Windows.Application.Text;
 using Pelvera.Windows.Logging;
 using Pelvera.Windows.Profile_Manager;
@@ -426,13 +425,13 @@ lookupWebId, lookupList, lookupField, value));
                       string.Format(DMMJobRunner.Resources.Messages.ErrorUserFieldResolveFromOtherWeb, lookupField));
                     return -1;
                 }
-                // The value is URI-escaped and then quoted into an OData $filter on listdata.svc.
-                // Only the first entry's ID is taken. For example, filtering Title eq 'Alpha'
-                // returns the ID of the first item titled Alpha.
+                // The value is URI-escaped and put into an OData string literal of a $filter on
+                // listdata.svc, its single quotes doubled. Only the first entry's ID is taken. For
+                // example, filtering Title eq 'Alpha' returns the ID of the first item titled Alpha.
                 string escapedValue = Uri.EscapeUriString(value);
                 string webQuery = string.Format("{0}/_vti_bin/listdata.svc/{1}?$filter={2} eq '{3}'",
                                                          field.ParentList.ParentWeb.ServerRelativeUrl.TrimEnd('/'),
-                                                         lookupList, lookupField, escapedValue.Quoted());
+                                                         lookupList, lookupField, escapedValue.Replace("'", "''"));
                 XPathDocument xmlDoc = await field.ParentList.ParentWeb.Context.GetDocumentAsync(webQuery).ConfigureAwait(false);
                 XPathNavigator nav = xmlDoc.CreateNavigator();
                 // RequireNotNull throws when no entry matches. The catch below turns that into -1,
@@ -518,7 +517,7 @@ lookupWebId, lookupList, lookupField, value));
                     if (!imageContent.StartsWith("<img", StringComparison.InvariantCultureIgnoreCase))
                     {
                         imageContent = "<img src="
-                             + content.Trim().Quotes()
+                             + content.Trim().Quoted()
                             + "/>";
                     }
 
@@ -556,7 +555,7 @@ lookupWebId, lookupList, lookupField, value));
                             LinkText = LinkText.Substring(LinkText.LastIndexOf("/") + 1);
                         }
                         linkContent = "<a href="
-                             + content.Trim().Quotes()
+                             + content.Trim().Quoted()
                             + ">" + LinkText + "</a>";
                     }
 
@@ -714,7 +713,7 @@ lookupWebId, lookupList, lookupField, value));
                         }
                         catch (Exception ex)
                         {
-                            errorMessage = Messages.ErrorColumnText1 + field.DisplayName + Messages.ErrorDate + ex.Message + Constant.BLANKSPACE + value.Quotes();
+                            errorMessage = Messages.ErrorColumnText1 + field.DisplayName + Messages.ErrorDate + ex.Message + Constant.BLANKSPACE + value.Quoted();
                             value = string.Empty;
                         }
                     }
@@ -875,7 +874,7 @@ lookupWebId, lookupList, lookupField, value));
                                 {
                                     errorMessage += Environment.NewLine;
                                 }
-                                errorMessage += Messages.ErrorColumnText1 + field.DisplayName + Messages.ErrorLookUpResolve + value.Quotes() + Environment.NewLine;
+                                errorMessage += Messages.ErrorColumnText1 + field.DisplayName + Messages.ErrorLookUpResolve + value.Quoted() + Environment.NewLine;
                                 value = string.Empty;
                             }
                             compiledValue = value;
@@ -921,7 +920,7 @@ lookupWebId, lookupList, lookupField, value));
                                     }
                                     else
                                     {
-                                        errorMessage += Messages.ErrorColumnText2 + singleValue.Quotes() + Environment.NewLine;
+                                        errorMessage += Messages.ErrorColumnText2 + singleValue.Quoted() + Environment.NewLine;
                                     }
                                 }
                             }

@@ -134,7 +134,7 @@ namespace Core.Exporting
                     // Drops the first path segment and tries again, then drops a second, so a path
                     // that starts with term store or term set names can still match, for example
                     // "Store/Set/Term" tried as "Set/Term" and then "Term".
-                    possibleTerm = possibleTerm.Substring(taxonomyTerm.IndexOf(Strings.PathSeperator) + 1);
+                    possibleTerm = possibleTerm.Substring(possibleTerm.IndexOf(Strings.PathSeperator) + 1);
                     if (SearchTermFromConfigFile(possibleTerm, searchType, out result))
                     {
                         return result;

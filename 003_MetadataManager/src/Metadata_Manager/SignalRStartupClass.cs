@@ -1,4 +1,7 @@
+using Microsoft.AspNet.SignalR;
 using Owin;
+
+[assembly: Microsoft.Owin.OwinStartup(typeof(Metadata_Manager.SignalRStartupClass))]
 
 namespace Metadata_Manager
 {
@@ -9,6 +12,7 @@ namespace Metadata_Manager
         /// </summary>
         public void Configuration(IAppBuilder app)
         {
+            GlobalHost.HubPipeline.AddModule(new Pages.ErrorHandlingPipelineModule());
             app.MapSignalR();
         }
     }

@@ -8,7 +8,7 @@
  *       This file is part of Metadata_Manager Solution for SharePoint.
  *
 *********************************************************************************/
-using Common.FileReader;
+using static Common.FileReader;
 using Metadata_Manager.Pages;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
@@ -59,7 +59,7 @@ namespace Metadata_Manager.Core
                                 taxClientContext.Load(termStores);
                                 taxClientContext.ExecuteQuery();
 
-                                var username = ((NetworkCredential)termStores.Context.Credentials).UserName;
+                                var username = (termStores.Context.Credentials as NetworkCredential)?.UserName;
 
                                 // Rows without a group name are skipped whole, even when later
                                 // columns hold term set or term names.
@@ -193,7 +193,7 @@ namespace Metadata_Manager.Core
                         var termStores = termSession.TermStores;
                         taxClientContext.Load(termStores);
                         taxClientContext.ExecuteQuery();
-                        var username = ((NetworkCredential)termStores.Context.Credentials).UserName;
+                        var username = (termStores.Context.Credentials as NetworkCredential)?.UserName;
                         dt.Columns.Add(Resources.Files.Strings.IMPORTINGFILEHEADER_STORENAME);//StoreName
                         dt.Columns.Add(Resources.Files.Strings.IMPORTINGFILEHEADER_GROUPNAME);//GroupName
                         dt.Columns.Add(Resources.Files.Strings.IMPORTINGFILEHEADER_TERMSETNAME);//TermSetName
@@ -477,6 +477,36 @@ namespace Metadata_Manager.Core
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// The site's content types by name, each with its group, for choosing a parent content
+        /// type. Empty when there is no context or the load fails; the error is logged.
+        /// </summary>
+        public static System.Collections.Generic.Dictionary<string, string> GetContentTypeList(SPOnlineClaimsContext context)
+        {
+            var contentTypes = new System.Collections.Generic.Dictionary<string, string>();
+            if (context != null)
+            {
+                try
+                {
+                    using (var clientContext = context.CreateClientContext())
+                    {
+                        ContentTypeCollection webContentTypes = clientContext.Web.ContentTypes;
+                        clientContext.Load(webContentTypes);
+                        clientContext.ExecuteQuery();
+                        foreach (ContentType contentType in webContentTypes)
+                        {
+                            contentTypes[contentType.Name] = contentType.Group;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogService.ActiveLogWriter.WriteLine(Guid.Empty, Resources.Files.Log_Strings.ADC_CLASS_NAME_TermManager, nameof(GetContentTypeList), e.Message);
+                }
+            }
+            return contentTypes;
         }
     }
 }

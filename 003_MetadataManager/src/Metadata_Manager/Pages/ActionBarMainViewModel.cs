@@ -1,5 +1,4 @@
 using System.Windows;
-using Metadata_Manager.DocSetControls;
 using Metadata_Manager.UserControls;
 
 namespace Metadata_Manager.Pages

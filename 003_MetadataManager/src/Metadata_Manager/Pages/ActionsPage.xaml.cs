@@ -1,6 +1,5 @@
 using Metadata_Manager.Pages.Status_Pages;
 using Metadata_Manager.Resources;
-using MetadataManager;
 using Microsoft.Owin.Hosting;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
@@ -117,6 +116,8 @@ namespace Metadata_Manager.Pages
                     if (!_isSignalRInitiated)
                     {
                         SignalR = WebApp.Start($"http://localhost:{Common.SignalRHub.PortNo}");
+                        _isSignalRInitiated = true;
+                        CreateHubFile();
                     }
                 }
                 catch (Exception e1)
@@ -154,7 +155,7 @@ namespace Metadata_Manager.Pages
                     _explorerViewModel.ActionsVisibility = Visibility.Collapsed;
                     
                     UpdateButton.Content = GenericResources.ButtonUpdate;
-                    ((Application.Current.MainWindow as MainWindow).ActionBorder.Visibility = Visibility.Collapsed);
+                    (Application.Current.MainWindow as MainWindow).ActionBorder.Visibility = Visibility.Collapsed;
                 }
                 else if (status.ActionName == GenericResources.ActionNameGranular || status.ActionName == GenericResources.ActionNameBulkList)
                 {
@@ -163,7 +164,7 @@ namespace Metadata_Manager.Pages
                     _explorerViewModel.ActionsVisibility = Visibility.Collapsed;
                    
                     UpdateButton.Content = GenericResources.ButtonUpdate;
-                    ((Application.Current.MainWindow as MainWindow).ActionBorder.Visibility = Visibility.Collapsed);
+                    (Application.Current.MainWindow as MainWindow).ActionBorder.Visibility = Visibility.Collapsed;
 
                 }
                 else if (status.ActionName == GenericResources.ActionNameGranularItem)
@@ -173,7 +174,7 @@ namespace Metadata_Manager.Pages
                     _explorerViewModel.ActionsVisibility = Visibility.Collapsed;
 
                     UpdateButton.Content = GenericResources.ButtonUpdate;
-                    ((Application.Current.MainWindow as MainWindow).ActionBorder.Visibility = Visibility.Collapsed);
+                    (Application.Current.MainWindow as MainWindow).ActionBorder.Visibility = Visibility.Collapsed;
                 }
                 _explorerViewModel.StatusMessage = "";
                 _explorerViewModel.StatusVisibility = Visibility.Collapsed;
@@ -273,7 +274,7 @@ namespace Metadata_Manager.Pages
                 // They must stay equal.
                 _targetPath = fileFolder;
 
-                string filePath = System.IO.Path.Combine(fileFolder, Common.Defaults.InputFileName);
+                string filePath = System.IO.Path.Combine(fileFolder, Common.Defaults.ItemsFileName);
                 XmlDocument xmlDoc = new XmlDocument();
 
                 XmlNode xmlDeclaration = xmlDoc.CreateXmlDeclaration(GenericResources.XMLV1, GenericResources.UTF, null);
@@ -293,9 +294,9 @@ namespace Metadata_Manager.Pages
                     XmlAttribute attrNavType = xmlDoc.CreateAttribute(GenericResources.itemType);
                     attrNavType.Value = item.ItemType.ToString();
                     actionType = attrNavType.Value;
-                    // Only the last matching item needs to match for isproceed to turn false. It
-                    // never turns back to true.
-                    if(actionType== GenericResources.YesValueFromChoice || actionType == GenericResources.NoValueFromChoice)
+                    // One list among the items is enough for isproceed to turn false. It never
+                    // turns back to true.
+                    if(actionType== Enums.ExplorerItemType.List.ToString())
                     {
                         isproceed = false;
                     }
@@ -809,9 +810,9 @@ namespace Metadata_Manager.Pages
                         process.Exited += new EventHandler(TaskRunnerProcess_Exited);
                         process.EnableRaisingEvents = true;
                         // The runner is given the job folder, action name, user, site URL and
-                        // authentication mode. Only the last four are quoted.
+                        // authentication mode, each quoted.
                         process.StartInfo.FileName = Wf.Application.StartupPath + GenericResources.TaskRunnerChecker;
-                        process.StartInfo.Arguments = string.Format("{0} \"{1}\" \"{2}\" \"{3}\" \"{4}\"", _jobFolder, GenericResources.ActionNameBulkList, EscapeArgument(_userName), EscapeArgument(_url), _authentication);
+                        process.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\" \"{4}\"", _jobFolder, GenericResources.ActionNameBulkList, EscapeArgument(_userName), EscapeArgument(_url), _authentication);
                         
                         // "runas" asks Windows for elevation. If the user declines, Start throws
                         // and the exception is logged.
@@ -863,7 +864,7 @@ namespace Metadata_Manager.Pages
                         process.StartInfo.FileName = Wf.Application.StartupPath + GenericResources.TaskRunnerChecker;
                         // The runner receives the granular action name for an export, so
                         // RemoveCompletedTask handles its exit through the granular branch.
-                        process.StartInfo.Arguments = string.Format("{0} \"{1}\" \"{2}\" \"{3}\" \"{4}\"", _jobFolder, GenericResources.ActionNameGranular, EscapeArgument(_userName), EscapeArgument(_url), _authentication);
+                        process.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\" \"{4}\"", _jobFolder, GenericResources.ActionNameGranular, EscapeArgument(_userName), EscapeArgument(_url), _authentication);
                         
                         process.StartInfo.Verb = "runas";
                         process.Start();
@@ -950,7 +951,7 @@ namespace Metadata_Manager.Pages
                         process.StartInfo.FileName = Wf.Application.StartupPath + GenericResources.TaskRunnerChecker;
                         // _targetPath is the same run folder as _jobFolder, set by
                         // CreateJobFolder.
-                        process.StartInfo.Arguments = string.Format("{0} \"{1}\" \"{2}\" \"{3}\" \"{4}\"", _targetPath, GenericResources.ActionNameList, EscapeArgument(_userName), EscapeArgument(_url), _authentication);
+                        process.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\" \"{4}\"", _targetPath, GenericResources.ActionNameList, EscapeArgument(_userName), EscapeArgument(_url), _authentication);
                         process.StartInfo.Verb = "runas";
                         process.Start();
                         return;
@@ -986,7 +987,7 @@ namespace Metadata_Manager.Pages
                             if (data.ColumnType == GenericResources.Choice)
                             {
                                 XmlAttribute attr = xmlDoc.CreateAttribute(data.InternalName);
-                                attr.Value = data.IsYesValue ? GenericResources.NoValueFromChoice : GenericResources.YesValueFromChoice;
+                                attr.Value = data.IsYesValue ? GenericResources.YesValueFromChoice : GenericResources.NoValueFromChoice;
                                 item.Attributes.Append(attr);
                             }
                             else
@@ -1003,7 +1004,7 @@ namespace Metadata_Manager.Pages
                         process.Exited += new EventHandler(TaskRunnerProcess_Exited);
                         process.EnableRaisingEvents = true;
                         process.StartInfo.FileName = Wf.Application.StartupPath + GenericResources.TaskRunnerChecker;
-                        process.StartInfo.Arguments = string.Format("{0} \"{1}\" \"{2}\" \"{3}\" \"{4}\"", _targetPath, GenericResources.ActionNameGranularItem, EscapeArgument(_userName), EscapeArgument(_url), _authentication);
+                        process.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\" \"{4}\"", _targetPath, GenericResources.ActionNameGranularItem, EscapeArgument(_userName), EscapeArgument(_url), _authentication);
                         process.StartInfo.Verb = "runas";
                         process.Start();
                         return;

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows;
-using Metadata_Manager.DocSetControls;
 using Metadata_Manager.UserControls;
 
 namespace Metadata_Manager.Pages

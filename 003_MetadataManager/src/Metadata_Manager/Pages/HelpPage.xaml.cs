@@ -1,4 +1,3 @@
-using Metadata_Manager.App;
 using System;
 using System.Diagnostics;
 using System.Windows;

@@ -1,4 +1,3 @@
-using Metadata_Manager.Common;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
@@ -100,6 +99,39 @@ namespace Metadata_Manager.Windows
             get
             {
                 return _targetList;
+            }
+        }
+
+        /// <summary>
+        /// The signed-in context of the list's web; set once Connect succeeds.
+        /// </summary>
+        public SPOnlineClaimsContext Context
+        {
+            get
+            {
+                return _spContext;
+            }
+        }
+
+        /// <summary>
+        /// The user signed in as ("domain\user" under Windows authentication).
+        /// </summary>
+        public string UserName
+        {
+            get
+            {
+                return _userName;
+            }
+        }
+
+        /// <summary>
+        /// The authentication mode chosen: 0 Windows, 1 forms-based, 2 Office 365, 3 web login.
+        /// </summary>
+        public int Authentication
+        {
+            get
+            {
+                return _authentication;
             }
         }
 

@@ -30,4 +30,13 @@ namespace Pelvera.SharePoint.Core
     {
         SharePoint2013 = 15
     }
+
+    /// <summary>
+    /// Kind of list, numbered as SharePoint's BaseType.
+    /// </summary>
+    public enum SPBaseType
+    {
+        GenericList = 0,
+        DocumentLibrary = 1
+    }
 }

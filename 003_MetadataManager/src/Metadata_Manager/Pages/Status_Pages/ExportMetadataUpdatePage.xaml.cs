@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Metadata_Manager.OpeningDocuments;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
 using Pelvera.BrivoLix.Core.SharePoint;

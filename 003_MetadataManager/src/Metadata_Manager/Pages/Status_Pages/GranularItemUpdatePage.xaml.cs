@@ -42,7 +42,7 @@ namespace Metadata_Manager.Pages.Status_Pages
             {
                 var lists = _actionsViewModel.ChildNodes.Where(c => c.ItemType == Enums.ExplorerItemType.List);
                 var items = _actionsViewModel.ChildNodes.Where(c => c.ItemType == Enums.ExplorerItemType.Item);
-                SiteUserInformationCache userCache = null;
+                Pelvera.BrivoLix.Core.SharePoint.SPOnlineClaimsContext.SPUserInformationCache userCache = null;
                 // Exactly one selected item shows its current values; one list or several items
                 // show the same columns with blank values.
                 if (items != null && items.Count() == 1)

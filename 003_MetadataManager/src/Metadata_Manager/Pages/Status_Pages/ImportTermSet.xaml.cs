@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Metadata_Manager.OpeningDocuments;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
 using Pelvera.BrivoLix.Core.SharePoint;
@@ -50,7 +49,7 @@ namespace Metadata_Manager.Pages.Status_Pages
             try
             {
                 Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
-                openFileDialog.Filter = "Exported CSV File (*.csv)|*.csv";
+                openFileDialog.Filter = "Exported Excel Workbook (*.xlsx)|*.xlsx";
 
                 // ShowDialog returns a nullable bool, so only an explicit true counts as a chosen
                 // file; cancel or close leaves the text box as it was.

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Metadata_Manager.OpeningDocuments;
 using Pelvera.SharePoint.Core;
 using Pelvera.Windows.Logging;
 

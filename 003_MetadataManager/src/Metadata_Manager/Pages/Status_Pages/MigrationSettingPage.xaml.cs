@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Metadata_Manager.OpeningDocuments;
 using Pelvera.SharePoint.Core;
 using Pelvera.Windows.Logging;
 

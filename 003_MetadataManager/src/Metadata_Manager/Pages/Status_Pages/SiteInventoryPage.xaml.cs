@@ -8,17 +8,11 @@ using Pelvera.Windows;
 using Pelvera.Windows.Logging;
 using Pelvera.SharePoint.Core;
 
-using DMMCommon;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using System.ServiceModel;
-using DMMJobRunner;
-using Pelvera.SharePoint.Core.Data;
 
-using Metadata_Manager.Mapping;
-using Metadata_Manager.Explorer;
 using Metadata_Manager.Properties;
-using Metadata_Mananger;
 using System.Runtime.Serialization.Formatters;
 
 

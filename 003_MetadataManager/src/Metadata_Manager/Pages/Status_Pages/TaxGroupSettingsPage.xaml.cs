@@ -16,12 +16,7 @@ using System.Windows.Input;
 
 
 using Metadata_Manager.Pages.Status_Pages;
-using Metadata_Manager.Upload_Taxonomy;
 using Metadata_Manager.Pages;
-using Metadata_Manager.Mapping;
-using Metadata_Manager.Upload_Taxonomy;
-using Protocol.DataModel.XmlMappingModel;
-using Metadata_Manager.Explorer;
 
 namespace Metadata_Manager.Pages.Status_Pages
 {

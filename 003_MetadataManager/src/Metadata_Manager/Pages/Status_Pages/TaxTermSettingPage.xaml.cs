@@ -8,10 +8,8 @@ using System.Windows.Shapes;
 using System.Data;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
-using Pelvera.SharePoint.TaxonomyManager.Common.Shared.ViewModels;
 using Pelvera.SharePoint.Core;
 using Pelvera.BrivoLix.Core.SharePoint;
-using Pelvera.SharePoint.TaxonomyManager.Common.Shared.Models;
 using Pelvera.Windows.Logging;
 
 namespace Metadata_Manager.Pages.Status_Pages

@@ -32,6 +32,12 @@ namespace Pelvera.BrivoLix.Core.SharePoint
         private readonly Pelvera.SharePoint.Core.Utilities.AsyncLazy<List<ListTemplateInfo>>
             _ListTemplatesInfoInitializer;
 
+        private readonly Pelvera.SharePoint.Core.Utilities.AsyncLazy<int>
+            _localeIdInitializer;
+
+        private readonly Pelvera.SharePoint.Core.Utilities.AsyncLazy<IList<Pelvera.SharePoint.Core.SPListCache>>
+            _listsInitializer;
+
         private readonly SPOnlineClaimsContext _context;
         private readonly Uri _url;
 
@@ -64,6 +70,14 @@ namespace Pelvera.BrivoLix.Core.SharePoint
 
             _ListTemplatesInfoInitializer =
                 new Pelvera.SharePoint.Core.Utilities.AsyncLazy<List<ListTemplateInfo>>(() => GetListTemplatesAsync(),
+                    System.Threading.LazyThreadSafetyMode.PublicationOnly);
+
+            _localeIdInitializer =
+                new Pelvera.SharePoint.Core.Utilities.AsyncLazy<int>(() => GetLocaleIdAsync(),
+                    System.Threading.LazyThreadSafetyMode.PublicationOnly);
+
+            _listsInitializer =
+                new Pelvera.SharePoint.Core.Utilities.AsyncLazy<IList<Pelvera.SharePoint.Core.SPListCache>>(() => GetListsAsync(),
                     System.Threading.LazyThreadSafetyMode.PublicationOnly);
         }
 
@@ -320,6 +334,65 @@ namespace Pelvera.BrivoLix.Core.SharePoint
         public Task<List<WebTemplateInfo>> WebTemplates => _webTemplatesInfoInitializer.Value;
 
         public Task<List<ListTemplateInfo>> ListTemplates => _ListTemplatesInfoInitializer.Value;
+
+        /// <summary>
+        /// The locale of the web's regional settings, which dates and numbers are shown in.
+        /// </summary>
+        public Task<int> LocaleId => _localeIdInitializer.Value;
+
+        /// <summary>
+        /// Every list of the web, hidden ones too, read once.
+        /// </summary>
+        public Task<IList<Pelvera.SharePoint.Core.SPListCache>> Lists => _listsInitializer.Value;
+
+        /// <summary>
+        /// The list with the given id, read afresh on every call; a list the web does not hold fails
+        /// like any refused request.
+        /// </summary>
+        public async Task<Pelvera.SharePoint.Core.SPListCache> GetListByIdAsync(Guid id)
+        {
+            Pelvera.SharePoint.Core.SPListCache list = new Pelvera.SharePoint.Core.SPListCache(_context, this, id);
+            await list.MountAsync();
+            return list;
+        }
+
+        private const string GetLocaleIdException = "Unable to read the web's regional settings.";
+
+        private async Task<int> GetLocaleIdAsync()
+        {
+            try
+            {
+                string constructedUri = string.Format(Pelvera.SharePoint.Core.SPListResources.RegionalSettings, _url.AbsolutePath.TrimEnd('/'));
+                XPathDocument document = await _context.GetDocumentAsync(constructedUri, true);
+
+                return document.CreateNavigator()
+                    .SelectSingleNode(DefaultEntry, SPOnlineClaimsContext.DefaultNamespaces)
+                    .SelectSingleNode("d:LocaleId", SPOnlineClaimsContext.DefaultNamespaces)
+                    .EnsureAvailability(Reserved.AvailabilityException)
+                    .ValueAsInt;
+            }
+            catch (Exception exception)
+            {
+                // Without regional settings the web's language stands for its locale.
+                LogService.ActiveLogWriter.WriteError(ID, DrivesWebTemplates, GetLocaleIdException, exception.Message);
+                int language;
+                return int.TryParse(WebLanguage, out language) ? language : 0;
+            }
+        }
+
+        private async Task<IList<Pelvera.SharePoint.Core.SPListCache>> GetListsAsync()
+        {
+            string constructedUri = string.Format(Pelvera.SharePoint.Core.SPListResources.Lists, _url.AbsolutePath.TrimEnd('/'));
+            XPathDocument document = await _context.GetDocumentAsync(constructedUri, true);
+
+            List<Pelvera.SharePoint.Core.SPListCache> lists = new List<Pelvera.SharePoint.Core.SPListCache>();
+            foreach (XPathNavigator properties in document.CreateNavigator()
+                .Select("/feed/entry/content/m:properties", SPOnlineClaimsContext.DefaultNamespaces))
+            {
+                lists.Add(new Pelvera.SharePoint.Core.SPListCache(_context, this, properties));
+            }
+            return lists;
+        }
 
 
         /// <summary>

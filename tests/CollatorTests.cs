@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using ListMetadataCollator;
+using Pelvera.BrivoLix.Core.SharePoint;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The metadata export (Collator.StartExport, as the runner's exportMetadataFiles action calls
+    /// it) of the sample Documents library, all versions. Pages of two entries, so the walk of the
+    /// list and the loading of the site users both follow next links.
+    /// </summary>
+    public class CollatorTests : IClassFixture<StandIn>
+    {
+        private const int AllVersions = 1;
+        private readonly StandIn _standIn;
+
+        public CollatorTests(StandIn standIn)
+        {
+            _standIn = standIn;
+            _standIn.Server.PageSize = 2;
+        }
+
+        [Fact]
+        public async Task AllVersionsOfTheLibraryGoOneRowEachUnderTheVisibleColumns()
+        {
+            List<string[]> rows = await ExportAsync(false, new List<string>());
+
+            string[] visible = _standIn.Server.Data.AllWebs.SelectMany(w => w.Lists).Single(l => l.Title == "Documents")
+                .Fields.Where(f => !f.Bool("Hidden")).Select(f => f["Title"]).ToArray();
+            Assert.Equal(new[] { "FileDirRef" }.Concat(visible), rows[0]);
+            Assert.Equal(new[] { "ID", "Name", "Title", "Modified" }, rows[0].Skip(1).Take(4));
+            Func<string, string[]> row = url => rows.Single(r => r[0] == _standIn.Server.BaseUrl + url);
+            Func<string[], string, string> cell = (r, column) => r[Array.IndexOf(rows[0], column)];
+
+            Assert.Equal(5, rows.Count);
+            string[] current = row("/sites/sample/Shared Documents/Project Plan.docx");
+            string[] draft = row("/sites/sample/_vti_history/512/Shared Documents/Project Plan.docx");
+            string[] budget = row("/sites/sample/Shared Documents/Budget 2024.xlsx");
+            string[] report = row("/sites/sample/Shared Documents/Reports/Q1 Report.docx");
+            Assert.Equal(new[] { "2", "Project Plan.docx", "Project plan" }, current.Skip(1).Take(3));
+            Assert.Equal(new[] { "2", "Project Plan.docx", "Project plan draft" }, draft.Skip(1).Take(3));
+            Assert.Equal(new DateTime(2024, 2, 1, 9, 0, 0), DateTime.Parse(cell(draft, "Modified")));
+            Assert.Equal("8;#Bob Baker", cell(draft, "Modified By"));
+            Assert.Equal("Draft", cell(draft, "Status"));
+            Assert.Equal("0.25", cell(draft, "Progress"));
+            Assert.Equal("France|114879d8-6d25-4f88-af69-49d3022729bc", cell(draft, "Region"));
+            Assert.Equal("0.75", cell(current, "Progress"));
+            Assert.Equal(new DateTime(2024, 6, 30), DateTime.Parse(cell(current, "Due Date")));
+            // A person-or-group field shows its first user's name, from the site's users.
+            Assert.Equal("Carol Clark", cell(current, "Reviewers"));
+            Assert.Equal("Bob Baker", cell(draft, "Reviewers"));
+            Assert.Equal("$125000", cell(budget, "Amount"));
+            Assert.Equal(new[] { "4", "Q1 Report.docx", "First quarter report" }, report.Skip(1).Take(3));
+            Assert.Equal("2;#Marketing", cell(report, "Department"));
+        }
+
+        [Fact]
+        public async Task ASearchExportsTheChosenItemsOnly()
+        {
+            List<string[]> rows = await ExportAsync(true, new List<string> { "2", "4" });
+
+            Assert.Equal(new[] { "2", "2", "4" }, rows.Skip(1).Select(r => r[1]).OrderBy(id => id));
+        }
+
+        /// <summary>
+        /// Exports into a new folder and gives the rows of the workbook's only sheet, the list's,
+        /// each as the texts of its cells by column.
+        /// </summary>
+        private async Task<List<string[]>> ExportAsync(bool isSearch, List<string> itemIds)
+        {
+            SPOnlineClaimsContext context = await SPOnlineClaimsContext.CreateContextAsync(_standIn.SiteUrl, new NetworkCredential("alice", "secret", "CONTOSO"));
+            string target = Path.Combine(Path.GetTempPath(), "CollatorTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(target);
+
+            await new Collator().StartExport(target, context, new CancellationTokenSource(), _standIn.SiteUrl + "/Shared%20Documents",
+                "alice", "alice", 0, null, "Export", isSearch, itemIds, AllVersions);
+
+            string workbook = Path.Combine(target, "Sample Site_6997ff3e-91cc-4614-9a34-39cbf3a08c58.XLSX");
+            Assert.Equal(new[] { workbook }, Directory.GetFileSystemEntries(target));
+            List<string[]> rows;
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(workbook, false))
+            {
+                Sheet sheet = document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().Single();
+                Assert.Equal("Documents", sheet.Name.Value);
+                Worksheet worksheet = ((WorksheetPart)document.WorkbookPart.GetPartById(sheet.Id)).Worksheet;
+                rows = worksheet.Descendants<Row>().Select(r =>
+                {
+                    Cell[] cells = r.Elements<Cell>().ToArray();
+                    string[] texts = new string[cells.Length == 0 ? 0 : ColumnIndex(cells.Last()) + 1];
+                    foreach (Cell c in cells) texts[ColumnIndex(c)] = c.CellValue == null ? "" : c.CellValue.Text;
+                    return texts;
+                }).ToList();
+            }
+            Directory.Delete(target, true);
+            return rows;
+        }
+
+        private static int ColumnIndex(Cell cell)
+        {
+            string letters = new string(cell.CellReference.Value.TakeWhile(char.IsLetter).ToArray());
+            return letters.Aggregate(0, (index, letter) => index * 26 + letter - 'A' + 1) - 1;
+        }
+    }
+}
