@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Core.Exporting;
 using Metadata_Manager.Core;
 using Metadata_Manager.Pages;
 using Microsoft.SharePoint.Client;
@@ -155,6 +156,67 @@ namespace Tests
                 Assert.Equal("Finance Content Types", statement.Group);
             }
             Assert.Equal("Finance Content Types", TaxManager.GetContentTypeList(context)["Statement"]);
+        }
+
+        [Fact]
+        public async Task GetTermFindsATermByLabelOrPathThroughTheTermSetListing()
+        {
+            SPOnlineClaimsContext context = await SignInAsync();
+            var service = new TaxonomyService(context, context.Web, StoreId, RegionsId);
+
+            Core.Exporting.Term germany = service.GetTerm("Germany");
+            Assert.Equal("dd0d8fde-2bc0-499e-9ccd-60f43309c4b3", germany.TermGuid);
+            Assert.Equal("Europe/Germany", germany.TermPath);
+            Assert.Equal("989c5d83-65fb-4eae-9df1-2ad3cab776bd", service.GetTerm("EU").TermGuid);
+            Assert.Equal("Europe", service.GetTerm("EU").TermLabel);
+            Assert.Equal("114879d8-6d25-4f88-af69-49d3022729bc", service.GetTerm("Europe/France").TermGuid);
+            // a path that starts with the term set's name, as typed with a leading blank
+            Assert.Equal("114879d8-6d25-4f88-af69-49d3022729bc", service.GetTerm(" Regions/Europe/France").TermGuid);
+            Assert.Null(service.GetTerm("Atlantis"));
+            Assert.Null(service.GetTerm("North America/France"));
+            Assert.Null(service.GetTerm(null));
+        }
+
+        [Fact]
+        public async Task GetTermSearchesByLabelWhenTheTermSetCannotBeListed()
+        {
+            SPOnlineClaimsContext context = await SignInAsync();
+            var service = new TaxonomyService(context, context.Web, Guid.NewGuid().ToString(), RegionsId);
+
+            Core.Exporting.Term canada = service.GetTerm("North America/Canada");
+
+            Assert.Equal("a8e7a09e-3d7f-4571-b588-f1a3904dcab5", canada.TermGuid);
+            Assert.Equal("North America/Canada", canada.TermPath);
+        }
+
+        [Fact]
+        public async Task OnlyAKeywordFieldFindsALabelTheListingMissesInTheKeywordStore()
+        {
+            SPOnlineClaimsContext context = await SignInAsync();
+            var documents = new SPListCache(context, context.Web, new Guid("f609e0d7-a2f6-4a7b-a6b6-dcec3b4b8156"));
+            await documents.MountAsync();
+            var fields = await documents.Fields;
+
+            Core.Exporting.Term budget = new TaxonomyService(context, fields.Single(f => f.InternalName == "TaxKeyword")).GetTerm("budget");
+
+            Assert.Equal("79de624b-f766-46a2-8a7a-5e630435d6e2", budget.TermGuid);
+            Assert.Null(new TaxonomyService(context, fields.Single(f => f.InternalName == "Region")).GetTerm("germany"));
+        }
+
+        [Fact]
+        public async Task TryAddTermCreatesAMissingPathOnlyOnceTheTermSetIsOpen()
+        {
+            SPOnlineClaimsContext context = await SignInAsync();
+            var service = new TaxonomyService(context, context.Web, StoreId, DocumentTypesId);
+            Core.Exporting.Term added;
+
+            Assert.False(service.TryAddTerm(Guid.Empty, "Reports/Annual", out added));
+            Assert.True(service.TermSetOpen(true));
+            Assert.True(service.TryAddTerm(Guid.Empty, "Reports/Annual", out added));
+            Assert.Equal("Reports;Annual", added.TermPath);
+            Assert.Equal(added.TermGuid, service.GetTerm("Reports/Annual").TermGuid);
+            Assert.True(service.TryAddTerm(new Guid("85a5dbad-ff03-4d43-88e7-5c3e77f529e8"), "Lease", out added));
+            Assert.Equal("Contract;Lease", added.TermPath);
         }
     }
 }

@@ -1186,9 +1186,9 @@ namespace Metadata_Manager.Pages
                             clientContext.Load(termStores);
                             clientContext.ExecuteQuery();
 
-                            // Assumes the context carries a NetworkCredential. Any other
-                            // credential type throws, and the outer handler logs it.
-                            string userName = ((NetworkCredential)termStores.Context.Credentials).UserName;
+                            // The user name of the context's network credential; none for a
+                            // cookie sign-in.
+                            string userName = (termStores.Context.Credentials as NetworkCredential)?.UserName;
                             foreach (Microsoft.SharePoint.Client.Taxonomy.TermStore termStore in termStores)
                             {
                                 TreeViewItem storeNode = new TreeViewItem() { IsSelected = false, Language = Convert.ToString(termStore.WorkingLanguage), UserName = userName, ID = termStore.Id, Title = termStore.Name, Image = GenericResources.termStoreIcon, Type = GenericResources.TermStoreString };
@@ -1256,7 +1256,7 @@ namespace Metadata_Manager.Pages
                             clientContext.Load(termStores);
                             clientContext.ExecuteQuery();
 
-                            string userName = ((NetworkCredential)termStores.Context.Credentials).UserName;
+                            string userName = (termStores.Context.Credentials as NetworkCredential)?.UserName;
                             foreach (Microsoft.SharePoint.Client.Taxonomy.TermStore termStore in termStores)
                             {
                                 TreeViewItem storeNode = new TreeViewItem() { IsSelected = false, Language = Convert.ToString(termStore.WorkingLanguage), UserName = userName, ID = termStore.Id, Title = termStore.Name, Image = GenericResources.termStoreIcon, Type = GenericResources.TermStoreString };
@@ -1388,7 +1388,7 @@ namespace Metadata_Manager.Pages
                             clientContext.Load(termStores);
                             clientContext.ExecuteQuery();
 
-                            string userName = ((NetworkCredential)termStores.Context.Credentials).UserName;
+                            string userName = (termStores.Context.Credentials as NetworkCredential)?.UserName;
                             foreach (Microsoft.SharePoint.Client.Taxonomy.TermStore termStore in termStores)
                             {
                                 TreeViewItem storeNode = new TreeViewItem() { IsSelected = false, Language = Convert.ToString(termStore.WorkingLanguage), UserName = userName, ID = termStore.Id, Title = termStore.Name, Image = GenericResources.termStoreIcon, Type = GenericResources.TermStoreString };
@@ -1484,7 +1484,7 @@ namespace Metadata_Manager.Pages
                             clientContext.Load(termStores);
                             clientContext.ExecuteQuery();
 
-                            string userName = ((NetworkCredential)termStores.Context.Credentials).UserName;
+                            string userName = (termStores.Context.Credentials as NetworkCredential)?.UserName;
                             foreach (Microsoft.SharePoint.Client.Taxonomy.TermStore termStore in termStores)
                             {
 

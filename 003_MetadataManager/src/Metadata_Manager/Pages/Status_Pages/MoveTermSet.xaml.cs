@@ -101,10 +101,10 @@ namespace Metadata_Manager.Pages.Status_Pages
 						// Executing the batches
 						clientContext.ExecuteQuery();
 						// Get Login UserName															 
-						var creds = ((NetworkCredential)termStores.Context.Credentials);
+						var creds = termStores.Context.Credentials as NetworkCredential;
 						// The login name is copied onto every node so that later actions can read
-						// it from whichever node is selected.
-						string userName = creds.UserName;
+						// it from whichever node is selected; none for a cookie sign-in.
+						string userName = creds?.UserName;
 						// Load the Term Stores
 
 						foreach (TermStore _termStore in termStores)
