@@ -1426,13 +1426,13 @@ namespace Metadata_Manager.Pages
                                                 if (_taxTermSetPage.Radiobuttonoption1.IsChecked == true)
                                                 {
                                                     _taxTermSetPage.Radiobuttonoption1.IsChecked = true;
-                                                    termSet.IsOpenForTermCreation = true;
+                                                    termSet.IsOpenForTermCreation = false;
                                                     _taxTermSetPage.Radiobuttonoption2.IsChecked = false;
                                                 }
                                                 else
                                                 {
                                                     _taxTermSetPage.Radiobuttonoption2.IsChecked = true;
-                                                    termSet.IsOpenForTermCreation = false;
+                                                    termSet.IsOpenForTermCreation = true;
                                                     _taxTermSetPage.Radiobuttonoption1.IsChecked = false;
                                                 }
                                                 model.Title = termSet.Name;
@@ -1494,8 +1494,8 @@ namespace Metadata_Manager.Pages
                                 var termGroupColl = termStore.Groups;
 
                                 // Only the store whose name matches the selected title takes the
-                                // user name from the store settings page.
-                                if (termStore.Name == selectedItem.Title)
+                                // user name from the store settings page, when that page was opened.
+                                if (termStore.Name == selectedItem.Title && _taxStoreSettingsPage != null)
                                 {
                                     selectedItem.UserName = _taxStoreSettingsPage.Username.Text;
                                 }
