@@ -72,36 +72,64 @@ namespace Tests
         }
 
         /// <summary>
-        /// Exports into a new folder and gives the rows of the workbook's only sheet, the list's,
-        /// each as the texts of its cells by column.
+        /// One collator for a job of two lists, as the runner keeps it. A search for no items
+        /// leaves each sheet its header: a list's items (not a library's files) reach the sheet
+        /// through the WPF dispatcher, which Mono lacks.
         /// </summary>
+        [Fact]
+        public async Task OneCollatorExportsEachListUnderItsOwnColumns()
+        {
+            Dictionary<string, List<string[]>> sheets = await ExportAsync(true, new List<string>(), "/Shared%20Documents", "/Lists/Departments");
+
+            Func<string, string[]> columns = title => new[] { "FileDirRef" }.Concat(_standIn.Server.Data.AllWebs.SelectMany(w => w.Lists)
+                .Single(l => l.Title == title).Fields.Where(f => !f.Bool("Hidden")).Select(f => f["Title"])).ToArray();
+            Assert.Equal(new[] { "Documents", "Departments" }, sheets.Keys);
+            Assert.Equal(new[] { columns("Documents") }, sheets["Documents"]);
+            Assert.Equal(new[] { columns("Departments") }, sheets["Departments"]);
+        }
+
         private async Task<List<string[]>> ExportAsync(bool isSearch, List<string> itemIds)
+        {
+            return (await ExportAsync(isSearch, itemIds, "/Shared%20Documents"))["Documents"];
+        }
+
+        /// <summary>
+        /// Exports the lists with one collator, as one runner job does, into a new folder, and
+        /// gives the rows of each sheet of the site's workbook by name, each row as the texts of
+        /// its cells by column.
+        /// </summary>
+        private async Task<Dictionary<string, List<string[]>>> ExportAsync(bool isSearch, List<string> itemIds, params string[] listUrls)
         {
             SPOnlineClaimsContext context = await SPOnlineClaimsContext.CreateContextAsync(_standIn.SiteUrl, new NetworkCredential("alice", "secret", "CONTOSO"));
             string target = Path.Combine(Path.GetTempPath(), "CollatorTests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(target);
 
-            await new Collator().StartExport(target, context, new CancellationTokenSource(), _standIn.SiteUrl + "/Shared%20Documents",
-                "alice", "alice", 0, null, "Export", isSearch, itemIds, AllVersions);
+            Collator collator = new Collator();
+            foreach (string listUrl in listUrls)
+            {
+                await collator.StartExport(target, context, new CancellationTokenSource(), _standIn.SiteUrl + listUrl,
+                    "alice", "alice", 0, null, "Export", isSearch, itemIds, AllVersions);
+            }
 
             string workbook = Path.Combine(target, "Sample Site_6997ff3e-91cc-4614-9a34-39cbf3a08c58.XLSX");
             Assert.Equal(new[] { workbook }, Directory.GetFileSystemEntries(target));
-            List<string[]> rows;
+            Dictionary<string, List<string[]>> sheets = new Dictionary<string, List<string[]>>();
             using (SpreadsheetDocument document = SpreadsheetDocument.Open(workbook, false))
             {
-                Sheet sheet = document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().Single();
-                Assert.Equal("Documents", sheet.Name.Value);
-                Worksheet worksheet = ((WorksheetPart)document.WorkbookPart.GetPartById(sheet.Id)).Worksheet;
-                rows = worksheet.Descendants<Row>().Select(r =>
+                foreach (Sheet sheet in document.WorkbookPart.Workbook.Sheets.Elements<Sheet>())
                 {
-                    Cell[] cells = r.Elements<Cell>().ToArray();
-                    string[] texts = new string[cells.Length == 0 ? 0 : ColumnIndex(cells.Last()) + 1];
-                    foreach (Cell c in cells) texts[ColumnIndex(c)] = c.CellValue == null ? "" : c.CellValue.Text;
-                    return texts;
-                }).ToList();
+                    Worksheet worksheet = ((WorksheetPart)document.WorkbookPart.GetPartById(sheet.Id)).Worksheet;
+                    sheets[sheet.Name.Value] = worksheet.Descendants<Row>().Select(r =>
+                    {
+                        Cell[] cells = r.Elements<Cell>().ToArray();
+                        string[] texts = new string[cells.Length == 0 ? 0 : ColumnIndex(cells.Last()) + 1];
+                        foreach (Cell c in cells) texts[ColumnIndex(c)] = c.CellValue == null ? "" : c.CellValue.Text;
+                        return texts;
+                    }).ToList();
+                }
             }
             Directory.Delete(target, true);
-            return rows;
+            return sheets;
         }
 
         private static int ColumnIndex(Cell cell)

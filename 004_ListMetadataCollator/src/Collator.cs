@@ -198,7 +198,7 @@ namespace ListMetadataCollator
         }
 
         /// <summary>
-        /// Reads the list schema and fills _listItems with every visible field, plus the listed
+        /// Reads the list schema and refills _listItems with every visible field, plus the listed
         /// system fields. Each field is pre-selected and has its mapped column type. Errors are
         /// logged and not rethrown.
         /// </summary>
@@ -206,6 +206,7 @@ namespace ListMetadataCollator
         {
             try
             {
+                _listItems.Clear();
                 Uri myUri = new Uri(listUrl);
                 // Only the path part of the URL is passed as the List parameter of the ExportList
                 // command.

@@ -258,7 +258,7 @@ namespace ListMetadataCollator
                         // FileRef without any "/" makes Substring throw. The catch logs this and
                         // Path stays empty.
                         string ServerPath = listitemInfo.serverRelativeURL.Substring(0, listitemInfo.serverRelativeURL.LastIndexOf("/"));
-                        Path = listitemInfo.URL.TrimEnd(new char[] { '/' }) + "/" + ServerPath.TrimEnd(new char[] { '/' }) + "/" + listitemInfo.Name;
+                        Path = new Uri(new Uri(listitemInfo.URL), ServerPath.TrimEnd(new char[] { '/' }) + "/" + listitemInfo.Name).AbsoluteUri;
                         }
                     catch (Exception ex)
                         {

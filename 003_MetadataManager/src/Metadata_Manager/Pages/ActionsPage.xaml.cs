@@ -131,13 +131,13 @@ namespace Metadata_Manager.Pages
             }
         }
         /// <summary>
-        /// Escapes embedded double quotes so a value stays one argument inside the quoted slots of
-        /// the runner command line. Null stays null, and string.Format writes it as an empty
-        /// argument.
+        /// Escapes embedded double quotes, and doubles the backslashes before them or at the end,
+        /// so a value stays one argument inside the quoted slots of the runner command line.
+        /// Null stays null, and string.Format writes it as an empty argument.
         /// </summary>
         private static string EscapeArgument(string value)
         {
-            return value?.Replace("\"", "\\\"");
+            return value == null ? null : System.Text.RegularExpressions.Regex.Replace(value, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : string.Empty));
         }
         /// <summary>
         /// Resets the status and action UI when a job ends. The three named branches collapse the

@@ -91,7 +91,7 @@ namespace Metadata_Manager.Pages
                         ItemType = Enums.ExplorerItemType.List,
                         Item = list,
                         Title = list.Title,
-                        URL = _context.Web.Url,
+                        URL = await list.AbsoluteUrl,
                         ListID = list.ID,
                         ItemID = string.Empty,
                         IsSelected = isTarget,

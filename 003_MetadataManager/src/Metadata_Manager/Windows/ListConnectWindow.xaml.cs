@@ -468,7 +468,7 @@ namespace Metadata_Manager.Windows
                     MsOnlineClaimsHelper msOnlineClaimsHelper = new MsOnlineClaimsHelper(_url, UserCredential.UserName, UserCredential.Password);
                     Cookies = msOnlineClaimsHelper.CookieContainer;
                     _userName = UserCredential.UserName;
-                    _password = PasswordTextBox.Password;
+                    _password = UserCredential.Password;
                     // A blank user name leaves Result false, even though the claims helper has
                     // already run.
                     if (UserCredential.UserName != "")
@@ -562,6 +562,11 @@ namespace Metadata_Manager.Windows
                             string strError = String.Format(Pelvera.BrivoLix.Windows.Metadata_Manager_Help.ErrorMessages.VerifyConnection, _url);
                             _connectionError = strError;
                             result = false;
+                        }
+                        else if (_authentication != 3 && UserCredentials != CredentialCache.DefaultCredentials)
+                        {
+                            // Core.exe reads the credential back under the user name it is given.
+                            exProfileManager.SaveProfile(_userName, _password, _authentication);
                         }
                     }
                 }

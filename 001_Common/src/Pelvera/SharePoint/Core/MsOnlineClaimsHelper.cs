@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Security;
@@ -22,9 +23,10 @@ namespace Pelvera.SharePoint.Core
         private CookieContainer _cookieContainer;
 
         /// <summary>
-        /// The security token service; a setting, so it can point at another sign-in service.
+        /// The security token service; a setting, so it can point at another sign-in service. The
+        /// running program's appSettings key SecurityTokenServiceUrl sets it when present.
         /// </summary>
-        public static string SecurityTokenServiceUrl { get; set; } = "https://login.microsoftonline.com/extSTS.srf";
+        public static string SecurityTokenServiceUrl { get; set; } = ConfigurationManager.AppSettings["SecurityTokenServiceUrl"] ?? "https://login.microsoftonline.com/extSTS.srf";
 
         public MsOnlineClaimsHelper(string url, string userName, string password)
         {

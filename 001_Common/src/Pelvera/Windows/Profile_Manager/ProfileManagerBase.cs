@@ -69,9 +69,32 @@ namespace Pelvera.Windows.Profile_Manager
             return true;
         }
 
+        /// <summary>
+        /// Saves the password under the profile name ("domain\user" or "user"), replacing a
+        /// profile of that name.
+        /// </summary>
+        public static void SaveProfile(string profileName, string password, int authentication)
+        {
+            string userName;
+            string domainName;
+            GetUserAndDomainName(profileName, out userName, out domainName);
+            List<SerializedObject> profiles = LoadProfiles();
+            profiles.RemoveAll(p => IsNamed(p, profileName));
+            profiles.Add(new SerializedObject { Authentication = authentication, UserName = userName, Domain = domainName, Password = password });
+            XmlSerializationManager<List<SerializedObject>>.SerializeSecured(profiles, ProfilesFilePath);
+        }
+
         private static SerializedObject FindProfile(string profileName)
         {
-            return LoadProfiles().FirstOrDefault(p => string.Equals(GetProfileName(p), (profileName ?? string.Empty).Trim(), StringComparison.InvariantCultureIgnoreCase));
+            return LoadProfiles().FirstOrDefault(p => IsNamed(p, profileName));
+        }
+
+        /// <summary>
+        /// A name without a domain may be written "\user".
+        /// </summary>
+        private static bool IsNamed(SerializedObject profile, string profileName)
+        {
+            return string.Equals(GetProfileName(profile), (profileName ?? string.Empty).Trim().TrimStart('\\'), StringComparison.InvariantCultureIgnoreCase);
         }
 
         private static string GetProfileName(SerializedObject profile)
