@@ -776,10 +776,11 @@ namespace Metadata_Manager.Pages
                     System.Windows.Forms.MessageBox.Show(GetLastError(), Messages.Email.MailError);
                 }
                 // Cleanup runs after the message box, because it resets m_lastError to 0, which
-                // GetLastError reads.
+                // GetLastError reads. The code is kept first so the caller still gets it.
+                int lastError = m_lastError;
                 Cleanup(ref msg);
 
-                return m_lastError;
+                return lastError;
             }
 
             /// <summary>
@@ -818,7 +819,7 @@ namespace Metadata_Manager.Pages
                 // after the send.
                 IntPtr pRecips = Marshal.AllocHGlobal(m_recipients.Count * mapiDescSize);
 
-                int ptr = (int)pRecips;
+                IntPtr ptr = pRecips;
                 foreach (MapiRecipDesc recip in m_recipients)
                 {
                     Marshal.StructureToPtr(recip, (IntPtr)ptr, false);
@@ -857,7 +858,7 @@ namespace Metadata_Manager.Pages
                 // A position of -1 tells MAPI not to place the attachment inside the body text.
                 mapiFileDesc.position = -1;
 
-                int ptr = (int)pFiles;
+                IntPtr ptr = pFiles;
                 foreach (string strAttachment in m_attachments)
                 {
                     // name is the display file name and path is the full path MAPI reads the file
@@ -880,12 +881,12 @@ namespace Metadata_Manager.Pages
             private void Cleanup(ref MapiMessage msg)
             {
                 int size;
-                int ptr;
+                IntPtr ptr;
 
                 if (msg.recips != IntPtr.Zero)
                 {
                     size = Marshal.SizeOf(typeof(MapiRecipDesc));
-                    ptr = (int)msg.recips;
+                    ptr = msg.recips;
 
                     for (int i = 0; i < msg.recipCount; i++)
                     {
@@ -900,7 +901,7 @@ namespace Metadata_Manager.Pages
                 if (msg.files != IntPtr.Zero)
                 {
                     size = Marshal.SizeOf(typeof(MapiFileDesc));
-                    ptr = (int)msg.files;
+                    ptr = msg.files;
 
                     for (int i = 0; i < msg.fileCount; i++)
                     {

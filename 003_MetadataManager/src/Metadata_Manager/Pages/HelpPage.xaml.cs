@@ -213,9 +213,9 @@ namespace Metadata_Manager.Pages
 
         private void btnHelp_Click(object sender, RoutedEventArgs e)
         {
-            // The relative path resolves against the current working directory, not the program
-            // folder shown on the page.
-            try { Process.Start(".\\DataIQ_DataIQ.chm"); } 
+            // The help file is looked up in the program folder shown on the page, whatever the
+            // current working directory.
+            try { Process.Start(System.IO.Path.Combine(Product.ProgramFilesPath, "DataIQ_DataIQ.chm")); } 
             catch (Exception ex) { LogService.ActiveLogWriter.WriteError(Guid.Empty, "HelpPage", "btnHelp_Click", ex.Message); }
             return;
         }

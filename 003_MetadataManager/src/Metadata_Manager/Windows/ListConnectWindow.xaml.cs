@@ -61,9 +61,10 @@ namespace Metadata_Manager.Windows
                     string getURL = value.Substring(value.IndexOf('@') + 1);
                     Uri uri = new Uri(getURL);     
                     string removedLocalPath = uri.LocalPath == "/" ? getURL.TrimEnd('/') : getURL.Replace(uri.LocalPath, "");
-                    // An address is skipped when an earlier entry already starts with it, so each
-                    // host is suggested once.
-                    if (!_getUrls.Exists(i => i.StartsWith(removedLocalPath)))
+                    // An address is skipped when an earlier entry already starts with it and goes on
+                    // with '/', '?', '#' or nothing, so each host is suggested once and
+                    // "http://intranet2" does not hide "http://intranet".
+                    if (!_getUrls.Exists(i => i.StartsWith(removedLocalPath) && (i.Length == removedLocalPath.Length || "/?#".IndexOf(i[removedLocalPath.Length]) >= 0)))
                     {
                         _getUrls.Add(removedLocalPath);
                     }
@@ -192,7 +193,7 @@ namespace Metadata_Manager.Windows
             }
             set
             {
-                UserCredentials = value;
+                Credentials = value;
             }
         }
 
@@ -521,6 +522,8 @@ namespace Metadata_Manager.Windows
             try
             {
                 _url = URLTextBox.Text;
+                // A list found by an earlier attempt must not stand in for this one.
+                _targetList = null;
                 if (await Connect())
                 {
                     if (Cookies != null)
@@ -548,10 +551,11 @@ namespace Metadata_Manager.Windows
                             // so ".../Lists/My%20Tasks/" compares equal to a list URL of
                             // ".../Lists/My Tasks".
                             string targetUrl = HttpUtility.UrlDecode(URLTextBox.Text.Trim().TrimEnd('/'));
-                            // A prefix match lets a view or item address select its list:
-                            // ".../Lists/Tasks/AllItems.aspx" starts with ".../Lists/Tasks". The
-                            // first list in enumeration order that matches wins.
-                            if (string.Equals(listUrl, targetUrl, StringComparison.InvariantCultureIgnoreCase) || targetUrl.StartsWith(listUrl, StringComparison.InvariantCultureIgnoreCase))
+                            // A prefix match up to a '/' lets a view or item address select its
+                            // list: ".../Lists/Tasks/AllItems.aspx" starts with ".../Lists/Tasks/",
+                            // while ".../Lists/Tasks2" does not. The first list in enumeration
+                            // order that matches wins.
+                            if (string.Equals(listUrl, targetUrl, StringComparison.InvariantCultureIgnoreCase) || targetUrl.StartsWith(listUrl + "/", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 _targetList = list;
                                 break;
@@ -569,6 +573,11 @@ namespace Metadata_Manager.Windows
                             exProfileManager.SaveProfile(_userName, _password, _authentication);
                         }
                     }
+                }
+                else
+                {
+                    // Sign-in failed (Connect logs any exception), so the dialog stays open.
+                    result = false;
                 }
             }
             catch (Exception ex)

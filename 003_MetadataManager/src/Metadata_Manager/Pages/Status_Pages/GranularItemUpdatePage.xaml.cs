@@ -61,10 +61,10 @@ namespace Metadata_Manager.Pages.Status_Pages
                         try
                         {
                             // Updateable visible fields are shown, plus Title, Description,
-                            // Modified By and Created By even when read-only; ComplianceAssetId is
-                            // always left out.
+                            // Modified By (Editor) and Created By (Author) even when read-only;
+                            // ComplianceAssetId is always left out.
                             if ((!field.ReadOnlyField && !field.Hidden && field.IsUpdateable || String.Equals(field.InternalName, "Title", StringComparison.InvariantCultureIgnoreCase) ||
-                                String.Equals(field.InternalName, "Description", StringComparison.InvariantCultureIgnoreCase) || String.Equals(field.InternalName, "Modified By", StringComparison.InvariantCultureIgnoreCase) || String.Equals(field.InternalName, "Created By", StringComparison.InvariantCultureIgnoreCase)) && !String.Equals(field.InternalName, "ComplianceAssetId", StringComparison.InvariantCultureIgnoreCase))
+                                String.Equals(field.InternalName, "Description", StringComparison.InvariantCultureIgnoreCase) || String.Equals(field.InternalName, "Editor", StringComparison.InvariantCultureIgnoreCase) || String.Equals(field.InternalName, "Author", StringComparison.InvariantCultureIgnoreCase)) && !String.Equals(field.InternalName, "ComplianceAssetId", StringComparison.InvariantCultureIgnoreCase))
                             {
 
                                 // Fields with no stored value start as an empty value so the row
@@ -147,7 +147,8 @@ namespace Metadata_Manager.Pages.Status_Pages
                 }
                 else if ((lists != null && lists.Count() == 1) || (items != null && items.Count() > 1))
                 {
-                    SPListCache list = lists.FirstOrDefault().Item as SPListCache;
+                    // Several items with no list node take the fields of the first item's list.
+                    SPListCache list = lists.Any() ? lists.FirstOrDefault().Item as SPListCache : (items.FirstOrDefault().Item as SPItemCache).ContainingList;
 
                     var fields = await list.Fields;
                     foreach (SPFieldCache field in fields)

@@ -81,8 +81,11 @@ namespace Metadata_Manager.Pages.Status_Pages
                 _settingsModel.ID = item.ID;
                 _settingsModel.UserName = item.UserName;
 
-                cblang.Items.Add(item.Language);
-                TargetList.Items.Add(item.Language);
+                // A page loaded again, for example after navigating back, adds neither twice.
+                if (!cblang.Items.Contains(item.Language))
+                    cblang.Items.Add(item.Language);
+                if (!TargetList.Items.Contains(item.Language))
+                    TargetList.Items.Add(item.Language);
                 foreach (int codename in item.SelectedLanguages)
                 {
                     if (!SourceList.Items.Contains(codename) && item.Language != Convert.ToString(codename))
@@ -100,7 +103,8 @@ namespace Metadata_Manager.Pages.Status_Pages
             }
         }
         /// <summary>
-        /// Index 0 rebuilds SourceList from the store node, the ChildNodes entry with ItemType 0.
+        /// Index 0 rebuilds SourceList from the store node, the ChildNodes entry with ItemType 0,
+        /// skipping the default language as on load.
         /// If there is none, the null item throws and the error is logged. Any other index clears
         /// both lists and fills SourceList with culture display names, so SourceList then holds
         /// strings rather than int codes.
@@ -118,7 +122,7 @@ namespace Metadata_Manager.Pages.Status_Pages
                         SourceList.Items.Clear();
                         foreach (int codename in item.SelectedLanguages)
                         {
-                            if (!SourceList.Items.Contains(codename))
+                            if (!SourceList.Items.Contains(codename) && item.Language != Convert.ToString(codename))
                             {
                                 SourceList.Items.Add(codename);
                             }

@@ -53,8 +53,9 @@ namespace Metadata_Manager.Pages.Status_Pages
                 _settingsModel.TermSetName = items.TermSetName;
                 _settingsModel.Labels = items.Labels;
                 // The node's language is appended to the language combo box, which the XAML
-                // declares with no items.
-                this.cblang.Items.Add(items.Language);
+                // declares with no items. A page loaded again does not append it twice.
+                if (!this.cblang.Items.Contains(items.Language))
+                    this.cblang.Items.Add(items.Language);
             }
             catch (Exception ex)
             {
