@@ -81,6 +81,7 @@ namespace Tests
             foreach (string column in new[] { "A", "B", "C", "D", "E" }) table.Columns.Add(column);
             table.Rows.Add(Strings.IMPORTINGFILEHEADER_STORENAME, Strings.IMPORTINGFILEHEADER_GROUPNAME, Strings.IMPORTINGFILEHEADER_TERMSETNAME, "L1", "L2");
             table.Rows.Add(Store, "Imported", "Products", "Hardware", "Laptops");
+            table.Rows.Add(Store, "Imported", "Products", "Hardware", "Phones");
             table.Rows.Add("Another Store", "Elsewhere", "Ignored", "Nothing", "");
             string workbook = TempFile(".xlsx");
             OpenXmlManager.Write(workbook, "Terms", table);
@@ -96,11 +97,11 @@ namespace Tests
             using (var reader = new ClientContext(_standIn.SiteUrl))
             {
                 TermStore store = ReadStore(reader);
-                TermCollection laptops = store.Groups.GetByName("Imported").TermSets.GetByName("Products").Terms.GetByName("Hardware").Terms;
-                reader.Load(laptops);
+                TermCollection hardware = store.Groups.GetByName("Imported").TermSets.GetByName("Products").Terms.GetByName("Hardware").Terms;
+                reader.Load(hardware);
                 reader.Load(store.Groups);
                 reader.ExecuteQuery();
-                Assert.Equal(new[] { "Laptops" }, laptops.Select(t => t.Name));
+                Assert.Equal(new[] { "Laptops", "Phones" }, hardware.Select(t => t.Name));
                 Assert.DoesNotContain(store.Groups, g => g.Name == "Elsewhere" || g.Name == "FromCsv");
             }
         }

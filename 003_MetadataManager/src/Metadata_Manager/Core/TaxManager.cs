@@ -137,17 +137,34 @@ namespace Metadata_Manager.Core
 
                                             Term term = null;
                                             // Columns from index 3 onward hold the term levels of
-                                            // one path. Index 3 creates a top-level term in the
-                                            // term set, and each later non-empty column creates a
-                                            // child of the term made just before it. A row "Store,
-                                            // Group, Set, A, B, C" therefore yields A > B > C.
+                                            // one path. The first non-empty column gives a
+                                            // top-level term in the term set, and each later
+                                            // non-empty column a child of the term before it. A row
+                                            // "Store, Group, Set, A, B, C" therefore yields A > B > C.
                                             for (int i = 3; i < dtExtractedMetaData.Columns.Count; i++)
                                             {
                                                 string termNameToImport = row[i].ToString();
                                                 if (!string.IsNullOrEmpty(termNameToImport))
                                                 {
                                                     int languageID = Convert.ToInt16(selectedItem.Language);
-                                                    if (i == 3)
+                                                    // Same existence test as for the term set: a term
+                                                    // of this name already under its parent (from an
+                                                    // earlier row or import) is reused, as the server
+                                                    // refuses a second one.
+                                                    var termToImport = (term == null ? termSetToImport.Terms : term.Terms).GetByName(termNameToImport);
+                                                    bool isTermExist = false;
+                                                    try
+                                                    {
+                                                        taxClientContext.Load(termToImport);
+                                                        taxClientContext.ExecuteQuery();
+                                                        isTermExist = true;
+                                                    }
+                                                    catch (Exception) { isTermExist = false; }
+                                                    if (isTermExist)
+                                                    {
+                                                        term = termToImport;
+                                                    }
+                                                    else if (term == null)
                                                     {
                                                         term = termSetToImport.CreateTerm(termNameToImport, languageID, Guid.NewGuid());
                                                         taxClientContext.ExecuteQuery();
@@ -284,7 +301,10 @@ namespace Metadata_Manager.Core
                 }
 
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                LogService.ActiveLogWriter.WriteError(Guid.Empty, Resources.Files.Log_Strings.ADC_CLASS_NAME_TermManager, Resources.Files.Log_Strings.ADC_METHOD_NAME_TermSetExport, e.Message);
+            }
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace Metadata_Manager.Pages
         private string _targetPath;
         private SPOnlineClaimsContext context;
         private string _userName;
-        private bool _isSignalRInitiated;
+        private static bool _isSignalRInitiated;
         private int _authentication;
         private ExplorerViewModel _explorerViewModel;
         private ListSettingsUpdatePage _inventoryPage;
@@ -265,7 +265,7 @@ namespace Metadata_Manager.Pages
                 // The timestamp resolves to whole seconds. Two runs of the same action on the same
                 // web within one second share a folder, and the second run overwrites the first
                 // run's input file.
-                string fileFolder = System.IO.Path.Combine(targetPath, DateTime.Now.ToString("ddMMyyyyhhmmss"));
+                string fileFolder = System.IO.Path.Combine(targetPath, DateTime.Now.ToString("ddMMyyyyHHmmss"));
                 if (!System.IO.Directory.Exists(fileFolder))
                 {
                     System.IO.Directory.CreateDirectory(fileFolder);
@@ -329,6 +329,8 @@ namespace Metadata_Manager.Pages
             catch (Exception e)
             {
                LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageCreateJobFolder, e.Message);
+               // No folder for this run: an earlier run's folder must not be handed on.
+               _targetPath = null;
             }
             return new System.Tuple<string, bool>(_targetPath, isproceed); 
         }
@@ -671,6 +673,7 @@ namespace Metadata_Manager.Pages
             {
 
                 // The 2-second timer stops the running-jobs animation after one tick.
+                dispatcherTimer.Tick -= new EventHandler(dispatcherTimer_Tick);
                 dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
                 dispatcherTimer.Interval = new TimeSpan(0, 0, 2);
                 (((ExplorerPage)GenericResources.GetParent(e.OriginalSource, typeof(ExplorerPage))).DataContext as ExplorerViewModel).ActionsVisibility = Visibility.Collapsed;
@@ -1159,7 +1162,7 @@ namespace Metadata_Manager.Pages
                     if (System.IO.File.Exists(fileName))
                     {
                         fileName = System.IO.Path.Combine(_exportTermSet.FileNameTextBox.Text,
-                        string.Format("{0}_{1}.xlsx", selectedItem.Title, DateTime.Now.ToString("ddMMyyyyhhmmss")));
+                        string.Format("{0}_{1}.xlsx", selectedItem.Title, DateTime.Now.ToString("ddMMyyyyHHmmss")));
                     }
 
                     await Task.Run(async () =>
@@ -1199,7 +1202,7 @@ namespace Metadata_Manager.Pages
                                 {
                                     try
                                     {
-                                        termStore.WorkingLanguage += (int)_taxStoreSettingsPage.TargetList.Items.Add(SelectedItem.Language);
+                                        termStore.WorkingLanguage = Convert.ToInt32(SelectedItem.Language);
 
                                         termStore.CommitAll();
                                         termStore.UpdateCache();
@@ -1226,6 +1229,10 @@ namespace Metadata_Manager.Pages
                                     {
 
                                         LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, "ActionsPage_UpdateButton_Click", ex.Message);
+                                        _explorerPage.Notification.Visibility = Visibility.Visible;
+                                        ((expPage.DataContext as ExplorerViewModel).NotifyTitle) = GenericResources.TermStore;
+                                        ((expPage.DataContext as ExplorerViewModel).NotifyImage) = GenericResources.WarningImageBitmap;
+                                        ((expPage.DataContext as ExplorerViewModel).NotifyText) = ex.Message;
 
                                     }
                                 }

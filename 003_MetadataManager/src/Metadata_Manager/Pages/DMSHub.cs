@@ -48,8 +48,8 @@ namespace Metadata_Manager.Pages
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         var mainControl = (Application.Current.MainWindow as MainWindow).MainFrame.Content as ExplorerPage;
-                        var actionsPage = mainControl.ActionsFrame.Content as ActionsPage;
-                        actionsPage.UpdateStatus(signalR);
+                        var actionsPage = mainControl?.ActionsFrame.Content as ActionsPage;
+                        actionsPage?.UpdateStatus(signalR);
                     }));
 
                 });
@@ -71,8 +71,8 @@ namespace Metadata_Manager.Pages
 
 
                     var mainControl = (Application.Current.MainWindow as MainWindow).MainFrame.Content as ExplorerPage;
-                    var actionsPage = mainControl.ActionsFrame.Content as ActionsPage;
-                    actionsPage.RemoveCompletedTask(signalR);
+                    var actionsPage = mainControl?.ActionsFrame.Content as ActionsPage;
+                    actionsPage?.RemoveCompletedTask(signalR);
                 }));
             }
             catch (Exception)

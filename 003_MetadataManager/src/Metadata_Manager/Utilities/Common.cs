@@ -107,8 +107,9 @@ namespace Metadata_Manager.Utilities
             catch (Exception exception)
             {
                 LogService.ActiveLogWriter.WriteLine(System.Guid.Empty, "DMM", "Exception while adding recent item: {0}", exception.Message);
+                isAdded = false;
             }
-            // True is returned even when the URL was already listed or the append failed.
+            // True is returned also when the URL was already listed.
             return isAdded;
         }
 
