@@ -86,6 +86,18 @@ namespace Tests
         }
 
         [Fact]
+        public void TheEncodingOfAFileAnotherProgramHoldsOpenIsDetected()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            File.WriteAllText(path, "URL,Title", System.Text.Encoding.Unicode);
+
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+            {
+                Assert.Equal("utf-16", FileInfoFetcher.DetectEncoding(path).WebName);
+            }
+        }
+
+        [Fact]
         public void LicenceIsRefusedAndAKeyLeavesAMessage()
         {
             var manager = new ProductLicenseManager();

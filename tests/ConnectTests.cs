@@ -70,6 +70,53 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ASiteBelowTheHostRootGivesItsOwnUserAndAcceptsItsUpdates()
+        {
+            string projects = _standIn.Server.BaseUrl + "/sites/projects";
+            var cookies = new CookieContainer();
+            cookies.Add(SPOnlineClaimsContext.GetCookie(projects, SPAuthenticationMode.Online, new NetworkCredential("i:0#.f|membership|bob@contoso.example", "secret")));
+
+            SPOnlineClaimsContext context = await SPOnlineClaimsContext.CreateContextAsync(projects, cookies);
+
+            Assert.Equal(3, context.UserID);
+            Assert.True(context.IsSiteAdmin);
+            var tasks = new Guid("2e8c6a1f-4d93-4b57-a0e2-9c1f7b3d5e86");
+            await (await context.Web.GetListByIdAsync(tasks)).UpdateList(new Dictionary<string, string> { { "Title", "Milestones" } });
+            Assert.Equal("Milestones", _standIn.Server.Data.FindList(tasks).Title);
+        }
+
+        [Fact]
+        public async Task AContextWithoutTheSignInDialogKnowsTheVersionAndThePrincipalTypes()
+        {
+            SPOnlineClaimsContext context = await SPOnlineClaimsContext.CreateContextAsync(_standIn.SiteUrl, false);
+
+            Assert.Equal(SPVersionFamily.SharePoint2016, context.Version);
+            Assert.Equal(SPPrincipalType.User, context.QueryUserID("carol@contoso.example").PrincipalType);
+            Assert.Equal(SPPrincipalType.SecurityGroup, context.QueryUserID("staff@contoso.example").PrincipalType);
+        }
+
+        [Fact]
+        public async Task AQuotaOverflowCountsTheStorageAlreadyUsed()
+        {
+            SPOnlineClaimsContext context = await SPOnlineClaimsContext.CreateContextAsync(_standIn.SiteUrl, new NetworkCredential("alice", "secret", "CONTOSO"));
+
+            double needed;
+            Assert.True(context.Site.IsQuotaExceeded(1073741824 - context.Site.Storage + 100, out needed));
+            Assert.Equal(100, needed, 3);
+        }
+
+        [Fact]
+        public async Task OneDriveUserWalksGiveEachExternalPersonOfASearchPageOnce()
+        {
+            SPOnlineClaimsContext context = await SPOnlineClaimsContext.CreateContextAsync(_standIn.SiteUrl, new NetworkCredential("alice", "secret", "CONTOSO"));
+
+            var people = new List<string>();
+            await context.EnumerateOneDriveUsers(u => people.Add(u.SipAddress));
+            await context.EnumerateOneDriveUsersAndGroups(u => people.Add(u.SipAddress));
+            Assert.Equal(new[] { "hank@fabrikam.example", "gina@fabrikam.example", "hank@fabrikam.example", "gina@fabrikam.example" }, people);
+        }
+
+        [Fact]
         public async Task AnAddressTheStandInDoesNotServeFailsWithoutHanging()
         {
             await Assert.ThrowsAnyAsync<Exception>(() => SPOnlineClaimsContext.CreateContextAsync(_standIn.Server.BaseUrl + "/sites/missing", new CookieContainer()));

@@ -145,12 +145,12 @@ namespace Common
                                 entityValues1 += c.ToString();
                             }
 
-                            // A trailing empty field after a final comma is not added, because the
-                            // split flag is only consumed on the next character or at the end.
+                            // A final comma also adds the trailing empty field after it.
                             if (split || j == lineLength)
                             {
                                 entityValue.Add(entityValues1);
                                 entityValues1 = String.Empty;
+                                if (split && j == lineLength) entityValue.Add(entityValues1);
                                 split = false;
                             }
 
@@ -184,7 +184,7 @@ namespace Common
 
                 try
                 {
-                    using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                    using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         using (StreamReader sr = new StreamReader(fs, true))
                         {
@@ -240,6 +240,8 @@ namespace Common
                         // The record count reported by OpenXmlManager is taken as is; it is not
                         // reduced for the header here.
                         recordsCount = OpenXmlManager.GetRowCount(_metadataFile, _metadataSheetName, ref extractErrors);
+                        // An error the extraction reports without throwing fails the validation too.
+                        hasError = !string.IsNullOrEmpty(extractErrors);
                     }
                     catch (Exception oops)
                     {

@@ -636,12 +636,13 @@ namespace SharePointServer
             return item != null ? null : Reply.Error(404, "System.ArgumentException", "Item does not exist. It may have been deleted by another user.");
         }
 
-        /// <summary>A POST to an entity must say MERGE, carry a form digest, and name the entity's type when it names one.</summary>
+        /// <summary>A POST to an entity must say MERGE, carry a form digest of its site, and name the entity's type when it names one.</summary>
         static Reply CheckMerge(Req r, string entityType)
         {
             if (!"MERGE".Equals(r.Headers["X-HTTP-Method"], StringComparison.OrdinalIgnoreCase))
                 return Reply.Error(405, "Microsoft.SharePoint.Client.InvalidClientQueryException", "The HTTP method 'POST' cannot be used on this resource; send X-HTTP-Method MERGE.");
-            if (string.IsNullOrWhiteSpace(r.Headers["X-RequestDigest"]) || !r.Headers["X-RequestDigest"].StartsWith("0x"))
+            string digest = r.Headers["X-RequestDigest"] ?? "";
+            if (digest != FormDigest(r.Web.Site, digest.Substring(digest.IndexOf(',') + 1)))
                 return Reply.Error(403, "System.Runtime.InteropServices.COMException",
                     "The security validation for this page is invalid and might be corrupted. Please use your web browser's Back button to try your operation again.");
             XElement body;

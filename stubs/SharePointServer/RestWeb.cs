@@ -135,15 +135,13 @@ namespace SharePointServer
             }));
         }
 
-        /// <summary>A form digest made from the site id and the time; any digest is accepted back.</summary>
+        /// <summary>A form digest made from the site id and the time; updates accept only a digest of their own site.</summary>
         [Route("POST", "/_api/contextinfo")]
         Reply RestContextInfo(Req r)
         {
             int timeout = 1800;
             string time = DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture) + " -0000";
-            byte[] hash;
-            using (SHA1 sha = SHA1.Create()) hash = sha.ComputeHash(Encoding.UTF8.GetBytes(r.Web.Site.Id + "|" + time));
-            string digest = "0x" + BitConverter.ToString(hash).Replace("-", "") + "," + time;
+            string digest = FormDigest(r.Web.Site, time);
             string[] v = Data.Version.Split('.');
             return Atom.Answer(r, Atom.Complex("GetContextWebInformation", "SP.ContextWebInformation",
                 Atom.P("FormDigestTimeoutSeconds", timeout),
@@ -201,6 +199,13 @@ namespace SharePointServer
                     Atom.Complex("Information", "SP.TimeZoneInformation",
                         Atom.Props(tz, "Bias:Int32", "DaylightBias:Int32", "StandardBias:Int32").ToArray())
                 })));
+        }
+
+        static string FormDigest(Site site, string time)
+        {
+            byte[] hash;
+            using (SHA1 sha = SHA1.Create()) hash = sha.ComputeHash(Encoding.UTF8.GetBytes(site.Id + "|" + time));
+            return "0x" + BitConverter.ToString(hash).Replace("-", "") + "," + time;
         }
 
         static int ParseInt(string text, int fallback)

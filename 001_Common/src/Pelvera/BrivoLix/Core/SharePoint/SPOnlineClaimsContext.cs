@@ -89,9 +89,9 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             _siteCache = new SPSiteCache(this);
             await _siteCache.MountAsync().ConfigureAwait(false);
 
-            // The format argument has no placeholder, so the query is always sent relative to
-            // BaseAddress.
-            XPathDocument document = await GetDocumentAsync(string.Format("/_api/Web/CurrentUser?$Select=Id,IsSiteAdmin,LoginName",
+            // The query is sent below the web's server-relative URL, so the user is the one of
+            // this site and not of the site at the host root.
+            XPathDocument document = await GetDocumentAsync(string.Format("{0}/_api/Web/CurrentUser?$Select=Id,IsSiteAdmin,LoginName",
                 _webCache.ServerRelativeUrl.TrimEnd(new char[] { '/' })));
 
             XPathNavigator navigator = document.CreateNavigator().SelectSingleNode("//entry/content/m:properties",
@@ -170,9 +170,8 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
 
         public async Task<ContextInformation> GetContextInformationAsync() {
             try {
-                // The format argument is ignored; the request always goes to /_api/contextinfo at
-                // the root of the host.
-                string uri = string.Format("/_api/contextinfo", Web.ServerRelativeUrl.TrimEnd(new char[] { '/' }));
+                // The digest is asked of this web's site, since the server accepts it only there.
+                string uri = string.Format("{0}/_api/contextinfo", Web.ServerRelativeUrl.TrimEnd(new char[] { '/' }));
                 using(HttpResponseMessage response = await this.PostAsync(uri, new StringContent(string.Empty))) {
                     if(response.IsSuccessStatusCode) {
                         using(Stream stream = await response.Content.ReadAsStreamAsync()) {
@@ -288,8 +287,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
 
             string siteUrl = UnescapeDataString(url);
             string authority = GetLeftPart(siteUrl);
-            // A null result, meaning a network error or an unexpected status, makes the siteInfo
-            // member accesses below throw.
+            // A network error or an unexpected status throws, naming the site.
             SiteInformation siteInfo = await GetLoginPageUrlAsync(siteUrl);
 
             // Trim the site URL to its base and get the server relative URL from the JSON feed
@@ -414,6 +412,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             };
 
             SPOnlineClaimsContext context = new SPOnlineClaimsContext(new Uri(siteUrl), handler);
+            context.GetSharePointVersion(siteInfo.Version, context);
             context._fullVersion = siteInfo.Version;
             context._includeFormsAuthAcceptedHeader = siteInfo.IncludeFormsAuthHeaders;
             context._cookieHeader = cookieHeader;
@@ -593,13 +592,13 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             try {
                 using(ClientContext context = CreateClientContext()) {
                     ProfileLoader loader = ProfileLoader.GetProfileLoader(context);
-                    // The method returns true even when the request fails; failures are only
-                    // logged.
+                    // A failed request is logged and gives false.
                     loader.CreatePersonalSiteEnqueueBulk(new string[1] { accountName });
                     loader.Context.ExecuteQuery();
                 }
             } catch(Exception ex) {
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, "SPContext", "CreatePersonalSiteEnqueue", "Error during personal site creation : {0}", ex.Message);
+                return false;
             }
             return true;
         }
@@ -628,13 +627,11 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                         while(iterator.MoveNext()) {
                             try {
                                 XPathNavigator innerNavigator = iterator.Current;
-                                // The path starts with "//", so it searches the whole document
-                                // rather than just the current row, and it selects the first match
-                                // in document order.
-                                string accountName = innerNavigator.SelectSingleNode("//d:Key[text()='AccountName']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
-                                string loginName = innerNavigator.SelectSingleNode("//d:Key[text()='UserName']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
-                                string sipAddress = innerNavigator.SelectSingleNode("//d:Key[text()='SipAddress']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
-                                string userProfileId = innerNavigator.SelectSingleNode("//d:Key[text()='UserProfile_GUID']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
+                                // The paths start with ".//", so each row gives its own values.
+                                string accountName = innerNavigator.SelectSingleNode(".//d:Key[text()='AccountName']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
+                                string loginName = innerNavigator.SelectSingleNode(".//d:Key[text()='UserName']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
+                                string sipAddress = innerNavigator.SelectSingleNode(".//d:Key[text()='SipAddress']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
+                                string userProfileId = innerNavigator.SelectSingleNode(".//d:Key[text()='UserProfile_GUID']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
                                 // Only rows whose UserName contains "#EXT#" reach the callback;
                                 // all other rows are logged and skipped.
                                 if(loginName.IndexOf("#EXT#", StringComparison.InvariantCultureIgnoreCase) == -1) {
@@ -684,10 +681,10 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                         while(iterator.MoveNext()) {
                             try {
                                 XPathNavigator innerNavigator = iterator.Current;
-                                string accountName = innerNavigator.SelectSingleNode("//d:Key[text()='AccountName']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
-                                string loginName = innerNavigator.SelectSingleNode("//d:Key[text()='UserName']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
-                                string sipAddress = innerNavigator.SelectSingleNode("//d:Key[text()='SipAddress']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
-                                string userProfileId = innerNavigator.SelectSingleNode("//d:Key[text()='UserProfile_GUID']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
+                                string accountName = innerNavigator.SelectSingleNode(".//d:Key[text()='AccountName']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
+                                string loginName = innerNavigator.SelectSingleNode(".//d:Key[text()='UserName']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
+                                string sipAddress = innerNavigator.SelectSingleNode(".//d:Key[text()='SipAddress']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
+                                string userProfileId = innerNavigator.SelectSingleNode(".//d:Key[text()='UserProfile_GUID']/following-sibling::d:Value", DefaultNamespaces).GetNodeValueOrEmpty();
                                 if(loginName.IndexOf("#EXT#", StringComparison.InvariantCultureIgnoreCase) == -1) {
                                     LogService.ActiveLogWriter.WriteLine(Guid.Empty, "SPContext", "EnumerateOneDriveUsers", "Excluding excess user identifier '{0}' '{1}' '{2}' '{3}'", accountName, loginName, sipAddress, userProfileId);
                                     continue;
@@ -1005,7 +1002,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             } catch(Exception ex) {
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, "SPOnlineClaimsContext", "GetLoginPageUrlAsync", "Error in getting login page for {0} : {1}", url, ex.Message);
             }
-            return null;
+            throw new ApplicationException(string.Format("Unable to reach the site {0}.", url));
         }
 
         public bool TryGetTermSetCache(Guid termSetId, out string value) {
@@ -1663,7 +1660,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                 this.Title = navigator.SelectSingleNode("d:LoginName", DefaultNamespaces).GetNodeValueOrEmpty();
                 this.LoginName = navigator.SelectSingleNode("d:LoginName", DefaultNamespaces).GetNodeValueOrEmpty();
                 this.Email = navigator.SelectSingleNode("d:Email", DefaultNamespaces).GetNodeValueOrEmpty();
-                this.Type = GetPrincipalType(navigator.SelectSingleNode("d:PrincipalType", DefaultNamespaces).GetNodeValueOrEmpty());
+                this.Type = (SPPrincipalType)navigator.SelectSingleNode("d:PrincipalType", DefaultNamespaces).ValueAsInt;
                 if(!string.IsNullOrEmpty(this.LoginName)) {
                     this.TrimmedLoginName = SPOnlineClaimsContext.GetTrimmedLoginName(this.LoginName);
                 } else {

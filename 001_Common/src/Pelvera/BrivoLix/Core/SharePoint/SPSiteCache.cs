@@ -161,9 +161,9 @@ namespace Pelvera.BrivoLix.Core.SharePoint
                     double allowedStorage = Storage / StoragePercentageUsed;
                     if (Storage + totalSizeInBytes > allowedStorage)
                     {
-                        // With the same numbers spaceneeded is 600 - 1000, so the value is not the
-                        // overflow amount of 100.
-                        space = totalSizeInBytes - allowedStorage;
+                        // With the same numbers spaceneeded is 1100 - 1000, the overflow amount of
+                        // 100.
+                        space = Storage + totalSizeInBytes - allowedStorage;
                         spaceneeded = space;
                         return true;
                     }
