@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using Core.Exporting;
@@ -51,7 +52,7 @@ namespace Tests
             Assert.Equal("0.25", await CompileAsync(documents, "Progress", "25%"));
             Assert.Equal("3", await CompileAsync(documents, "Department", "Research and Development"));
             Assert.Equal("9;#i:0#.f|membership|carol@contoso.example", await CompileAsync(documents, "Editor", "carol@contoso.example"));
-            Assert.Equal("2024-03-01", await CompileAsync(documents, "DueDate", "2024-03-01"));
+            Assert.Equal("2024-03-01T00:00:00Z", await CompileAsync(documents, "DueDate", "2024-03-01"));
         }
 
         [Fact]
@@ -63,6 +64,15 @@ namespace Tests
             Assert.Equal("", await CompileAsync(documents, "DueDate", "not a date"));
             Assert.Equal("", await CompileAsync(documents, "Department", "No Such Department"));
             Assert.Equal("", await CompileAsync(documents, "Editor", "nobody@nowhere.example"));
+        }
+
+        [Fact]
+        public async Task APre2013ServerResolvesALookupValueWithSpaces()
+        {
+            IList<SPFieldCache> documents = await FieldsAsync(DocumentsId);
+            MethodInfo resolve = typeof(JobRunner).GetMethod("ResolveLookupIdViaClientAsync", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            Assert.Equal(3, await (Task<int>)resolve.Invoke(_runner, new object[] { documents.Single(f => f.InternalName == "Department"), "Research and Development" }));
         }
     }
 }

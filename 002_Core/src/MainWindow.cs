@@ -30,18 +30,23 @@ namespace Core
 
         void IJobRunnerUpdate.Update(Common.SignalR signalR)
         {
-            // A new hub connection is built and started before every call, so each progress report
-            // costs a full connect.
+            // The started hub connection is reused; a new one is built only when none is connected.
             Connect();
             // Blocks the job thread until the hub accepts the update, so progress reaches the hub
-            // in the order it is reported.
-            _serverProxy.Invoke(Constants.Request, new object[] { signalR }).Wait();
+            // in the order it is reported. Without a live hub the update is dropped.
+            if (_serverConnection.State == ConnectionState.Connected)
+            {
+                _serverProxy.Invoke(Constants.Request, new object[] { signalR }).Wait();
+            }
         }
 
         void IJobRunnerUpdate.RemoveCompletedJob(Common.SignalR signalR)
         {
             Connect();
-            _serverProxy.Invoke(Constants.CompleteRequest, new object[] { signalR }).Wait();
+            if (_serverConnection.State == ConnectionState.Connected)
+            {
+                _serverProxy.Invoke(Constants.CompleteRequest, new object[] { signalR }).Wait();
+            }
         }
 
         #region ctor
@@ -74,6 +79,14 @@ namespace Core
         #endregion
         public void Connect()
         {
+            if (_serverConnection != null && _serverConnection.State == ConnectionState.Connected)
+            {
+                return;
+            }
+            if (_serverConnection != null)
+            {
+                _serverConnection.Dispose();
+            }
             var dict = new Dictionary<string, string>();
             dict.Add(Constants.JobIdHeader, Constants.JobIdValue);
             dict.Add(Constants.AppId, Constants.AppIdValue);
@@ -87,8 +100,8 @@ namespace Core
             try
             {
                 _serverConnection.Start().Wait();
-                // The cancel handler is registered only after Start succeeds, so a failed connect
-                // leaves no way for the hub to close the window.
+                // The cancel handler is registered only after Start succeeds; a failed connect is
+                // tried again at the next report.
                 _serverProxy.On<string>(Constants.JobCancel, (name) => WindowClose(name));
             }
             catch (AggregateException)
@@ -102,8 +115,8 @@ namespace Core
 
         private void WindowClose(string msg)
         {
-            // The hub callback arrives off the UI thread, while Close is called directly here.
-            this.Close();
+            // The hub callback arrives off the UI thread, so Close is handed to the form's thread.
+            this.BeginInvoke(new Action(this.Close));
         }
 
         private void Run()

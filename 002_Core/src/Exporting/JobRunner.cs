@@ -470,25 +470,27 @@ lookupWebId, lookupList, lookupField, value, itemID.ToString()));
                 string lookupField = field.LookupField;
                 LogService.Trace(() => LogService.ActiveLogWriter.WriteLine(Guid.Empty, Messages.DiagnosticMessageSection, MethodInfo.GetCurrentMethod(), "ResolveValueToUserField",
 lookupWebId, lookupList, lookupField, value));
-                // The value is URI-escaped and then XML-escaped, so it can sit inside the CAML
-                // Value element without breaking the markup.
-                string escapedValue = SecurityElement.Escape(Uri.EscapeUriString(value));
+                // The value is XML-escaped, so it can sit inside the CAML Value element without
+                // breaking the markup.
+                string escapedValue = SecurityElement.Escape(value);
 
-                var clientContext = field.ParentList.ParentWeb.Context.CreateClientContext();
-                var list = clientContext.Web.Lists.GetById(new Guid(field.LookupList));
-                var query = new Microsoft.SharePoint.Client.CamlQuery();
-                query.ViewXml = string.Format("<View><Query><Where><Eq><FieldRef Name='{0}' /><Value Type='Text'>{1}</Value></Eq></Where></Query></View>", lookupField, escapedValue);
-                query.DatesInUtc = false;
+                using (var clientContext = field.ParentList.ParentWeb.Context.CreateClientContext())
+                {
+                    var list = clientContext.Web.Lists.GetById(new Guid(field.LookupList));
+                    var query = new Microsoft.SharePoint.Client.CamlQuery();
+                    query.ViewXml = string.Format("<View><Query><Where><Eq><FieldRef Name='{0}' /><Value Type='Text'>{1}</Value></Eq></Where></Query></View>", lookupField, escapedValue);
+                    query.DatesInUtc = false;
 
-                var items = list.GetItems(query);
-                clientContext.Load(items);
-                // ExecuteQuery is synchronous and blocks the calling thread while it talks to the
-                // server.
-                clientContext.ExecuteQuery();
+                    var items = list.GetItems(query);
+                    clientContext.Load(items);
+                    // ExecuteQuery is synchronous and blocks the calling thread while it talks to the
+                    // server.
+                    clientContext.ExecuteQuery();
 
-                // With no match, FirstOrDefault gives null, and the indexer throws. The catch
-                // turns that into -1.
-                return int.Parse(Queryable.FirstOrDefault(items)[Metadata.ID].ToString());
+                    // With no match, FirstOrDefault gives null, and the indexer throws. The catch
+                    // turns that into -1.
+                    return int.Parse(Queryable.FirstOrDefault(items)[Metadata.ID].ToString());
+                }
             }
             catch (Exception ex)
             {
@@ -707,9 +709,8 @@ lookupWebId, lookupList, lookupField, value));
                                 {
                                     result = DateTime.ParseExact(value, displayDateFormat.Trim() + Constant.BLANKSPACE + displayTimeFormat.Trim(), CultureInfo.InvariantCulture);
                                 }
-
-                                value = result.ToString(Constant.DateConversionFormat) + Constant.ZULU;
                             }
+                            value = result.ToString(Constant.DateConversionFormat) + Constant.ZULU;
                         }
                         catch (Exception ex)
                         {
@@ -1224,7 +1225,7 @@ lookupWebId, lookupList, lookupField, value));
                     // totalItems is read from ItemCount once, before the walk, so items added
                     // during the run are not counted in it.
                     int totalItems = getMetadataList.ItemCount;
-                    int index = 1;
+                    int index = 0;
                     string listUrl = await getMetadataList.ServerRelativeUrl;
                     // The same dictionary is reused for every file and folder in the list. Each
                     // pass overwrites every settings attribute by name, so all items receive
@@ -1238,10 +1239,9 @@ lookupWebId, lookupList, lookupField, value));
                             metadataCollection[attribute.Name] = attribute.Value;
                         }
                         await spItem.UpdateMetadata(metadataCollection, metadataDateTimeList);
-                        // The item counter starts at 1 and is raised before the report, so the
-                        // first report after one item reads 2 of totalItems. If the callback runs
-                        // for every item in ItemCount, the last report reads ItemCount + 1 of
-                        // ItemCount. For example, with 10 items it ends at 11/10.
+                        // The item counter starts at 0 and is raised before the report, so the
+                        // first report after one item reads 1 of totalItems and the last reads
+                        // ItemCount of ItemCount.
                         index++;
                         await Application.Current.Dispatcher.BeginInvoke((Action)delegate { _IJobRunnerUpdate.Update(new SignalR { ActionName = Parameter.updateFilesMetadata, TaskName = _taskName, ProcessedLists = string.Format(Messages.LoadListsProgress, currentlistCount, totallistCount), ProcessedItems = string.Format(Messages.LoadListsProgress, index, totalItems), URL = metadataListCheckURL }); });
                         // Returning true from the callback lets GetFilesAndFoldersAsync go on to

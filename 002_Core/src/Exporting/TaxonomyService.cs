@@ -172,6 +172,7 @@ namespace Core.Exporting
         /// <returns></returns>
         public bool TermSetOpen(bool isOpen)
         {
+            var result = false;
             using (var context = this.context.CreateClientContext())
             {
                 try
@@ -192,6 +193,7 @@ namespace Core.Exporting
                         termStore.CommitAll();
                         context.ExecuteQuery();
                     }
+                    result = termSet.IsOpenForTermCreation;
                 }
                 catch (Exception ex)
                 {
@@ -200,7 +202,7 @@ namespace Core.Exporting
                 }
             }
 
-            return true;
+            return result;
         }
 
         /// <summary>
@@ -474,8 +476,9 @@ namespace Core.Exporting
             {
                 var url = this.parentWeb.Url.TrimEnd('/');
                 wsdl.Url = string.Format(Strings.TaxonomyWebService, url);
-                // Exact label match for up to 100 results; this call is sent without the context
-                // credentials or cookies.
+                wsdl.Credentials = this.context.Handler.Credentials;
+                wsdl.CookieContainer = this.context.Handler.CookieContainer;
+                // Exact label match for up to 100 results.
                 var results = wsdl.GetTermsByLabel(taxonomyTerm, 0, StringMatchOption.ExactMatch, 100, "", false);
                 return SearchTerm(results, Strings.InThezSSchemaPath, taxonomyTerm, wssTermPath, searchType,
                     termSetId);
