@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
@@ -55,8 +57,8 @@ namespace Tests
             Assert.Equal("France|114879d8-6d25-4f88-af69-49d3022729bc", cell(draft, "Region"));
             Assert.Equal("0.75", cell(current, "Progress"));
             Assert.Equal(new DateTime(2024, 6, 30), DateTime.Parse(cell(current, "Due Date")));
-            // A person-or-group field shows its first user's name, from the site's users.
-            Assert.Equal("Carol Clark", cell(current, "Reviewers"));
+            // A person-or-group field shows its users' names, from the site's users.
+            Assert.Equal("Carol Clark;Bob Baker", cell(current, "Reviewers"));
             Assert.Equal("Bob Baker", cell(draft, "Reviewers"));
             Assert.Equal("$125000", cell(budget, "Amount"));
             Assert.Equal(new[] { "4", "Q1 Report.docx", "First quarter report" }, report.Skip(1).Take(3));
@@ -69,6 +71,73 @@ namespace Tests
             List<string[]> rows = await ExportAsync(true, new List<string> { "2", "4" });
 
             Assert.Equal(new[] { "2", "2", "4" }, rows.Skip(1).Select(r => r[1]).OrderBy(id => id));
+        }
+
+        /// <summary>
+        /// Under a culture that writes decimals with a comma, numbers still reach the sheet in the
+        /// workbook's own (invariant) form.
+        /// </summary>
+        [Fact]
+        public async Task NumbersKeepTheirFormUnderACommaCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            List<string[]> rows;
+            try
+            {
+                rows = await ExportAsync(false, new List<string>());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            int progress = Array.IndexOf(rows[0], "Progress");
+            Assert.Equal(new[] { "0.25", "0.75" }, rows.Skip(1).Select(r => r.ElementAtOrDefault(progress)).Where(v => !string.IsNullOrEmpty(v)).OrderBy(v => v));
+        }
+
+        /// <summary>
+        /// The workbook writer's entry points that no export calls yet, under a comma culture: a
+        /// typed list's filter covers its last row and its numbers keep all their digits in
+        /// invariant form, and a list's rows keep invariant decimals.
+        /// </summary>
+        [Fact]
+        public void TheWorkbookWriterKeepsItsFilterAndNumbers()
+        {
+            Type type = typeof(Collator).Assembly.GetType("ListMetadataCollator.XlsxMetadataExtractor");
+            BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            // The overloads taken are those that do not end in a sheet name.
+            Func<string, MethodInfo> method = name => type.GetMethods(flags).First(m => m.Name == name && m.GetParameters().LastOrDefault()?.ParameterType != typeof(string));
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            object extractor = Activator.CreateInstance(type);
+            type.GetField("_fileName", flags).SetValue(extractor, file);
+            var items = new[] { new { Id = 12345678901234567L, Share = 0.25 }, new { Id = 2L, Share = 0.5 } };
+            Guid list = Guid.NewGuid();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                method("CreateExcelDocument").MakeGenericMethod(items[0].GetType()).Invoke(extractor, new object[] { "Items", items });
+                method("CreateDocument").Invoke(extractor, null);
+                method("CreateNewWorkSheetPartForLibrary").Invoke(extractor, new object[] { "List", list });
+                method("WriteRowsInSheet").Invoke(extractor, new object[] { new List<string> { "Share" },
+                    new Dictionary<double, Dictionary<string, string>> { { 1, new Dictionary<string, string> { { "Share", "0.75" } } } }, list });
+                ((IDisposable)extractor).Dispose();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(file, false))
+            {
+                Func<int, Worksheet> sheet = index => ((WorksheetPart)document.WorkbookPart.GetPartById(document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().ElementAt(index).Id)).Worksheet;
+                Func<Worksheet, IEnumerable<string>> values = worksheet => worksheet.Descendants<Cell>().Where(c => c.DataType == CellValues.Number).Select(c => c.CellValue.Text);
+                Assert.Equal("A4:B6", sheet(0).Descendants<AutoFilter>().Single().Reference.Value);
+                Assert.Equal(new[] { "12345678901234567", "0.25", "2", "0.5" }, values(sheet(0)));
+                Assert.Equal(new[] { "0.75" }, values(sheet(1)));
+            }
+            File.Delete(file);
         }
 
         /// <summary>
@@ -122,6 +191,8 @@ namespace Tests
                     sheets[sheet.Name.Value] = worksheet.Descendants<Row>().Select(r =>
                     {
                         Cell[] cells = r.Elements<Cell>().ToArray();
+                        // Each cell's reference names its own row after the column letters.
+                        Assert.All(cells, c => Assert.Equal(r.RowIndex.Value.ToString(), new string(c.CellReference.Value.SkipWhile(char.IsLetter).ToArray())));
                         string[] texts = new string[cells.Length == 0 ? 0 : ColumnIndex(cells.Last()) + 1];
                         foreach (Cell c in cells) texts[ColumnIndex(c)] = c.CellValue == null ? "" : c.CellValue.Text;
                         return texts;

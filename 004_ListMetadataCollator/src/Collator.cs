@@ -121,8 +121,8 @@ namespace ListMetadataCollator
                     var url = context.Web.Url + String.Format("/_vti_bin/ListData.svc/{0}", _listCache.ID.ToString());
 
                     // The timestamp separates output folders from repeated runs. For example, a
-                    // run writes under "<target>\<yyyyMMdd--hh-mm-ss>\<list title>".
-                    var timestamp = DateTime.Now.ToString("yyyyMMdd--hh-mm-ss");
+                    // run writes under "<target>\<yyyyMMdd--HH-mm-ss>\<list title>".
+                    var timestamp = DateTime.Now.ToString("yyyyMMdd--HH-mm-ss");
                     var originalMetadataPath = Path.Combine(baseMetadataPath, timestamp, _listCache.Title);
                     var info = new EnumerateFileInfo
                     {
@@ -200,7 +200,7 @@ namespace ListMetadataCollator
         /// <summary>
         /// Reads the list schema and refills _listItems with every visible field, plus the listed
         /// system fields. Each field is pre-selected and has its mapped column type. Errors are
-        /// logged and not rethrown.
+        /// logged and rethrown, so the export stops on their cause.
         /// </summary>
         private async Task ExportColumnsAsync(SPOnlineClaimsContext context, string listUrl)
         {
@@ -321,6 +321,7 @@ namespace ListMetadataCollator
             {
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, LoggingConstants.WriteToExcel,
                     LoggingConstants.SPConnector, ex.Message);
+                throw;
             }
         }
     }

@@ -16,13 +16,13 @@ namespace ListMetadataCollator
 
         /// <summary>
         /// Any exception from trimming, quoting or writing is logged and the cell is skipped, so
-        /// one bad value never stops the export; a null value ends up here too.
+        /// one bad value never stops the export; a null value is written as an empty cell.
         /// </summary>
         internal static void AppendTextCell(string cellStringValue, StreamWriter writer)
         {
             try
             {
-                writer.Write(cellStringValue.Trim().DoubleQuoted() + Systems.az.Φ());
+                writer.Write((cellStringValue ?? "").Trim().DoubleQuoted() + Systems.az.Φ());
             }
 
             catch (Exception ex)
@@ -35,7 +35,7 @@ namespace ListMetadataCollator
         {
             try
             {
-                writer.Write(cellStringValue.Trim().DoubleQuoted() + Systems.az.Φ());
+                writer.Write((cellStringValue ?? "").Trim().DoubleQuoted() + Systems.az.Φ());
             }
 
             catch (Exception ex)

@@ -51,7 +51,7 @@ namespace ListMetadataCollator
         private Lists listservice = new Lists(SPOnlineClaimsContext.CurrentContext);
         /// <summary>
         /// Names of top-level folders recorded in TopLevelFoldersAndFilesOnly mode. Files whose
-        /// path contains any of them are skipped.
+        /// path below the list holds any of them as a folder are skipped.
         /// </summary>
         public List<string> Folders = new List<string>();
         internal IJobRunnerUpdate _runnerUpdate;
@@ -172,10 +172,10 @@ namespace ListMetadataCollator
                 if (_settings.FolderOptions.TraversalOption == FolderTraversalOption.TopLevelFoldersAndFilesOnly)
                     {
                     await InitializeFileInfo(fileinfo);
-                    // Contains is a substring test, so a folder name inside any part of the path
-                    // excludes the file. For example, folder "A" also matches
-                    // "/Docs/Alpha/x.docx".
-                    if (!Folders.Any(fileinfo.serverRelativeURL.Contains))
+                    // The path below the list is compared folder by folder, so folder "A" matches
+                    // "/Docs/A/x.docx" but not "/Docs/Alpha/x.docx". A file whose FileRef could
+                    // not be read is not excluded.
+                    if (!Folders.Any((fileinfo.serverRelativeURL ?? "").Replace(fileinfo.ListServerRelativeUrl, "").Split('/').Contains))
                         {
                         await EnumerateFiles(fileinfo);
                         }
@@ -187,14 +187,14 @@ namespace ListMetadataCollator
                 }
             else
                 {
-                if (_settings.FolderOptions.TraversalOption != FolderTraversalOption.FoldersOnly)
+                if (_settings.FolderOptions.TraversalOption != FolderTraversalOption.FoldersOnly && _settings.FolderOptions.TraversalOption != FolderTraversalOption.TopLevelFoldersAndFilesOnly)
                     {
                     await EnumerateListItem(fileinfo);
                     }
                 else if (_settings.FolderOptions.TraversalOption == FolderTraversalOption.TopLevelFoldersAndFilesOnly)
                     {
                     await InitializeListItem(fileinfo);
-                    if (!Folders.Any(fileinfo.serverRelativeURL.Contains))
+                    if (!Folders.Any((fileinfo.serverRelativeURL ?? "").Replace(fileinfo.ListServerRelativeUrl, "").Split('/').Contains))
                         {
                         await EnumerateListItem(fileinfo);
                         }
@@ -268,8 +268,9 @@ namespace ListMetadataCollator
                 }
             // The list's root URL is removed from the item's path, so only the subfolder part is
             // mirrored under listitemInfo.path. For example, "/s/L/A/B/1_.000" under list "/s/L"
-            // gives the folder "A\B".
-            string currentLocation = listitemInfo.serverRelativeURL.Replace(listitemInfo.ListServerRelativeUrl, "").Trim(new char[] { '/' });
+            // gives the folder "A\B". An item whose FileRef could not be read goes to the list's
+            // own folder.
+            string currentLocation = (listitemInfo.serverRelativeURL ?? "").Replace(listitemInfo.ListServerRelativeUrl, "").Trim(new char[] { '/' });
             string currentfilepath = "";
             string metadatapath = String.Empty;
             if (currentLocation != "" && currentLocation.Contains("/"))
@@ -420,7 +421,7 @@ namespace ListMetadataCollator
                             // Folders is a List<string> that is shared by concurrent workers of
                             // the item block.
                             Folders.Add(_FolderName);
-                            if (Folders.Any(fileLocation.Contains))
+                            if (Folders.Any(fileLocation.Replace(itemInfo.ListServerRelativeUrl, "").Split('/').Contains))
                                 {
                                 Folders.Remove(_FolderName);
                                 serverRelativeUrl = null;
@@ -563,10 +564,9 @@ namespace ListMetadataCollator
                             // An item without a file size, such as a list item, throws on this
                             // line. It is logged, and no latest row is written for it.
                             string listitemSize = filenameCount.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", filenamespacemanager).Value;
-                            // int.Parse throws for sizes above int.MaxValue (about 2 GB). The
-                            // catch then skips the latest row even though long.Parse would
-                            // succeed.
-                            int filesizeValue = int.Parse(listitemSize);
+                            // Sizes are parsed as long, so files above about 2 GB keep their
+                            // latest row.
+                            long filesizeValue = long.Parse(listitemSize);
                             listItemSize = long.Parse(listitemSize);
 
                             string _versionLabel = filenameCount.SelectSingleNode("content/m:properties/d:OData__UIVersion", filenamespacemanager).Value;
@@ -603,7 +603,7 @@ namespace ListMetadataCollator
                             if (cancellationToken.IsCancellationRequested)
                                 return;
 
-                            int filesizeforallversions = 0;
+                            long filesizeforallversions = 0;
 
                             // Each version entry must carry ServerRelativeUrl, Size, Created,
                             // OData__UIVersionString and Version. A missing one throws and only
@@ -617,7 +617,7 @@ namespace ListMetadataCollator
                             if (multiversion.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", SPOnlineClaimsContext.DefaultNamespaces) != null)
                                 {
                                 string File_x005f_x0020_x005f_Size = multiversion.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", filenamespacemanager).Value;
-                                filesizeforallversions = int.Parse(File_x005f_x0020_x005f_Size);
+                                filesizeforallversions = long.Parse(File_x005f_x0020_x005f_Size);
                                 }
                             string _versionHistory = multiversion.SelectSingleNode("content/m:properties/d:OData__UIVersionString", namespacemanager).Value;
 
@@ -1010,13 +1010,18 @@ namespace ListMetadataCollator
 
 
         /// <summary>
-        /// Only the XLSX writer is closed here. The CSV writer is closed in Completion().
+        /// Closes the XLSX and the CSV writer, also when Completion() did not get to them.
         /// </summary>
         public void Dispose()
             {
             if (_xlsxFileWriter != null)
                 {
                 _xlsxFileWriter.CloseWriter();
+                }
+
+            if (_csvFileWriter != null)
+                {
+                _csvFileWriter.Closewriter();
                 }
 
             }
@@ -1324,16 +1329,17 @@ namespace ListMetadataCollator
                                         fileMetadata._FieldValue = timeoffset.ToString();
                                         }
                                     }
-                                else if (field.FieldType == Constants.FieldType.UserMulti && field.FieldTypeKind == 20)
+                                else if (field.FieldType == Constants.FieldType.UserMulti && field.FieldTypeKind == 20 && SplitRawValue(childNode.Attributes[field.InternalName].Value).Length <= 2)
                                     {
 
                                     try
                                         {
                                         string[] _value = SplitRawValue(childNode.Attributes[field.InternalName].Value);
 
-                                        // Only the first user of the split value is resolved, by
-                                        // looking up the numeric ID in userinfo. An unknown ID
-                                        // yields the default pair, so the field becomes null.
+                                        // A value of one user is resolved by looking up its
+                                        // numeric ID in userinfo; several users go to the next
+                                        // branch. An unknown ID yields the default pair, so the
+                                        // field becomes null.
                                         if (_value != null && _value.Count() > 0 && userinfo != null && userinfo.Count > 0)
                                             {
                                             int UserId = 0;
@@ -1644,7 +1650,7 @@ namespace ListMetadataCollator
         /// Builds an info object for one historic version. Name is the last segment of its
         /// ServerRelativeUrl. Any Location rows it gathers are copied back to fileinfo.
         /// </summary>
-        private async Task DownloadSingleVersion(EnumerateFileInfo fileinfo, VersionType fileType, int filesizeforallversions)
+        private async Task DownloadSingleVersion(EnumerateFileInfo fileinfo, VersionType fileType, long filesizeforallversions)
             {
 
 

@@ -5,6 +5,7 @@ namespace ListMetadataCollator
     using DocumentFormat.OpenXml.Spreadsheet;
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Xml;
     using Pelvera.Windows.Logging;
@@ -165,8 +166,8 @@ namespace ListMetadataCollator
             {
                 int dataColumnCount = _displayfields.Count;
 
-                // Header references hold only the column letters, whereas data cells append the
-                // row number.
+                // Header references, like those of data cells, are the column letters followed
+                // by the row number.
                 string[] cellReferences = new string[dataColumnCount];
 
                 for (int columnIndex1 = 0; columnIndex1 < dataColumnCount; columnIndex1++)
@@ -185,7 +186,7 @@ namespace ListMetadataCollator
                     // positions of the other fields are kept.
                     if (cellText != "")
                     {
-                        XlsxMetadataExtractor.AppendTextCell(cellReferences[columnIndex], cellText, _writer, 1);
+                        XlsxMetadataExtractor.AppendTextCell(cellReferences[columnIndex] + _rowIndex.ToString(), cellText, _writer, 1);
                     }
                 }
 
@@ -208,12 +209,6 @@ namespace ListMetadataCollator
             try
             {
                 LogService.ActiveLogWriter.WriteLine(Guid.NewGuid(), az.Ϊ(), az.ψ(), _rowIndex.ToString());
-
-                // The limit is checked once per call, before any rows of this batch are written.
-                if (_rowIndex > rowsPerIndex)
-                {
-                    WriteIntoAnotherSheet();
-                }
 
                 // Column positions follow the order of _fields, so _fields and _displayfields are
                 // expected to line up index by index.
@@ -238,6 +233,13 @@ namespace ListMetadataCollator
                         // _rowIndex.
                         if (rowData.Value!=null)
                         {
+                            // The limit is checked before each row, so a batch that reaches it
+                            // continues on the next sheet.
+                            if (_rowIndex > rowsPerIndex)
+                            {
+                                WriteIntoAnotherSheet();
+                            }
+
                             LogService.ActiveLogWriter.WriteLine(Guid.NewGuid(), az.Ϊ(), az.sm(), _rowIndex.ToString(), rowData.Key);
 
                             _writer.WriteStartElement(new Row() { RowIndex = _rowIndex });
@@ -275,9 +277,9 @@ namespace ListMetadataCollator
                                         // uses style index 1.
                                         XlsxMetadataExtractor.AppendNumericCell(cellReferences[columnIndex] + _rowIndex.ToString(), cellValue, _writer, 0);
                                     }
-                                    else if (double.TryParse(cellValue, out doubleNumber))
+                                    else if (double.TryParse(cellValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out doubleNumber))
                                     {
-                                        cellValue = doubleNumber.ToString();
+                                        cellValue = doubleNumber.ToString(CultureInfo.InvariantCulture);
 
                                         XlsxMetadataExtractor.AppendNumericCell(cellReferences[columnIndex] + _rowIndex.ToString(), cellValue, _writer, 0);
                                     }

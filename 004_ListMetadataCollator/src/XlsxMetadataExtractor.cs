@@ -5,6 +5,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -238,11 +239,6 @@ namespace ListMetadataCollator
                                     blnHeader = true;
                                 }
 
-                                // The filter range is recomputed for every item and spans from the
-                                // header row at temp in the first column to row rowCount + 4 in
-                                // the last column. For example, with columns A to C and rowCount
-                                // 2, it is A4:C6. Only the last value computed is written.
-                                autoFilter = new AutoFilter() { Reference = column.First().ToString() + temp + ":" + column.Last().ToString() + (rowCount + 4) };
                                 if (blnHeader)
                                 {
                                     writer.WriteStartElement(new Row() { RowIndex = (uint)rowIndex });
@@ -276,12 +272,12 @@ namespace ListMetadataCollator
                                         }
 
                                         dbl = 0;
-                                        // double is tried first, and the cell text is the double's
-                                        // ToString(). The long parse only runs when the double
-                                        // parse fails.
+                                        // double is tried first. A whole number keeps its digits as
+                                        // the long's text, any other number is the double's
+                                        // invariant text, as a number cell needs.
                                         if ((double.TryParse(cellValue, out dbl)) || (long.TryParse(cellValue, out lng)))
                                         {
-                                            cellValue = dbl.ToString();
+                                            cellValue = long.TryParse(cellValue, out lng) ? lng.ToString() : dbl.ToString(CultureInfo.InvariantCulture);
                                             AppendNumericCell(column[i] + rowIndex.ToString(), cellValue, writer, 0);
                                         }
                                         else
@@ -293,6 +289,13 @@ namespace ListMetadataCollator
                                     writer.WriteEndElement();
                                     rowIndex++;
                                     rowCount++;
+
+                                    // The filter range is recomputed after every item and spans
+                                    // from the header row at temp in the first column to the row
+                                    // just written in the last column. For example, with columns A
+                                    // to C and two items under the header in row 4, it is A4:C6.
+                                    // Only the last value computed for a sheet is written.
+                                    autoFilter = new AutoFilter() { Reference = column.First().ToString() + temp + ":" + column.Last().ToString() + (rowIndex - 1) };
                                 }
                             }
                         }
@@ -316,12 +319,14 @@ namespace ListMetadataCollator
                     catch (Exception e1)
                     {
                         LogService.ActiveLogWriter.WriteLine(Guid.NewGuid(), "CreateExcelDocument", e1.Message);
+                        throw;
                     }
                 }
             }
             catch (Exception e2)
             {
                 LogService.ActiveLogWriter.WriteLine(Guid.NewGuid(), "CreateExcelDocument", e2.Message);
+                throw;
             }
         }
 
@@ -685,9 +690,9 @@ namespace ListMetadataCollator
                                                     AppendNumericCell(column[j] + rowIndex.ToString(), strFieldValue, writer, 0);
 
                                                 }
-                                                else if ((double.TryParse(strFieldValue, out dbl)))
+                                                else if ((double.TryParse(strFieldValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dbl)))
                                                 {
-                                                    strFieldValue = dbl.ToString();
+                                                    strFieldValue = dbl.ToString(CultureInfo.InvariantCulture);
 
                                                     AppendNumericCell(column[j] + rowIndex.ToString(), strFieldValue, writer, 0);
 
@@ -772,9 +777,9 @@ namespace ListMetadataCollator
                                             AppendNumericCell(column[j] + rowIndex.ToString(), strFieldValue, _writer, 0);
 
                                         }
-                                        else if ((double.TryParse(strFieldValue, out dbl)))
+                                        else if ((double.TryParse(strFieldValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dbl)))
                                         {
-                                            strFieldValue = dbl.ToString();
+                                            strFieldValue = dbl.ToString(CultureInfo.InvariantCulture);
 
                                             AppendNumericCell(column[j] + rowIndex.ToString(), strFieldValue, _writer, 0);
 
