@@ -127,6 +127,13 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         public LabelCollection Labels { get { return Child("Labels", (c, p) => new LabelCollection(c, p)); } }
         /// <summary>Names from the top-level term down to this one: "Europe;France".</summary>
         public string PathOfTerm { get { return GetText("PathOfTerm"); } }
+
+        public void SetDescription(string description, int lcid) { Call("SetDescription", description, lcid); }
+
+        public Label CreateLabel(string labelName, int lcid, bool isDefault)
+        {
+            return Create("CreateLabel", (c, p) => new Label(c, p), labelName, lcid, isDefault);
+        }
     }
 
     public sealed class TermCollection : ClientObjectCollection<Term>

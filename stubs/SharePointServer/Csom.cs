@@ -204,6 +204,7 @@ namespace SharePointServer
                 case TermStore s when name == "CreateGroup": return CreateGroup(s, S(args[0]), G(args[1]));
                 case TermGroup g when name == "CreateTermSet": return CreateTermSet(g, S(args[0]), G(args[1]), I(args[2]));
                 case TermContainer c when name == "CreateTerm": return CreateTerm(c, S(args[0]), I(args[1]), G(args[2]));
+                case Term t when name == "CreateLabel": return CreateLabel(t, S(args[0]), I(args[1]), bool.Parse(S(args[2])));
                 case TermSet t when name == "GetTerm": return t.AllTerms.FirstOrDefault(x => x.Id == G(args[0]));
                 case TermSet t when name == "GetTerms": return GetTerms(t, Props(args[0]));
                 case Web w when name == "EnsureUser":
@@ -238,6 +239,7 @@ namespace SharePointServer
                     return;
                 case TermSet t when name == "DeleteObject": t.Group.TermSets.Remove(t); return;
                 case Term t when name == "DeleteObject": t.Parent.Terms.Remove(t); return;
+                case Term t when name == "SetDescription": t["Description"] = S(args[0]) ?? ""; return;
                 case Marker m when m.Name == "ProfileLoader" && name == "CreatePersonalSiteEnqueueBulk":
                     _data.PersonalSiteRequests.AddRange(args[0].Elements("Item").Select(i => i.Value));
                     return;
@@ -293,6 +295,21 @@ namespace SharePointServer
             term.Labels.Add(DataFile.NewLabel(term, name, lcid));
             parent.Terms.Add(term);
             return term;
+        }
+
+        /// <summary>A label of the term in a working language; a default one takes over from the
+        /// language's earlier default.</summary>
+        Entity CreateLabel(Term term, string value, int lcid, bool isDefault)
+        {
+            CheckLanguage(term.OwningSet.Group.Store, lcid);
+            if (term.Labels.Any(l => Entity.Same(l["Value"], value) && l["Language"] == lcid.ToString()))
+                throw new CsomException("Microsoft.SharePoint.Taxonomy.TermStoreOperationException", "The term already has the label '" + value + "'.");
+            if (isDefault)
+                foreach (Entity l in term.Labels.Where(l => l["Language"] == lcid.ToString())) l["IsDefaultForLanguage"] = "false";
+            Entity label = DataFile.NewLabel(term, value, lcid);
+            label["IsDefaultForLanguage"] = isDefault ? "true" : "false";
+            term.Labels.Add(label);
+            return label;
         }
 
         void CheckNewName(string name, IEnumerable<string> siblings, Guid id)

@@ -1540,6 +1540,16 @@ namespace Metadata_Manager.Pages
                                                     selectedItem.Labels = _taxTermSettingPage.Lablebox.Text;
 
                                                     term.Name = selectedItem.Title;
+                                                    // The description and each label the term
+                                                    // lacks go to the server with the name.
+                                                    int lcid = Convert.ToInt32(selectedItem.Language);
+                                                    term.SetDescription(selectedItem.Description, lcid);
+                                                    clientContext.Load(term.Labels);
+                                                    clientContext.ExecuteQuery();
+                                                    foreach (string label in (selectedItem.Labels ?? "").Split(';').Select(l => l.Trim()).Where(l => l != "" && !term.Labels.Any(t => t.Value == l)))
+                                                    {
+                                                        term.CreateLabel(label, lcid, false);
+                                                    }
                                                     model.Title = selectedItem.Title;
                                                     model.Description = selectedItem.Description;
                                                     model.Labels =selectedItem.Labels;

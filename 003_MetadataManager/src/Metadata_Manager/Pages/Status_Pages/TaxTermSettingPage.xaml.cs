@@ -51,6 +51,7 @@ namespace Metadata_Manager.Pages.Status_Pages
                 _settingsModel.ParentName = items.ParentName;
                 _settingsModel.UserName = items.UserName;
                 _settingsModel.TermSetName = items.TermSetName;
+                _settingsModel.Description = items.Description;
                 _settingsModel.Labels = items.Labels;
                 // The node's language is appended to the language combo box, which the XAML
                 // declares with no items. A page loaded again does not append it twice.
