@@ -159,7 +159,6 @@ namespace ListMetadataCollator
                         listExport.ItemCount = 0;
                         await listExport.ExportMetadata(info);
                         await CompleteSharePointExportForLibrary(listExport, info);
-                        var itemCount = listExport.ItemCount;
                     }
                 }
             }
@@ -175,8 +174,7 @@ namespace ListMetadataCollator
 
         public bool PrepareExport()
         {
-            var readyToExport = true;
-            return readyToExport;
+            return true;
         }
 
         /// <summary>

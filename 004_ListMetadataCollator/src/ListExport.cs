@@ -566,7 +566,6 @@ namespace ListMetadataCollator
                             string listitemSize = filenameCount.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", filenamespacemanager).Value;
                             // Sizes are parsed as long, so files above about 2 GB keep their
                             // latest row.
-                            long filesizeValue = long.Parse(listitemSize);
                             listItemSize = long.Parse(listitemSize);
 
                             string _versionLabel = filenameCount.SelectSingleNode("content/m:properties/d:OData__UIVersion", filenamespacemanager).Value;
@@ -647,10 +646,9 @@ namespace ListMetadataCollator
 
                         }
 
-                    CancellationToken cancellationToken11 = _cts.Token;
                     // Per-version rows are assembled only after every version has been visited,
                     // because all fields are read at once from lists.asmx.
-                    if (!cancellationToken11.IsCancellationRequested && fileinfo.serverRelativeURL != null)
+                    if (!_cts.Token.IsCancellationRequested && fileinfo.serverRelativeURL != null)
                         {
                         FileMetadataCollection metadataCollection = await AssociateMetadataForversions(fileinfo);
                         await EnumerateMetadataForAllVersions(fileinfo, metadataCollection);
@@ -662,9 +660,7 @@ namespace ListMetadataCollator
                 }
             catch (Exception ex)
                 {
-                string dd = ex.Message.Replace("{0}", "").ToString();
                 LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.EnumerateFoldersAndFiles, ex.Message, ex.StackTrace);
-                int hresult = ex.HResult;
                 }
             }
 
@@ -1074,7 +1070,6 @@ namespace ListMetadataCollator
                 }
             catch (Exception ex)
                 {
-                string dd = ex.Message.Replace("{0}", "").ToString();
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.Enumeratelatestversion, ex.Message);
                 }
 
@@ -1769,7 +1764,6 @@ namespace ListMetadataCollator
                 }
             catch (Exception ex)
                 {
-                string dd = ex.Message.Replace("{0}", "").ToString();
                 LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.DownloadFile, ex.Message);
                 }
             }
@@ -2037,7 +2031,6 @@ namespace ListMetadataCollator
         internal async Task ExportMetadata(EnumerateFileInfo info)
             {
 
-            ListMetadataCollatorSettings settings = this._settings;
             if (_settings.MetadataFile.FileType == FileTypeOption.XLSX)
                 {
                 this._xlsxMetadataExtractor = new XlsxMetadataExtractor();

@@ -140,8 +140,6 @@ namespace ListMetadataCollator
                         workbookStylesPart.Stylesheet = CreateStylesheet();
                         workbookStylesPart.Stylesheet.Save();
 
-                        string cellColumnName = "";
-
                         int count = propertyDescriptorCollection.Count;
                         string[] column = new string[count];
                         for (int i = 0; i < count; i++)
