@@ -242,7 +242,7 @@ namespace ListMetadataCollator
                                     writer.WriteStartElement(new Row() { RowIndex = (uint)rowIndex });
                                     for (int i = 0; i < count; i++)
                                     {
-                                        cellValue = propertyDescriptorCollection[i].DisplayName.ToString();
+                                        cellValue = propertyDescriptorCollection[i].DisplayName;
                                         AppendTextCell(column[i] + rowIndex.ToString(), cellValue, writer, 1);
                                     }
                                     rowIndex++;
@@ -260,13 +260,13 @@ namespace ListMetadataCollator
                                     {
                                         PropertyDescriptor descriptor = propertyDescriptorCollection[i];
 
-                                        if (propertyDescriptorCollection[descriptor.Name.ToString()].GetValue(item) == null)
+                                        if (propertyDescriptorCollection[descriptor.Name].GetValue(item) == null)
                                         {
                                             cellValue = "";
                                         }
                                         else
                                         {
-                                            cellValue = propertyDescriptorCollection[descriptor.Name.ToString()].GetValue(item).ToString();
+                                            cellValue = propertyDescriptorCollection[descriptor.Name].GetValue(item).ToString();
                                         }
 
                                         dbl = 0;
@@ -293,7 +293,7 @@ namespace ListMetadataCollator
                                     // just written in the last column. For example, with columns A
                                     // to C and two items under the header in row 4, it is A4:C6.
                                     // Only the last value computed for a sheet is written.
-                                    autoFilter = new AutoFilter() { Reference = column.First().ToString() + temp + ":" + column.Last().ToString() + (rowIndex - 1) };
+                                    autoFilter = new AutoFilter() { Reference = column.First() + temp + ":" + column.Last() + (rowIndex - 1) };
                                 }
                             }
                         }
@@ -594,7 +594,7 @@ namespace ListMetadataCollator
 
                 // The row is opened before the loop, so a header row element is written even when
                 // fields is empty.
-                _writer.WriteStartElement(new Row() { RowIndex = (uint)rowIndex });
+                _writer.WriteStartElement(new Row() { RowIndex = rowIndex });
                 for (int i = 0; i <= count - 1; i++)
                 {
                     string fieldName = XmlConvert.DecodeName(fields[i]);
@@ -658,7 +658,7 @@ namespace ListMetadataCollator
                                 {
                                     if (kv.Value != null)
                                     {
-                                        writer.WriteStartElement(new Row() { RowIndex = (uint)rowIndex });
+                                        writer.WriteStartElement(new Row() { RowIndex = rowIndex });
 
                                         Dictionary<string, string> dicSpecificRow = kv.Value;
                                         for (int j = 0; j <= count - 1; j++)
@@ -756,7 +756,7 @@ namespace ListMetadataCollator
                         {
                             if (kv.Value != null)
                             {
-                                _writer.WriteStartElement(new Row() { RowIndex = (uint)rowIndex });
+                                _writer.WriteStartElement(new Row() { RowIndex = rowIndex });
 
                                 Dictionary<string, string> dicSpecificRow = kv.Value;
                                 for (int j = 0; j <= count - 1; j++)
