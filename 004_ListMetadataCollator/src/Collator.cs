@@ -149,9 +149,9 @@ namespace ListMetadataCollator
                     info.fields = new List<string> {"FileDirRef"}.Concat(info.fields).ToList();
                     LogService.ActiveLogWriter.WriteLine(Guid.Empty, LoggingConstants.GeneralMessage,
                         LoggingConstants.GeneralMessage, "Calling ExportLibrary");
-                    XlsxMetadataExtractor m_xlsxMetadataExtractor = new XlsxMetadataExtractor();
+                    XlsxMetadataExtractor xlsxMetadataExtractor = new XlsxMetadataExtractor();
 
-                    using (var listExport = new ListExport(settings, m_xlsxMetadataExtractor, _listCache,
+                    using (var listExport = new ListExport(settings, xlsxMetadataExtractor, _listCache,
                         _allListsCache, _cts, _runnerUpdate, _taskName))
                     {
                         // The counter is reset before each export, because ItemCount is
@@ -476,15 +476,15 @@ namespace ListMetadataCollator
                 }
 
                 int fieldsrowCount = _fields.Count;
-                long s1 = 0;
-                double d = 0;
+                long number = 0;
+                double doubleNumber = 0;
                 foreach (KeyValuePair<string, Dictionary<string, string>> kv in data)
                 {
                     try
                     {
                         if (kv.Value != null)
                         {
-                            var d1 = kv.Value;
+                            var rowItems = kv.Value;
                             for (int cell = 0; cell < fieldsrowCount; cell++)
                             {
                                 try
@@ -493,7 +493,7 @@ namespace ListMetadataCollator
                                     string displayValue = "";
                                     // A missing key leaves displayValue null, which becomes an
                                     // empty cell below.
-                                    d1.TryGetValue(key, out displayValue);
+                                    rowItems.TryGetValue(key, out displayValue);
                                     if (displayValue != null)
                                     {
                                         displayValue = System.Xml.XmlConvert.DecodeName(displayValue);
@@ -507,15 +507,15 @@ namespace ListMetadataCollator
                                     // Long is tried before double, so integers are written without
                                     // a decimal part. For example, "007" is written as 7. Both
                                     // parses use the current culture.
-                                    if (Int64.TryParse(displayValue, out s1))
+                                    if (Int64.TryParse(displayValue, out number))
                                     {
-                                        displayValue = s1.ToString();
+                                        displayValue = number.ToString();
 
                                         CsvMetadataExtractor.AppendNumericCell(displayValue, _writer);
                                     }
-                                    else if (Double.TryParse(displayValue, out d))
+                                    else if (Double.TryParse(displayValue, out doubleNumber))
                                     {
-                                        displayValue = d.ToString();
+                                        displayValue = doubleNumber.ToString();
 
                                         CsvMetadataExtractor.AppendNumericCell(displayValue, _writer);
                                     }

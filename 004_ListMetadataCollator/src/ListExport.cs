@@ -216,12 +216,12 @@ namespace ListMetadataCollator
 
                 XPathNodeIterator filenameiterator = root.Select("//entry", SPOnlineClaimsContext.DefaultNamespaces);
 
-                foreach (XPathNavigator filenameCount in filenameiterator)
+                foreach (XPathNavigator entry in filenameiterator)
                     {
                     try
                         {
 
-                        string ServerUrl = filenameCount.SelectSingleNode("content/m:properties/d:FileRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
+                        string ServerUrl = entry.SelectSingleNode("content/m:properties/d:FileRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
                         listitemInfo.serverRelativeURL = ServerUrl;
                         }
                     catch (Exception ex)
@@ -248,12 +248,12 @@ namespace ListMetadataCollator
 
                 XPathNodeIterator filenameiterator = root.Select("//entry", SPOnlineClaimsContext.DefaultNamespaces);
 
-                foreach (XPathNavigator filenameCount in filenameiterator)
+                foreach (XPathNavigator entry in filenameiterator)
                     {
                     try
                         {
 
-                        string ServerUrl = filenameCount.SelectSingleNode("content/m:properties/d:FileRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
+                        string ServerUrl = entry.SelectSingleNode("content/m:properties/d:FileRef", SPOnlineClaimsContext.DefaultNamespaces).Value;
                         listitemInfo.serverRelativeURL = ServerUrl;
                         // FileRef without any "/" makes Substring throw. The catch logs this and
                         // Path stays empty.
@@ -320,12 +320,12 @@ namespace ListMetadataCollator
                     {
                     XPathNodeIterator filenameiterator = latestversiondocument.CreateNavigator().Select("//entry", filenamespacemanager);
 
-                    foreach (XPathNavigator filenameCount in filenameiterator)
+                    foreach (XPathNavigator entry in filenameiterator)
                         {
                         try
                             {
 
-                            string serverrelativeurl = filenameCount.SelectSingleNode("content/m:properties/d:FileRef", filenamespacemanager).Value;
+                            string serverrelativeurl = entry.SelectSingleNode("content/m:properties/d:FileRef", filenamespacemanager).Value;
                             fileInfo.serverRelativeURL = serverrelativeurl;
 
                             }
@@ -528,7 +528,7 @@ namespace ListMetadataCollator
 
 
                     long listItemSize = 0;
-                    foreach (XPathNavigator filenameCount in filenameiterator)
+                    foreach (XPathNavigator entry in filenameiterator)
                         {
                         try
                             {
@@ -538,24 +538,24 @@ namespace ListMetadataCollator
                             if (cancellationToken.IsCancellationRequested)
                                 return;
 
-                            string _filename = filenameCount.SelectSingleNode("content/m:properties/d:FileLeafRef", filenamespacemanager).Value;
+                            string _filename = entry.SelectSingleNode("content/m:properties/d:FileLeafRef", filenamespacemanager).Value;
                             fileinfo.Name = _filename;
 
-                            string serverrelativeurl = filenameCount.SelectSingleNode("content/m:properties/d:FileRef", filenamespacemanager).Value;
+                            string serverrelativeurl = entry.SelectSingleNode("content/m:properties/d:FileRef", filenamespacemanager).Value;
                             fileinfo.serverRelativeURL = serverrelativeurl;
-                            string itemversion = filenameCount.SelectSingleNode("content/m:properties/d:OData__UIVersion", filenamespacemanager).Value;
+                            string itemversion = entry.SelectSingleNode("content/m:properties/d:OData__UIVersion", filenamespacemanager).Value;
                             fileinfo.Version = itemversion;
 
 
-                            if (filenameCount.SelectSingleNode("content/m:properties/d:TimeLastModified", filenamespacemanager) != null)
+                            if (entry.SelectSingleNode("content/m:properties/d:TimeLastModified", filenamespacemanager) != null)
                                 {
-                                string _TimeLastModified = filenameCount.SelectSingleNode("content/m:properties/d:TimeLastModified", filenamespacemanager).Value;
+                                string _TimeLastModified = entry.SelectSingleNode("content/m:properties/d:TimeLastModified", filenamespacemanager).Value;
                                 fileinfo.TimeLastModified = _TimeLastModified;
                                 }
 
-                            if (filenameCount.SelectSingleNode("content/m:properties/d:TimeCreated", filenamespacemanager) != null)
+                            if (entry.SelectSingleNode("content/m:properties/d:TimeCreated", filenamespacemanager) != null)
                                 {
-                                string _TimeCreated = filenameCount.SelectSingleNode("content/m:properties/d:TimeCreated", filenamespacemanager).Value;
+                                string _TimeCreated = entry.SelectSingleNode("content/m:properties/d:TimeCreated", filenamespacemanager).Value;
                                 fileinfo.TimeCreated = _TimeCreated;
                                 }
 
@@ -563,19 +563,19 @@ namespace ListMetadataCollator
 
                             // An item without a file size, such as a list item, throws on this
                             // line. It is logged, and no latest row is written for it.
-                            string listitemSize = filenameCount.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", filenamespacemanager).Value;
+                            string listitemSize = entry.SelectSingleNode("content/m:properties/d:File_x005f_x0020_x005f_Size", filenamespacemanager).Value;
                             // Sizes are parsed as long, so files above about 2 GB keep their
                             // latest row.
                             listItemSize = long.Parse(listitemSize);
 
-                            string _versionLabel = filenameCount.SelectSingleNode("content/m:properties/d:OData__UIVersion", filenamespacemanager).Value;
+                            string _versionLabel = entry.SelectSingleNode("content/m:properties/d:OData__UIVersion", filenamespacemanager).Value;
                             fileinfo.UIVersion = _versionLabel;
 
 
 
 
                             int UIVersion = int.Parse(fileinfo.UIVersion);
-                            string _guidforLatestVersion = filenameCount.SelectSingleNode("content/m:properties/d:TimeLastModified", filenamespacemanager).Value;
+                            string _guidforLatestVersion = entry.SelectSingleNode("content/m:properties/d:TimeLastModified", filenamespacemanager).Value;
 
                             if (fileversionConditionCount <= 0)
                                 {
@@ -1153,20 +1153,20 @@ namespace ListMetadataCollator
 
                     // Walks every child of the first entry element in file order. Each child is
                     // one field, named by its local name.
-                    XPathNavigator itemversioncountiterator = metaDatanavigator.SelectSingleNode("//entry", SPOnlineClaimsContext.DefaultNamespaces);
+                    XPathNavigator fieldNavigator = metaDatanavigator.SelectSingleNode("//entry", SPOnlineClaimsContext.DefaultNamespaces);
                     // If the entry has no children, the navigator stays on the entry and the loop
                     // processes it once as a field.
-                    itemversioncountiterator.MoveToFirstChild();
+                    fieldNavigator.MoveToFirstChild();
                     string latestVersionContentTypeId = string.Empty;
                     do
                         {
                         try
                             {
-                            string itemValue = itemversioncountiterator.Value;
+                            string itemValue = fieldNavigator.Value;
                             // XmlConvert.DecodeName turns escapes such as _x0020_ back into
                             // characters. Any "_x0020_" left over after that is removed to match
                             // the internal field names in fileInfo.fields.
-                            string fieldName = XmlConvert.DecodeName(itemversioncountiterator.LocalName);
+                            string fieldName = XmlConvert.DecodeName(fieldNavigator.LocalName);
                             string internalFieldName = fieldName.Replace("_x0020_", "");
                             // Only fields listed in fileInfo.fields are written. All others,
                             // including ContentTypeId when it is not listed, are read and then
@@ -1211,7 +1211,7 @@ namespace ListMetadataCollator
                             LogService.ActiveLogWriter.WriteLine(Guid.NewGuid(), TraceCategories.Custom.General, Constants.Custom.Enumeratelatestversion, Constants.Custom.Metadatainfo, ex.Message);
                             }
                         }
-                    while (itemversioncountiterator.MoveToNext());
+                    while (fieldNavigator.MoveToNext());
 
                     // The content type name is looked up by ID, ignoring case, in the list's
                     // content types. With no match, ContentType becomes null and a null value is

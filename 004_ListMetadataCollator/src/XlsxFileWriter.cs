@@ -170,9 +170,9 @@ namespace ListMetadataCollator
                 // by the row number.
                 string[] cellReferences = new string[dataColumnCount];
 
-                for (int columnIndex1 = 0; columnIndex1 < dataColumnCount; columnIndex1++)
+                for (int columnIndex = 0; columnIndex < dataColumnCount; columnIndex++)
                 {
-                    cellReferences[columnIndex1] = _metadataExtractor.GetExcelColumnName(columnIndex1);
+                    cellReferences[columnIndex] = _metadataExtractor.GetExcelColumnName(columnIndex);
                 }
 
                 // write the row start element with the row index attribute.

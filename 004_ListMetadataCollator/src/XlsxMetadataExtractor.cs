@@ -184,14 +184,14 @@ namespace ListMetadataCollator
                         double dbl = 0;
                         long lng = 0;
                         bool blnHeader = true;
-                        // The header goes in row 4, just below the title in row 3. temp remembers
+                        // The header goes in row 4, just below the title in row 3. headerRowIndex remembers
                         // where the header of the current sheet is, for use in the filter range.
                         int rowIndex = 4;
                         int rowCount = 0;
 
                         if (enumerable != null)
                         {
-                            int temp = rowIndex;
+                            int headerRowIndex = rowIndex;
                             foreach (T item in enumerable)
                             {
                                 // When the next row would pass the sheet limit, the current sheet
@@ -233,7 +233,7 @@ namespace ListMetadataCollator
                                     writer.WriteStartElement(new SheetData());
 
                                     rowIndex = 3;
-                                    temp = rowIndex;
+                                    headerRowIndex = rowIndex;
                                     blnHeader = true;
                                 }
 
@@ -289,11 +289,11 @@ namespace ListMetadataCollator
                                     rowCount++;
 
                                     // The filter range is recomputed after every item and spans
-                                    // from the header row at temp in the first column to the row
+                                    // from the header row at headerRowIndex in the first column to the row
                                     // just written in the last column. For example, with columns A
                                     // to C and two items under the header in row 4, it is A4:C6.
                                     // Only the last value computed for a sheet is written.
-                                    autoFilter = new AutoFilter() { Reference = column.First() + temp + ":" + column.Last() + (rowIndex - 1) };
+                                    autoFilter = new AutoFilter() { Reference = column.First() + headerRowIndex + ":" + column.Last() + (rowIndex - 1) };
                                 }
                             }
                         }
