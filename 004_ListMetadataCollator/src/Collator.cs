@@ -379,7 +379,7 @@ namespace ListMetadataCollator
         /// <summary>
         /// Unlike Dispose, this both closes and disposes the writer.
         /// </summary>
-        internal void Closewriter()
+        internal void CloseWriter()
         {
             if (_writer != null)
             {

@@ -67,7 +67,7 @@ namespace ListMetadataCollator
         private VersionSettings versionSettings = new VersionSettings();
 
         private string _foldername { get; set; }
-        private string _serverRelatveurl { get; set; }
+        private string _serverRelativeUrl { get; set; }
         private string _latestVersion { get; set; }
         public string _fileSize { get; set; }
         private string _Urlproperty { get; set; }
@@ -93,12 +93,12 @@ namespace ListMetadataCollator
 
             // Any file type other than XLSX goes through the CSV pipeline.
             if (_settings.MetadataFile.FileType == FileTypeOption.XLSX)
-                IntializeBufferAndActionBlocks();
+                InitializeBufferAndActionBlocks();
             else
-                IntializeBufferAndActionBlocksForCSV();
+                InitializeBufferAndActionBlocksForCSV();
             }
 
-        private void IntializeBufferAndActionBlocks()
+        private void InitializeBufferAndActionBlocks()
             {
 
             // The enumeration buffer is bounded to ProcessorCount items. The action block runs
@@ -132,7 +132,7 @@ namespace ListMetadataCollator
         /// Same pipeline as for XLSX, but rows are written through csvFileWriter and the item ID is
         /// not traced.
         /// </summary>
-        private void IntializeBufferAndActionBlocksForCSV()
+        private void InitializeBufferAndActionBlocksForCSV()
             {
 
             this._ListItemEnumerationBufferBlock = new BufferBlock<EnumerateFileInfo>(new DataflowBlockOptions { BoundedCapacity = Environment.ProcessorCount });
@@ -904,7 +904,7 @@ namespace ListMetadataCollator
                 TimeZoneInfo timeZoneInfo = await _listCache.ParentWeb.TimeZone;
                 if (timeZoneInfo == null)
                     {
-                    string weptimezonedescription = await _listCache.ParentWeb.WebTimeZoneDescription;
+                    string webTimeZoneDescription = await _listCache.ParentWeb.WebTimeZoneDescription;
                     TimeZoneInfo.GetSystemTimeZones();
 
                     }
@@ -1017,7 +1017,7 @@ namespace ListMetadataCollator
 
             if (_csvFileWriter != null)
                 {
-                _csvFileWriter.Closewriter();
+                _csvFileWriter.CloseWriter();
                 }
 
             }
@@ -1310,7 +1310,7 @@ namespace ListMetadataCollator
                                     TimeZoneInfo timeZoneInfo = await _listCache.ParentWeb.TimeZone;
                                     if (timeZoneInfo == null)
                                         {
-                                        string weptimezonedescription = await _listCache.ParentWeb.WebTimeZoneDescription;
+                                        string webTimeZoneDescription = await _listCache.ParentWeb.WebTimeZoneDescription;
                                         TimeZoneInfo.GetSystemTimeZones();
 
                                         }
@@ -1399,18 +1399,18 @@ namespace ListMetadataCollator
                                     // Choice values of kinds 28 and 23 are stored as numbers here.
                                     // A value of 0 or one that cannot be parsed is written out
                                     // raw.
-                                    int checkdchoice = 0;
-                                    int.TryParse(childNode.Attributes[field.InternalName].Value, out checkdchoice);
-                                    if (checkdchoice != 0)
+                                    int checkedChoice = 0;
+                                    int.TryParse(childNode.Attributes[field.InternalName].Value, out checkedChoice);
+                                    if (checkedChoice != 0)
                                         {
                                         try
                                             {
                                             // Choices is indexed by the parsed number. An index
                                             // out of range throws and falls back to the raw value
                                             // in the catch block.
-                                            if (field.Choices.Count > 0 && field.Choices[checkdchoice] != null)
+                                            if (field.Choices.Count > 0 && field.Choices[checkedChoice] != null)
                                                 {
-                                                var choice = field.Choices[checkdchoice];
+                                                var choice = field.Choices[checkedChoice];
                                                 fileMetadata._FieldValue = choice;
                                                 }
                                             }
@@ -1427,13 +1427,13 @@ namespace ListMetadataCollator
                                 else if (field.FieldType == Constants.FieldType.MultiChoice && field.FieldTypeKind == 0)
                                     {
                                     string checkedMultiChoice = string.Empty;
-                                    string availableMultiChocie = childNode.Attributes[field.InternalName].Value;
+                                    string availableMultiChoice = childNode.Attributes[field.InternalName].Value;
                                     // Only values containing ";#" are cut at the first "|"; the
                                     // text before it is written. A value without ";#" is written
                                     // unchanged.
-                                    if (availableMultiChocie.Contains(";#"))
+                                    if (availableMultiChoice.Contains(";#"))
                                         {
-                                        string[] listofMultichoiceValues = availableMultiChocie.Split('|');
+                                        string[] listofMultichoiceValues = availableMultiChoice.Split('|');
 
                                         if (listofMultichoiceValues.Count() > 0)
                                             {
@@ -1442,7 +1442,7 @@ namespace ListMetadataCollator
                                         }
                                     if (string.IsNullOrEmpty(checkedMultiChoice))
                                         {
-                                        checkedMultiChoice = availableMultiChocie;
+                                        checkedMultiChoice = availableMultiChoice;
                                         }
                                     fileMetadata._FieldValue = checkedMultiChoice;
                                     }
@@ -2122,7 +2122,7 @@ namespace ListMetadataCollator
 
             if (_csvFileWriter != null)
                 {
-                _csvFileWriter.Closewriter();
+                _csvFileWriter.CloseWriter();
                 }
             }
 
