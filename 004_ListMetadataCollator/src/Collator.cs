@@ -357,7 +357,7 @@ namespace ListMetadataCollator
         /// <summary>
         /// 1048576 is the Excel worksheet row limit.
         /// </summary>
-        private const long rowsPerIndex = 1048576;
+        private const long rowsPerSheet = 1048576;
 
         /// <summary>
         /// Row numbering starts at 3, the same value as startIndex.

@@ -10,7 +10,7 @@ namespace ListMetadataCollator
     {
         private string _filename = string.Empty;
         internal uint startIndex = 3;
-        private const long rowsPerIndex = 1048576;
+        private const long rowsPerSheet = 1048576;
         internal string _fileName = "";
         internal List<string> _fields;
 

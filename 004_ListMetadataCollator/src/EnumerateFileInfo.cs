@@ -12,7 +12,7 @@ namespace ListMetadataCollator
         public EnumerateFileInfo()
         {
             MetadataFileVersionCollection = new List<FileMetadata>();
-            versionDownloadedCount = new Dictionary<string, string>();
+            downloadedVersions = new Dictionary<string, string>();
         }
 
         #region List and site
@@ -126,7 +126,7 @@ namespace ListMetadataCollator
         /// <summary>
         /// The versions read for the file: UI version string to version label.
         /// </summary>
-        public Dictionary<string, string> versionDownloadedCount { get; private set; }
+        public Dictionary<string, string> downloadedVersions { get; private set; }
 
         /// <summary>
         /// Location rows gathered per version.

@@ -633,7 +633,7 @@ namespace ListMetadataCollator
 
                             // Dictionary.Add throws if the same version history label appears
                             // twice. That version is then skipped.
-                            fileinfo.versionDownloadedCount.Add(_versionHistory, _versionLabel);
+                            fileinfo.downloadedVersions.Add(_versionHistory, _versionLabel);
 
                             await DownloadSingleVersion(fileinfo, fileType, filesizeforallversions);
 
@@ -722,8 +722,8 @@ namespace ListMetadataCollator
                                                         {
                                                         versionlabel = metadataNode.Attributes["OData__UIVersionString"].Value;
                                                         // Only versions collected in EnumerateFiles
-                                                        // (versionDownloadedCount values) get field rows.
-                                                        if (metadatafileversionInfo.versionDownloadedCount.Values.Contains(versionlabel))
+                                                        // (downloadedVersions values) get field rows.
+                                                        if (metadatafileversionInfo.downloadedVersions.Values.Contains(versionlabel))
                                                             {
                                                             index = await WriteMetadataForSingleVersion(metadataNode, result, field, index, metadataCollection);
                                                             }
@@ -762,7 +762,7 @@ namespace ListMetadataCollator
                                     {
                                     versionlabel = metadataNode.Attributes["OData__UIVersionString"].Value;
 
-                                    if (metadatafileversionInfo.versionDownloadedCount.Values.Contains(versionlabel))
+                                    if (metadatafileversionInfo.downloadedVersions.Values.Contains(versionlabel))
                                         {
                                         await WriteModifiedDateInMetadata(metadataNode, metadataCollection);
                                         }
@@ -824,15 +824,15 @@ namespace ListMetadataCollator
                 bool boolValue = false;
                 string stringBoolValue = "";
                 Dictionary<string, Dictionary<string, string>> data = new Dictionary<string, Dictionary<string, string>>();
-                if (metadataCollection != null && fileInfo.versionDownloadedCount != null)
+                if (metadataCollection != null && fileInfo.downloadedVersions != null)
                     {
-                    foreach (KeyValuePair<string, string> navigator in fileInfo.versionDownloadedCount)
+                    foreach (KeyValuePair<string, string> version in fileInfo.downloadedVersions)
                         {
                         try
                             {
                             Dictionary<string, string> fieldwithValue = new Dictionary<string, string>();
-                            var metaDatavalues = from m in metadataCollection.MetadataCollection where m._UIVersionLabel == navigator.Value select m;
-                            var filteredversionFields = from m in fileInfo.MetadataFileVersionCollection where m._UIVersionLabel == navigator.Value select m;
+                            var metaDatavalues = from m in metadataCollection.MetadataCollection where m._UIVersionLabel == version.Value select m;
+                            var filteredversionFields = from m in fileInfo.MetadataFileVersionCollection where m._UIVersionLabel == version.Value select m;
                             foreach (FileMetadata metaDatafilterdValue in filteredversionFields)
                                 {
                                 // Location rows go in first. A later field with the same name
@@ -861,7 +861,7 @@ namespace ListMetadataCollator
                                 }
                             // Two version entries with the same label throw on Add, and that
                             // version is logged and skipped.
-                            data.Add(navigator.Value, fieldwithValue);
+                            data.Add(version.Value, fieldwithValue);
                             }
                         catch (Exception ex)
                             {

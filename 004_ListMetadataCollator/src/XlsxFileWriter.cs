@@ -31,7 +31,7 @@ namespace ListMetadataCollator
         /// The number of rows a single Excel worksheet can hold (2^20). Once _rowIndex passes it,
         /// writing continues on a new sheet.
         /// </summary>
-        private const long rowsPerIndex = 1048576;
+        private const long rowsPerSheet = 1048576;
 
         private uint _rowIndex = 1;
 
@@ -235,7 +235,7 @@ namespace ListMetadataCollator
                         {
                             // The limit is checked before each row, so a batch that reaches it
                             // continues on the next sheet.
-                            if (_rowIndex > rowsPerIndex)
+                            if (_rowIndex > rowsPerSheet)
                             {
                                 WriteIntoAnotherSheet();
                             }
@@ -320,7 +320,7 @@ namespace ListMetadataCollator
         /// </summary>
         public void WriteIntoAnotherSheet()
         {
-            if (_rowIndex > rowsPerIndex)
+            if (_rowIndex > rowsPerSheet)
             {
                 _sheetIndex++;
 

@@ -22,7 +22,7 @@ namespace ListMetadataCollator
         /// This is the maximum row count of a worksheet. A row number above this value starts a new
         /// sheet, so the last row written on a sheet is 1048576.
         /// </summary>
-        internal const long rowsPerIndex = 1048576;
+        internal const long rowsPerSheet = 1048576;
         /// <summary>
         /// Holds one open writer per list, keyed by list id. WriteRowsInSheet(fields, data, ListId)
         /// looks up its writer here, so a list must be registered before its rows are written.
@@ -46,7 +46,7 @@ namespace ListMetadataCollator
         /// </summary>
         internal uint startIndex = 3;
         internal string _fileName = "";
-        public object test = new object();                              //Use SyncObject in Order to confirm the same number of sheets will be created across all threads.
+        public object sheetSyncObject = new object();                              //Use SyncObject in Order to confirm the same number of sheets will be created across all threads.
 
         /// <summary>
         /// Serializes row writing so that rows from different threads are never interleaved inside
@@ -198,7 +198,7 @@ namespace ListMetadataCollator
                                 // is finished (SheetData, then its filter) and the writer moves to
                                 // a new sheet. On the new sheet the header is written again at row
                                 // 3.
-                                if (rowIndex > rowsPerIndex)
+                                if (rowIndex > rowsPerSheet)
                                 {
                                     writer.WriteEndElement(); // Sheet Data
 
@@ -522,17 +522,17 @@ namespace ListMetadataCollator
 
         /// <summary>
         /// Starts a new overflow sheet once rowIndex has passed the sheet row limit. Otherwise it
-        /// does nothing. The lock on test makes the close of the old sheet, the increment of
+        /// does nothing. The lock on sheetSyncObject makes the close of the old sheet, the increment of
         /// sheetId and the creation of the new sheet one step, so two threads cannot both add a
         /// sheet for the same overflow.
         /// </summary>
         public void WriteIntoAnotherSheet(string worksheetName, List<string> fields, ref uint rowIndex, ref OpenXmlWriter _writer)
         {
-            lock (test)
+            lock (sheetSyncObject)
             {
                 // With the limit of 1048576, the switch happens when rowIndex reaches 1048577,
                 // which means row 1048576 has already been written on the old sheet.
-                if (rowIndex > rowsPerIndex)
+                if (rowIndex > rowsPerSheet)
                 {
                     // SheetData must be ended before the writer is closed. Otherwise the old part
                     // is left with an unterminated element.
