@@ -22,18 +22,18 @@ namespace ListMetadataCollator
         {
             public const string AddPrincipal = "AddPrincipal";
             public const string AssociateMetadataForversionValue = "AssociateMetadataForversionValue";
-            public const string CreateFolderItemWithStatusUpdat = "CreateFolderItemWithStatusUpdate";
+            public const string CreateFolderItemWithStatusUpdate = "CreateFolderItemWithStatusUpdate";
             public const string DownloadFile = "DownloadFile";
             public const string EnumerateFilesAndMetadata = "EnumerateFilesAndMetadata";
             public const string EnumerateFolders = "EnumerateFolders";
             public const string EnumerateFoldersAndFiles = "EnumerateFoldersAndFiles";
             public const string Enumeratelatestversion = "EnumerateLatestVersion";
             public const string FieldInfo = "FieldInfo";
-            public const string fieldinfo = "Field {0}: {1}";
+            public const string FieldError = "Field {0}: {1}";
             public const string FileVersion = "FileVersion";
             public const string Getversioncollection = "GetVersionCollection of {0}, field {1}: {2}";
             public const string Getversions = "GetVersions";
-            public const string IsFolder = "Queued item {0}";
+            public const string QueuedItem = "Queued item {0}";
             public const string LoadUsersAndGroupAsync = "LoadUsersAndGroupAsync";
             public const string Metadatainfo = "Metadata";
             public const string ModifiedValue = "ModifiedValue";
@@ -122,7 +122,7 @@ namespace ListMetadataCollator
             /// <summary>
             /// The job's action name, as the runner reports the export ("Metadata Export").
             /// </summary>
-            public const string MappingVirtualDiskUpdate = "Metadata Export";
+            public const string ActionName = "Metadata Export";
 
             /// <summary>
             /// Items done of the list's items.

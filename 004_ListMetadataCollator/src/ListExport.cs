@@ -743,7 +743,7 @@ namespace ListMetadataCollator
                                         }
                                     catch (Exception ex)
                                         {
-                                        LogService.ActiveLogWriter.WriteLine(Guid.Empty, Constants.Custom.WriteMetadataForLatestVersions, Constants.Custom.Getversions, Constants.Custom.fieldinfo, field.DisplayName, ex.Message);
+                                        LogService.ActiveLogWriter.WriteLine(Guid.Empty, Constants.Custom.WriteMetadataForLatestVersions, Constants.Custom.Getversions, Constants.Custom.FieldError, field.DisplayName, ex.Message);
                                         }
 
                                     }
@@ -1238,7 +1238,7 @@ namespace ListMetadataCollator
                             ++ItemCount;
                             _runnerUpdate.Update(new SignalR
                               {
-                              ActionName = Constants.Update.MappingVirtualDiskUpdate,
+                              ActionName = Constants.Update.ActionName,
                               TaskName = _taskName,
                               ProcessedItems = string.Format(Constants.Update.EnumeratedItemsStatusFromLibrary, ItemCount.ToString("N0"), _listCache.ItemCount.ToString("N0"))
                               });
@@ -1635,7 +1635,7 @@ namespace ListMetadataCollator
                 }
             catch (Exception ex)
                 {
-                LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.CreateFolderItemWithStatusUpdat, ex.Message);
+                LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.CreateFolderItemWithStatusUpdate, ex.Message);
                 }
             }
 
@@ -1900,7 +1900,7 @@ namespace ListMetadataCollator
                             folderinfo.csvFileWriter = listInfo.csvFileWriter;
 
                             folderinfo.IsFolder = true;
-                            LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.RetrieveFileWithVersions, Constants.Custom.IsFolder, _itemid);
+                            LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.RetrieveFileWithVersions, Constants.Custom.QueuedItem, _itemid);
                             // SendAsync waits while the bounded buffer (ProcessorCount slots) is
                             // full. This holds back paging until the export workers catch up.
                             await _ListItemEnumerationBufferBlock.SendAsync(folderinfo).ConfigureAwait(false);
@@ -1925,7 +1925,7 @@ namespace ListMetadataCollator
                             fileinfo.csvFileWriter = listInfo.csvFileWriter;
 
                             fileinfo.IsFolder = false;
-                            LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.RetrieveFileWithVersions, Constants.Custom.IsFolder, _itemid);
+                            LogService.ActiveLogWriter.WriteLine(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.RetrieveFileWithVersions, Constants.Custom.QueuedItem, _itemid);
                             await _ListItemEnumerationBufferBlock.SendAsync(fileinfo).ConfigureAwait(false);
                             }
                         }
