@@ -46,7 +46,7 @@ namespace ListMetadataCollator
             "FolderChildCount", "ItemChildCount"
         };
 
-        internal ObservableCollection<SPConnectionModel> _listItems = new ObservableCollection<SPConnectionModel>();
+        internal ObservableCollection<SPConnectionModel> _listColumns = new ObservableCollection<SPConnectionModel>();
         internal ConcurrentDictionary<Guid, SPListCache> _allListsCache;
         internal SPListCache _listCache;
 
@@ -69,7 +69,7 @@ namespace ListMetadataCollator
                     _runnerUpdate = runnerUpdate;
                     _taskName = taskName;
                     // This must run before the settings are built, because it fills _listCache,
-                    // _allListsCache and _listItems, which everything below reads.
+                    // _allListsCache and _listColumns, which everything below reads.
                     await ExportColumnsAsync(context, listURL);
                     var settings = new ListMetadataCollatorSettings();
                     // The caller's token source replaces the field here, so ListExport and its
@@ -85,9 +85,9 @@ namespace ListMetadataCollator
                     settings.listdetails.listname = _listCache.Title;
                     // Column names and column types come from the same filtered sequence, so index
                     // i of one list matches index i of the other.
-                    settings.MetadataFile.SelectedColumns = _listItems.Where(i => i.IsSelected == true)
+                    settings.MetadataFile.SelectedColumns = _listColumns.Where(i => i.IsSelected == true)
                         .Select(j => j.FieldDisplayName).ToList();
-                    settings.MetadataFile.SelectedColumnTypes = _listItems.Where(i => i.IsSelected == true)
+                    settings.MetadataFile.SelectedColumnTypes = _listColumns.Where(i => i.IsSelected == true)
                         .Select(j => j.ColumnType).ToList();
                     settings.ExportFile.OpenExcel = true;
                     settings.ExportFile.MetadatafilePath = targetLocation;
@@ -138,13 +138,13 @@ namespace ListMetadataCollator
                     // ServerRelativeUrl is awaited, so it can only be read after MountAsync has
                     // completed in ExportColumnsAsync.
                     info.ListServerRelativeUrl = await _listCache.ServerRelativeUrl;
-                    info.fields = _listItems.Where(i => i.IsSelected == true).Select(j => j.FieldInternalName).ToList();
-                    info.DisplayFields = _listItems.Where(i => i.IsSelected == true).Select(j => j.FieldDisplayName).ToList();
+                    info.fields = _listColumns.Where(i => i.IsSelected == true).Select(j => j.FieldInternalName).ToList();
+                    info.DisplayFields = _listColumns.Where(i => i.IsSelected == true).Select(j => j.FieldDisplayName).ToList();
                     info.ListItemIds = itemIds;
                     info.IsSearch = isSearch;
                     // FileDirRef is prepended to both the display list and the internal-name list
                     // in the same step, so they stay aligned and the folder path is always the
-                    // first column. It is added even though it never appears in _listItems.
+                    // first column. It is added even though it never appears in _listColumns.
                     info.DisplayFields = new List<string> {"FileDirRef"}.Concat(info.DisplayFields).ToList();
                     info.fields = new List<string> {"FileDirRef"}.Concat(info.fields).ToList();
                     LogService.ActiveLogWriter.WriteLine(Guid.Empty, LoggingConstants.GeneralMessage,
@@ -196,7 +196,7 @@ namespace ListMetadataCollator
         }
 
         /// <summary>
-        /// Reads the list schema and refills _listItems with every visible field, plus the listed
+        /// Reads the list schema and refills _listColumns with every visible field, plus the listed
         /// system fields. Each field is pre-selected and has its mapped column type. Errors are
         /// logged and rethrown, so the export stops on their cause.
         /// </summary>
@@ -204,7 +204,7 @@ namespace ListMetadataCollator
         {
             try
             {
-                _listItems.Clear();
+                _listColumns.Clear();
                 Uri myUri = new Uri(listUrl);
                 // Only the path part of the URL is passed as the List parameter of the ExportList
                 // command.
@@ -287,7 +287,7 @@ namespace ListMetadataCollator
                                         break;
                                 }
 
-                                _listItems.Add(new SPConnectionModel
+                                _listColumns.Add(new SPConnectionModel
                                 {
                                     FieldInternalName = item.InternalName,
                                     ColumnType = fieldType,
