@@ -1344,8 +1344,8 @@ namespace ListMetadataCollator
                                             int.TryParse(_value[0].Trim(new char[] { '#' }), out UserId);
                                             if (UserId != 0)
                                                 {
-                                                KeyValuePair<string, int> user1 = (from m in userinfo where m.Value == UserId select m).FirstOrDefault();
-                                                fileMetadata._FieldValue = user1.Key;
+                                                KeyValuePair<string, int> user = (from m in userinfo where m.Value == UserId select m).FirstOrDefault();
+                                                fileMetadata._FieldValue = user.Key;
                                                 }
                                             }
                                         else
@@ -1361,7 +1361,7 @@ namespace ListMetadataCollator
                                     {
                                     try
                                         {
-                                        string id = string.Empty;
+                                        string userNames = string.Empty;
                                         IEnumerable<string> userIds = GetUserIdFromCollection(SplitRawValue(childNode.Attributes[field.InternalName].Value));
                                         if (userIds != null && userinfo != null && userinfo.Count > 0)
                                             {
@@ -1374,7 +1374,7 @@ namespace ListMetadataCollator
                                                     if (UserId != 0)
                                                         {
                                                         KeyValuePair<string, int> user = (from m in userinfo where m.Value == UserId select m).FirstOrDefault();
-                                                        id = id + user.Key + ";";
+                                                        userNames = userNames + user.Key + ";";
                                                         }
                                                     }
                                                 catch (Exception ex)
@@ -1382,8 +1382,8 @@ namespace ListMetadataCollator
                                                     LogService.ActiveLogWriter.WriteError(Guid.Empty, TraceCategories.Custom.General, Constants.Custom.WriteMetadataForMultipleVersion, Constants.Custom.UserMultiDetails, ex.Message);
                                                     }
                                                 }
-                                            id = id.TrimEnd(new char[] { ';' });
-                                            fileMetadata._FieldValue = id;
+                                            userNames = userNames.TrimEnd(new char[] { ';' });
+                                            fileMetadata._FieldValue = userNames;
                                             }
                                         else
                                             fileMetadata._FieldValue = childNode.Attributes[field.InternalName].Value;
