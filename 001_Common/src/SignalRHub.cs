@@ -8,19 +8,19 @@ namespace Common {
         /// process.
         /// </summary>
         private static Lazy<string> _userSidInitializer = new Lazy<string>(() => {
-            var userSid = System.String.Empty;
+            var userSid = string.Empty;
             try {
-                System.Security.Principal.WindowsIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                WindowsIdentity identity = WindowsIdentity.GetCurrent();
                 if (identity != null) {
                     userSid = identity.User.Value;
                 }
             }
             catch (Exception) {
-                userSid = System.String.Empty;
+                userSid = string.Empty;
             }
 
             // If the SID can't be read, "all" is used so that a value is still returned.
-            if (System.String.IsNullOrWhiteSpace(userSid)) {
+            if (string.IsNullOrWhiteSpace(userSid)) {
                 return "all";
             }
 
