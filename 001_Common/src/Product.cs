@@ -220,7 +220,6 @@ namespace Common
                     Directory.CreateDirectory(HistoriesFolderPath);
                 }
 
-                var LogFolderPath = Product.LogFolderPath;
                 if (!Directory.Exists(LogFolderPath))
                 {
                     Directory.CreateDirectory(LogFolderPath);

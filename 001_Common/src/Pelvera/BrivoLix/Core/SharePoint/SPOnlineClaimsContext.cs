@@ -484,7 +484,6 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
         }
 
         private static bool HasValidContentType(HttpContent content) {
-            bool result = false;
             try {
                 if(content != null) {
                     // A response with no Content-Type header makes ContentType null; the
@@ -494,7 +493,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             } catch(Exception ex) {
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, "SPOnlineClaimsContext", "HasValidContentType", "Error in validating mime type : {0}", ex.Message);
             }
-            return result;
+            return false;
         }
 
         private static bool TryGetParentUrl(string url, out string parentUrl) {
@@ -916,7 +915,6 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                     if(response.IsSuccessStatusCode && HasValidContentType(response.Content) == true) {
                         using(Stream stream = await response.Content.ReadAsStreamAsync()) {
                             spWeb = new SPWebCache(this, new Uri(webUrl), new XPathDocument(stream));
-                            string serverRelativeUrl = spWeb.ServerRelativeUrl;
                         }
                     }
                     break;

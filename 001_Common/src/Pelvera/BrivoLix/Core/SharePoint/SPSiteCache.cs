@@ -150,8 +150,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
         /// </summary>
         public bool IsQuotaExceeded(double totalSizeInBytes, out double spaceneeded)
         {
-            double space = default(double);
-            spaceneeded = space;
+            spaceneeded = default(double);
             try
             {
                 if (StoragePercentageUsed != 0)
@@ -163,8 +162,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
                     {
                         // With the same numbers spaceneeded is 1100 - 1000, the overflow amount of
                         // 100.
-                        space = Storage + totalSizeInBytes - allowedStorage;
-                        spaceneeded = space;
+                        spaceneeded = Storage + totalSizeInBytes - allowedStorage;
                         return true;
                     }
                     return false;
