@@ -648,7 +648,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                         // A page that fails to load is skipped by advancing the start row one page
                         // size. pageRowCount keeps its earlier value, so a failure on the first
                         // page, where it is still -1, ends the loop.
-                        recordIndex = recordIndex += recordPerPage;
+                        recordIndex += recordPerPage;
                         LogService.ActiveLogWriter.WriteError(Guid.Empty, "SPContext", "EnumerateOneDriveUsers", "Error in enumerating personal site node '{0}' : '{1}' : {2}", Web.Url, query, ex.Message);
                     }
                 } while(pageRowCount > 0 && recordIndex < totalRowCount);
@@ -694,7 +694,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                             }
                         }
                     } catch(Exception ex) {
-                        recordIndex = recordIndex += recordPerPage;
+                        recordIndex += recordPerPage;
                         LogService.ActiveLogWriter.WriteError(Guid.Empty, "SPContext", "EnumerateOneDriveUsers", "Error in enumerating personal site node '{0}' : '{1}' : {2}", Web.Url, query, ex.Message);
                     }
                 } while(pageRowCount > 0 && recordIndex < totalRowCount);
