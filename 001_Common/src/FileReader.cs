@@ -465,7 +465,7 @@ namespace Common
                     _metadataFile = value;
                 }
             }
-            public static string MetaddataSheetName
+            public static string MetadataSheetName
             {
                 get
                 {

@@ -57,7 +57,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
         }
 
         /// <summary>
-        /// Registers the XML prefixes used by the XPath queries. IntializeNamespaces rebuilds the
+        /// Registers the XML prefixes used by the XPath queries. InitializeNamespaces rebuilds the
         /// same table on every CreateContextAsync call, replacing this instance.
         /// </summary>
         static SPOnlineClaimsContext() {
@@ -244,7 +244,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             return CreateContextAsync(url, null, showLoginDialog);
         }
 
-        public static void IntializeNamespaces() {
+        public static void InitializeNamespaces() {
             DefaultNamespaces = new XmlNamespaceManager(new NameTable());
             DefaultNamespaces.AddNamespace("sp", "http://schemas.microsoft.com/sharepoint/soap/");
             DefaultNamespaces.AddNamespace("z", "http://schemas.microsoft.com/sharepoint/soap/");
@@ -283,7 +283,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             // TLS 1.0, 1.1 and 1.2 are enabled for the whole process, since ServicePointManager
             // settings are global.
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            IntializeNamespaces();
+            InitializeNamespaces();
 
             string siteUrl = UnescapeDataString(url);
             string authority = GetLeftPart(siteUrl);
@@ -546,7 +546,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             return null;
         }
 
-        public async Task<bool> EnsureAvailablityAsync(string relativeUrl) {
+        public async Task<bool> EnsureAvailabilityAsync(string relativeUrl) {
             try {
                 using(HttpResponseMessage response = await GetAsync(relativeUrl)) {
                     // Any HTTP response counts as reached; only a success status returns true.
@@ -1341,7 +1341,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
         }
 
         public sealed class PersonalSiteInformation {
-            public const string UNINITIAZED_STATE = "0";
+            public const string UNINITIALIZED_STATE = "0";
             public const string ENQUEUED_STATE = "1";
             public const string CREATED_STATE = "2";
             public const string DELETED_STATE = "3";

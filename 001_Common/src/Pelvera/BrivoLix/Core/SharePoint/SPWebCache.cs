@@ -279,7 +279,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
                     document
                         .CreateNavigator()
                         .SelectSingleNode(DefaultEntry, SPOnlineClaimsContext.DefaultNamespaces)
-                        .SelectSingleNode(Descritpion, SPOnlineClaimsContext.DefaultNamespaces)
+                        .SelectSingleNode(Description, SPOnlineClaimsContext.DefaultNamespaces)
                         .GetNodeValueOrEmpty();
             }
             catch (Exception exception)
@@ -416,8 +416,8 @@ namespace Pelvera.BrivoLix.Core.SharePoint
                     .EnsureAvailability(SpXPath.Id)
                     .GetNodeValueOrEmpty();
 
-                Hidden = role.SelectSingleNode(RoleDefinationHidden, SPOnlineClaimsContext.DefaultNamespaces)
-                    .EnsureAvailability(RoleDefinationHidden)
+                Hidden = role.SelectSingleNode(RoleDefinitionHidden, SPOnlineClaimsContext.DefaultNamespaces)
+                    .EnsureAvailability(RoleDefinitionHidden)
                     .ValueAsBoolean;
 
                 Order = role.SelectSingleNode(RoleDefinitionOrder, SPOnlineClaimsContext.DefaultNamespaces)
@@ -436,10 +436,10 @@ namespace Pelvera.BrivoLix.Core.SharePoint
 
                 // Unlike the other fields these nodes are not checked, so a missing mask node
                 // throws NullReferenceException.
-                long mask1 = role.SelectSingleNode(RoleDefinationPermissionMask1, SPOnlineClaimsContext.DefaultNamespaces)
+                long mask1 = role.SelectSingleNode(RoleDefinitionPermissionMask1, SPOnlineClaimsContext.DefaultNamespaces)
                     .ValueAsLong;
 
-                long mask2 = role.SelectSingleNode(RoleDefinationPermissionMask2, SPOnlineClaimsContext.DefaultNamespaces)
+                long mask2 = role.SelectSingleNode(RoleDefinitionPermissionMask2, SPOnlineClaimsContext.DefaultNamespaces)
                     .ValueAsLong;
 
                 // The high and low 32-bit halves are combined into one 64-bit mask; for example
@@ -454,7 +454,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
                         break;
 
                     case RoleTypeContributor:
-                        Title = SPContributer;
+                        Title = SPContributor;
                         Description = RoleTypeContributorDescription;
                         break;
 
@@ -489,7 +489,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
 
                         Description =
                             role
-                                .SelectSingleNode(Descritpion,
+                                .SelectSingleNode(ConstantsResources.Description,
                                     SPOnlineClaimsContext.DefaultNamespaces)
                                 .GetNodeValueOrEmpty();
                         break;

@@ -13,13 +13,13 @@ namespace Pelvera.BrivoLix.Core.Utilities
         public const string DefaultEntry = "//entry/content/m:properties";
         public const string Name = "d:Name";
         public const string Title = "d:Title";
-        public const string Descritpion = "d:Description";
+        public const string Description = "d:Description";
 
-        public const string RoleDefinationHidden = "d:Hidden";
+        public const string RoleDefinitionHidden = "d:Hidden";
         public const string RoleDefinitionOrder = "d:Order";
         public const string RoleDefinitionType = "d:RoleTypeKind";
-        public const string RoleDefinationPermissionMask1 = "d:BasePermissions/d:High";
-        public const string RoleDefinationPermissionMask2 = "d:BasePermissions/d:Low";
+        public const string RoleDefinitionPermissionMask1 = "d:BasePermissions/d:High";
+        public const string RoleDefinitionPermissionMask2 = "d:BasePermissions/d:Low";
 
         // Role type kinds as SharePoint numbers them.
         public const string RoleTypeReader = "2";
@@ -30,7 +30,7 @@ namespace Pelvera.BrivoLix.Core.Utilities
         public const string RoleTypeRestrictedReader = "7";
 
         public const string SPReader = "Read";
-        public const string SPContributer = "Contribute";
+        public const string SPContributor = "Contribute";
         public const string SPWebDesigner = "Design";
         public const string SPSiteAdmin = "Full Control";
         public const string SPQuickEditor = "Edit";
