@@ -85,7 +85,7 @@ namespace Common
                         bool split = false;
                         char previousCharacter = '\0';
                         List<String> entityValue = new List<string>();
-                        String entityValues1 = String.Empty;
+                        String currentValue = String.Empty;
 
                         int lineLength = entity.Length;
                         int j = 0;
@@ -112,10 +112,10 @@ namespace Common
                                     {
                                         if (insideQuote) //Inside "" of a string and previous character is adding " to the string.
                                         {
-                                            if (String.IsNullOrEmpty(entityValues1))
-                                                entityValues1 = c.ToString();
+                                            if (String.IsNullOrEmpty(currentValue))
+                                                currentValue = c.ToString();
                                             else
-                                                entityValues1 += c.ToString();
+                                                currentValue += c.ToString();
                                         }
                                     }
                                 }
@@ -125,10 +125,10 @@ namespace Common
                             {
                                 if (insideQuote)
                                 {
-                                    if (String.IsNullOrEmpty(entityValues1))
-                                        entityValues1 = c.ToString();
+                                    if (String.IsNullOrEmpty(currentValue))
+                                        currentValue = c.ToString();
                                     else
-                                        entityValues1 += c.ToString();
+                                        currentValue += c.ToString();
                                 }
                                 else
                                 {
@@ -136,21 +136,21 @@ namespace Common
                                 }
 
                             }
-                            else if (String.IsNullOrEmpty(entityValues1))
+                            else if (String.IsNullOrEmpty(currentValue))
                             {
-                                entityValues1 = c.ToString();
+                                currentValue = c.ToString();
                             }
                             else
                             {
-                                entityValues1 += c.ToString();
+                                currentValue += c.ToString();
                             }
 
                             // A final comma also adds the trailing empty field after it.
                             if (split || j == lineLength)
                             {
-                                entityValue.Add(entityValues1);
-                                entityValues1 = String.Empty;
-                                if (split && j == lineLength) entityValue.Add(entityValues1);
+                                entityValue.Add(currentValue);
+                                currentValue = String.Empty;
+                                if (split && j == lineLength) entityValue.Add(currentValue);
                                 split = false;
                             }
 
@@ -275,11 +275,11 @@ namespace Common
                     if (m_ExtractedMetadataTable != null && hasError == false)
                     {
 
-                        foreach (DataColumn columnName in m_ExtractedMetadataTable.Columns)
+                        foreach (DataColumn column in m_ExtractedMetadataTable.Columns)
                         {
                             // Header names are HTML decoded, so an entity in a header turns into
                             // the plain character.
-                            columnName.ColumnName = HttpUtility.HtmlDecode(columnName.ColumnName);
+                            column.ColumnName = HttpUtility.HtmlDecode(column.ColumnName);
                         }
                     }
                 }
@@ -304,7 +304,7 @@ namespace Common
                 var reason = "";
                 bool hasError = false;
                 string metadataFile = _metadataFile;
-                string metadataSheetNme = _metadataSheetName;
+                string metadataSheetName = _metadataSheetName;
 
                 if (File.Exists(metadataFile) == false)
                 {
@@ -320,12 +320,12 @@ namespace Common
                     if (startIndex == 1)
                     {
                         m_ExtractedMetadataTable.Columns.Clear();
-                        m_ExtractedMetadataTable = OpenXmlManager.GetExtractedMetadataTable(metadataFile, metadataSheetNme, 1, 1, ref reason);
+                        m_ExtractedMetadataTable = OpenXmlManager.GetExtractedMetadataTable(metadataFile, metadataSheetName, 1, 1, ref reason);
                     }
 
                     // The returned table replaces the shared one, so the page read in the
                     // startIndex 1 branch is superseded.
-                    m_ExtractedMetadataTable = OpenXmlManager.GetExtractedMetadataTable(metadataFile, metadataSheetNme, startIndex + 1, count, ref reason);
+                    m_ExtractedMetadataTable = OpenXmlManager.GetExtractedMetadataTable(metadataFile, metadataSheetName, startIndex + 1, count, ref reason);
                 }
                 else if (m_ExtractedMetadataTable != null)
                 {
@@ -339,8 +339,8 @@ namespace Common
                     }
                     // Line 0 is the header, so data row n is file line n plus one; for startIndex
                     // 0 and count 50 lines 1 to 50 are read.
-                    var indecies = Enumerable.Range(startIndex + 1, count);
-                    foreach (string line in GetFileLines(metadataFile, indecies))
+                    var indices = Enumerable.Range(startIndex + 1, count);
+                    foreach (string line in GetFileLines(metadataFile, indices))
                     {
                         try
                         {
