@@ -94,7 +94,7 @@ namespace Common
         /// </summary>
         public static T DeserializeSecured(string absoluteFilePath)
         {
-            var product = default(T);
+            var result = default(T);
 
             try
             {
@@ -121,7 +121,7 @@ namespace Common
                         using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(serializedText)))
                         {
                             XmlSerializer x = new XmlSerializer(typeof(T));
-                            product = (T)x.Deserialize(stream);
+                            result = (T)x.Deserialize(stream);
                             stream.Close();
                         }
                     }
@@ -132,7 +132,7 @@ namespace Common
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, nameof(XmlSerializationManager<T>), nameof(DeserializeSecured), absoluteFilePath, e.Message);
             }
 
-            return product;
+            return result;
         }
     }
 }

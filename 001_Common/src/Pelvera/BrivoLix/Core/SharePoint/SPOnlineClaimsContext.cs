@@ -332,21 +332,21 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             return context;
         }
 
-        private void GetSharePointVersion(string Version, SPOnlineClaimsContext context)
+        private void GetSharePointVersion(string version, SPOnlineClaimsContext context)
         {
-            if (Version.StartsWith("16"))
+            if (version.StartsWith("16"))
             {
                 context._versionFamily = SPVersionFamily.SharePoint2016;
             }
-            else if (Version.StartsWith("15"))
+            else if (version.StartsWith("15"))
             {
                 context._versionFamily = SPVersionFamily.SharePoint2013;
             }
-            else if (Version.StartsWith("12"))
+            else if (version.StartsWith("12"))
             {
                 context._versionFamily = SPVersionFamily.SharePoint2007;
             }
-            else if (Version.StartsWith("14"))
+            else if (version.StartsWith("14"))
             {
                 context._versionFamily = SPVersionFamily.SharePoint2010;
             }
@@ -706,10 +706,10 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
 		public async Task<List<SPPrincipalCache>> GetSiteUsersAsync() {
 			// Builds and mounts a separate cache on each call. When mounting fails, the list holds
 			// whatever was loaded before the failure.
-			SPUserInformationCache spUserInfoCaches = new SPUserInformationCache(this);
-			await spUserInfoCaches.MountAsync();
+			SPUserInformationCache userInformationCache = new SPUserInformationCache(this);
+			await userInformationCache.MountAsync();
 
-			return spUserInfoCaches._allPrincipalsCache.Values.ToList();
+			return userInformationCache._allPrincipalsCache.Values.ToList();
 		}
 
 		public SPUserQueryResult QueryUserID(string value) {
@@ -1496,12 +1496,12 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
             }
 
 			public SPPrincipalCache GetPrincipalCacheById(int id) {
-				SPPrincipalCache userExists = null;
+				SPPrincipalCache principal = null;
 				// IDs of zero or below are never looked up and give null.
 				if (id > 0) {
-					this._allPrincipalsCache.TryGetValue(id, out userExists);
+					this._allPrincipalsCache.TryGetValue(id, out principal);
 				}
-				return userExists;
+				return principal;
 			}
 
 
@@ -1511,8 +1511,8 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
 
                 // Besides exact matches, a login name ending in "\" followed by the value also
                 // matches, so "contoso\jdoe" matches "jdoe".
-                IEnumerable<SPPrincipalCache> name = this._allPrincipalsCache.Values.Where<SPPrincipalCache>((SPPrincipalCache principal) => principal.LoginName.EndsWith("\\" + value, StringComparison.InvariantCultureIgnoreCase) || principal.LoginName.Equals(value, StringComparison.InvariantCultureIgnoreCase) || principal.TrimmedLoginName.Equals(value, StringComparison.InvariantCultureIgnoreCase) || principal.Name.Equals(value, StringComparison.InvariantCultureIgnoreCase) || principal.Email.Equals(value, StringComparison.InvariantCultureIgnoreCase) || principal.Title.Equals(value, StringComparison.InvariantCultureIgnoreCase));
-                return this.GetResult(name);
+                IEnumerable<SPPrincipalCache> principals = this._allPrincipalsCache.Values.Where<SPPrincipalCache>((SPPrincipalCache principal) => principal.LoginName.EndsWith("\\" + value, StringComparison.InvariantCultureIgnoreCase) || principal.LoginName.Equals(value, StringComparison.InvariantCultureIgnoreCase) || principal.TrimmedLoginName.Equals(value, StringComparison.InvariantCultureIgnoreCase) || principal.Name.Equals(value, StringComparison.InvariantCultureIgnoreCase) || principal.Email.Equals(value, StringComparison.InvariantCultureIgnoreCase) || principal.Title.Equals(value, StringComparison.InvariantCultureIgnoreCase));
+                return this.GetResult(principals);
             }
 
             private SPUserQueryResult GetResult(IEnumerable<SPPrincipalCache> principals) {
@@ -1571,20 +1571,20 @@ namespace Pelvera.BrivoLix.Core.SharePoint {
                             User ensuredUser = clientContext.Web.EnsureUser(value);
                             clientContext.Load(ensuredUser);
                             clientContext.ExecuteQuery();
-                            SPPrincipalCache userInformationCache = new SPPrincipalCache(ensuredUser);
+                            SPPrincipalCache principal = new SPPrincipalCache(ensuredUser);
                             // The server can return a principal whose ID is already cached. The
                             // existing entry is kept, but the result below still describes the
                             // newly resolved user.
-                            if(!_allPrincipalsCache.TryAdd(userInformationCache.ID, userInformationCache)) {
-                                LogService.ActiveLogWriter.WriteWarning(Guid.Empty, "SPContext", "ResolvePrincipal", "Resolved principal '{0}' : '{1}' but unable to cache the principal as it exists already", userInformationCache.LoginName, userInformationCache.ID.ToString());
+                            if(!_allPrincipalsCache.TryAdd(principal.ID, principal)) {
+                                LogService.ActiveLogWriter.WriteWarning(Guid.Empty, "SPContext", "ResolvePrincipal", "Resolved principal '{0}' : '{1}' but unable to cache the principal as it exists already", principal.LoginName, principal.ID.ToString());
                             }
                             return new SPUserQueryResult() {
                                 Status = SPUserQueryResultStatus.Found,
-                                Name = userInformationCache.Name,
-                                UserName = userInformationCache.LoginName,
-                                UserId = userInformationCache.ID,
-                                Email = userInformationCache.Email,
-                                PrincipalType = userInformationCache.Type
+                                Name = principal.Name,
+                                UserName = principal.LoginName,
+                                UserId = principal.ID,
+                                Email = principal.Email,
+                                PrincipalType = principal.Type
                             };
                         }
                     }
