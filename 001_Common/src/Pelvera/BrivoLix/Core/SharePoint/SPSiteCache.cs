@@ -60,7 +60,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
 
             ServerRelativeUrl =
                 element
-                    .SelectSingleNode(SpXPath.Services, SPOnlineClaimsContext.DefaultNamespaces)
+                    .SelectSingleNode(SpXPath.ServerRelativeUrl, SPOnlineClaimsContext.DefaultNamespaces)
                     .EnsureAvailability(Reserved.AvailabilityException)
                     .GetNodeValueOrEmpty();
         }

@@ -224,7 +224,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
                     .GetNodeValueOrEmpty();
 
             ServerRelativeUrl =
-                rootElement.SelectSingleNode(SpXPath.Services, SPOnlineClaimsContext.DefaultNamespaces)
+                rootElement.SelectSingleNode(SpXPath.ServerRelativeUrl, SPOnlineClaimsContext.DefaultNamespaces)
                     .EnsureAvailability(Reserved.AvailabilityException)
                     .GetNodeValueOrEmpty();
 

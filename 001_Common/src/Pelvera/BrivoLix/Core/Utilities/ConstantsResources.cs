@@ -63,7 +63,7 @@ namespace Pelvera.BrivoLix.Core.Utilities
             public const string Id = "d:Id";
             public const string Title = "d:Title";
             public const string ApplicationUrl = "d:Url";
-            public const string Services = "d:ServerRelativeUrl";
+            public const string ServerRelativeUrl = "d:ServerRelativeUrl";
             public const string UIVersionString = "d:UIVersion";
             public const string WebTemplate = "d:WebTemplate";
             public const string WebLanguage = "d:Language";
