@@ -30,7 +30,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
             _webTemplatesInfoInitializer;
 
         private readonly Pelvera.SharePoint.Core.Utilities.AsyncLazy<List<ListTemplateInfo>>
-            _ListTemplatesInfoInitializer;
+            _listTemplatesInfoInitializer;
 
         private readonly Pelvera.SharePoint.Core.Utilities.AsyncLazy<int>
             _localeIdInitializer;
@@ -68,7 +68,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
                 new Pelvera.SharePoint.Core.Utilities.AsyncLazy<List<WebTemplateInfo>>(() => GetWebTemplatesAsync(),
                     System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
-            _ListTemplatesInfoInitializer =
+            _listTemplatesInfoInitializer =
                 new Pelvera.SharePoint.Core.Utilities.AsyncLazy<List<ListTemplateInfo>>(() => GetListTemplatesAsync(),
                     System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
@@ -333,7 +333,7 @@ namespace Pelvera.BrivoLix.Core.SharePoint
 
         public Task<List<WebTemplateInfo>> WebTemplates => _webTemplatesInfoInitializer.Value;
 
-        public Task<List<ListTemplateInfo>> ListTemplates => _ListTemplatesInfoInitializer.Value;
+        public Task<List<ListTemplateInfo>> ListTemplates => _listTemplatesInfoInitializer.Value;
 
         /// <summary>
         /// The locale of the web's regional settings, which dates and numbers are shown in.
