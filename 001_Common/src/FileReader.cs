@@ -48,7 +48,7 @@ namespace Common
             {
                 try
                 {
-                    return OpenXmlManager.Getsheets(FilePath);
+                    return OpenXmlManager.GetSheets(FilePath);
                 }
                 catch (Exception e)
                 {

@@ -32,7 +32,7 @@ namespace Metadata_Manager.Core
             try
             {
                 // Only the first sheet of the workbook is checked and imported.
-                string firstSheetName = Pelvera.Windows.Application.Data.OpenXmlManager.Getsheets(filePath)[0].ToString();
+                string firstSheetName = Pelvera.Windows.Application.Data.OpenXmlManager.GetSheets(filePath)[0].ToString();
                 if (FileInfoFetcher.IsValidMetadataTable(filePath, firstSheetName, true))
                 {
                     // All records are read as a single page, starting at 0 with a size equal to

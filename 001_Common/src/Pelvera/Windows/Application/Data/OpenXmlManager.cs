@@ -48,7 +48,7 @@ namespace Pelvera.Windows.Application.Data
             }
         }
 
-        public static List<string> Getsheets(string filePath)
+        public static List<string> GetSheets(string filePath)
         {
             using (SpreadsheetDocument document = SpreadsheetDocument.Open(filePath, false))
             {
