@@ -9,13 +9,13 @@ namespace Common
         public const string GradientColor = "#FF0078D7";
 
         // Query-string pairs of the runner's hub connection.
-        public const string JobIdHeader = "UserType";
-        public const string JobIdValue = "JobRunner";
+        public const string UserTypeKey = "UserType";
+        public const string UserType = "JobRunner";
         public const string AppId = "AppName";
         public const string AppIdValue = "Brivolix";
 
         // Request headers of the runner's hub connection: its job folder and its job id.
-        public const string Product = "NodeName";
+        public const string NodeName = "NodeName";
         public const string JobId = "NodeJobId";
 
         // The client adds "/signalr" to the hub URL itself.

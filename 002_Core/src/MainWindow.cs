@@ -88,11 +88,11 @@ namespace Core
                 _serverConnection.Dispose();
             }
             var dict = new Dictionary<string, string>();
-            dict.Add(Constants.JobIdHeader, Constants.JobIdValue);
+            dict.Add(Constants.UserTypeKey, Constants.UserType);
             dict.Add(Constants.AppId, Constants.AppIdValue);
 
             _serverConnection = new HubConnection(Common.SignalRHub.HubUrl + Constants.HubString, dict);
-            _serverConnection.Headers.Add(Constants.Product, Startup.ProjectName);
+            _serverConnection.Headers.Add(Constants.NodeName, Startup.ProjectName);
             _serverConnection.Headers.Add(Constants.JobId, Common.Product.JobId.ToString());
 
             _serverProxy = _serverConnection.CreateHubProxy(Constants.BrivolixHub);

@@ -7,11 +7,11 @@ namespace Metadata_Manager.Pages
     /// </summary>
     public static class Constants
     {
-        public const string UserTypeHeaderKey = global::Common.Constants.JobIdHeader;
-        public const string UserType = global::Common.Constants.JobIdValue;
+        public const string UserTypeHeaderKey = global::Common.Constants.UserTypeKey;
+        public const string UserType = global::Common.Constants.UserType;
         public const string ApplicationHeaderKey = global::Common.Constants.AppId;
         public const string ApplicationName = global::Common.Constants.AppIdValue;
-        public const string NodeNameKey = global::Common.Constants.Product;
+        public const string NodeNameKey = global::Common.Constants.NodeName;
         public const string NodeJobId = global::Common.Constants.JobId;
         public const string LogCategory = "SignalR Hub";
     }
