@@ -24,10 +24,10 @@ namespace Metadata_Manager.Utilities
                 }
                 else
                 {
-                    System.Xml.XmlNode newNode = document.CreateXmlDeclaration("1.0", "UTF-8", null);
-                    document.AppendChild(newNode);
-                    System.Xml.XmlNode publisherNode = document.CreateElement("root");
-                    document.AppendChild(publisherNode);
+                    System.Xml.XmlNode declaration = document.CreateXmlDeclaration("1.0", "UTF-8", null);
+                    document.AppendChild(declaration);
+                    System.Xml.XmlNode rootNode = document.CreateElement("root");
+                    document.AppendChild(rootNode);
                 }
             }
             catch (Exception exception)
@@ -76,32 +76,32 @@ namespace Metadata_Manager.Utilities
                 if (!IsExists(URL))
                 {
                     System.Xml.XmlElement root = document.DocumentElement;
-                    System.Xml.XmlNode publisherNode = document.CreateElement("item");
-                    System.Xml.XmlAttribute publisherId = document.CreateAttribute("URL");
-                    publisherId.Value = URL;
-                    publisherNode.Attributes.Append(publisherId);
+                    System.Xml.XmlNode itemNode = document.CreateElement("item");
+                    System.Xml.XmlAttribute urlAttribute = document.CreateAttribute("URL");
+                    urlAttribute.Value = URL;
+                    itemNode.Attributes.Append(urlAttribute);
 
-                    System.Xml.XmlAttribute publisherName = document.CreateAttribute("Title");
-                    publisherName.Value = title;
-                    publisherNode.Attributes.Append(publisherName);
+                    System.Xml.XmlAttribute titleAttribute = document.CreateAttribute("Title");
+                    titleAttribute.Value = title;
+                    itemNode.Attributes.Append(titleAttribute);
 
-                    System.Xml.XmlAttribute publisherYear = document.CreateAttribute("DateConnected");
-                    publisherYear.Value = dateConnected;
-                    publisherNode.Attributes.Append(publisherYear);
+                    System.Xml.XmlAttribute dateConnectedAttribute = document.CreateAttribute("DateConnected");
+                    dateConnectedAttribute.Value = dateConnected;
+                    itemNode.Attributes.Append(dateConnectedAttribute);
 
-                    System.Xml.XmlAttribute publisherLocation = document.CreateAttribute("UserName");
-                    publisherLocation.Value = userName;
-                    publisherNode.Attributes.Append(publisherLocation);
+                    System.Xml.XmlAttribute userNameAttribute = document.CreateAttribute("UserName");
+                    userNameAttribute.Value = userName;
+                    itemNode.Attributes.Append(userNameAttribute);
 
-                    System.Xml.XmlAttribute publisherPhone = document.CreateAttribute("Authentication");
-                    publisherPhone.Value = authentication;
-                    publisherNode.Attributes.Append(publisherPhone);
+                    System.Xml.XmlAttribute authenticationAttribute = document.CreateAttribute("Authentication");
+                    authenticationAttribute.Value = authentication;
+                    itemNode.Attributes.Append(authenticationAttribute);
 
-                    System.Xml.XmlAttribute publisherEmail = document.CreateAttribute("ConnectionType");
-                    publisherEmail.Value = connectionType;
-                    publisherNode.Attributes.Append(publisherEmail);
+                    System.Xml.XmlAttribute connectionTypeAttribute = document.CreateAttribute("ConnectionType");
+                    connectionTypeAttribute.Value = connectionType;
+                    itemNode.Attributes.Append(connectionTypeAttribute);
 
-                    root.AppendChild(publisherNode);
+                    root.AppendChild(itemNode);
                 }
             }
             catch (Exception exception)
