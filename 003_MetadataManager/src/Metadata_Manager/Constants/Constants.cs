@@ -96,10 +96,10 @@ namespace Metadata_Manager.Constants
                         public const string UserAbort = "User abort";
                         public const string Failure = "General MAPI failure";
                         public const string LogInFailure = "MAPI login failure";
-                        public const string LoginFailureSimpleLogin = "Disk full";
-                        public const string DiskFullSimpleLogin = "Insufficient memory";
-                        public const string InsufficientMemory = "Access denied";
-                        public const string AccessDenied = "-unknown-";
+                        public const string DiskFull = "Disk full";
+                        public const string InsufficientMemory = "Insufficient memory";
+                        public const string AccessDenied = "Access denied";
+                        public const string Unknown = "-unknown-";
                         public const string TooManySessions = "Too many sessions";
                         public const string TooManyFiles = "Too many files were specified";
                         public const string TooManyRecipients = "Too many recipients were specified";
