@@ -103,7 +103,7 @@ namespace Metadata_Manager.Pages.Status_Pages
             }
         }
         /// <summary>
-        /// Index 0 rebuilds SourceList from the store node, the ChildNodes entry with ItemType 0,
+        /// Index 0 rebuilds SourceList from the store node, the ChildNodes entry with ItemType TermStore,
         /// skipping the default language as on load.
         /// If there is none, the null item throws and the error is logged. Any other index clears
         /// both lists and fills SourceList with culture display names, so SourceList then holds
@@ -113,7 +113,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         {
             try
             {
-                var item = _actionsViewModel.ChildNodes.Where(c => c.ItemType == 0).FirstOrDefault();
+                var item = _actionsViewModel.ChildNodes.Where(c => c.ItemType == Enums.ExplorerItemType.TermStore).FirstOrDefault();
                 if (LanguageSelection.SelectedIndex == 0)
                 {
 
