@@ -24,7 +24,7 @@ namespace Metadata_Manager.Pages.Status_Pages
 		private ActionsViewModel _actionsViewModel;
 		private TreeViewItem _settingsModel;
 		private readonly SPOnlineClaimsContext _context;
-		string _title;
+		string _selectedType;
 		#endregion
 
 		#region "Constructor"
@@ -42,7 +42,7 @@ namespace Metadata_Manager.Pages.Status_Pages
 
 				_actionsViewModel = actionsViewModel;
 				_context = context;
-				_title = selectedItem.Type;
+				_selectedType = selectedItem.Type;
 
 				_settingsModel = new TreeViewItem();
 				this.DataContext = _settingsModel;
@@ -117,7 +117,7 @@ namespace Metadata_Manager.Pages.Status_Pages
 							// Executing the batches
 							clientContext.ExecuteQuery();
 							// Load all the Targets                          
-							if (_title != SPServerType.Type.TaxonomyGroup)
+							if (_selectedType != SPServerType.Type.TaxonomyGroup)
 							{
 								// Groups are listed only when the item being moved is not itself a
 								// group.
@@ -133,7 +133,7 @@ namespace Metadata_Manager.Pages.Status_Pages
 									// Executing the batches
 									clientContext.ExecuteQuery();
 									// Load all the Targets                                     
-									if (_title != SPServerType.Type.TaxonomyTermSet)
+									if (_selectedType != SPServerType.Type.TaxonomyTermSet)
 									{
 										// Term sets are listed only when the item being moved is
 										// not itself a term set.
