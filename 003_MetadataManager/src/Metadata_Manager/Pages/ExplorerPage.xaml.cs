@@ -110,7 +110,7 @@ namespace Metadata_Manager.Pages
         /// Adds the files, folders and items of a list under its row, once; anything else has no
         /// children.
         /// </summary>
-        public async Task LoadChildrens(ExplorerItem item, ExplorerViewModel pane)
+        public async Task LoadChildren(ExplorerItem item, ExplorerViewModel pane)
         {
             SPListCache list = item.Item as SPListCache;
             if (item.ItemType != Enums.ExplorerItemType.List || item.IsExpanded || list == null)

@@ -123,8 +123,8 @@ namespace Metadata_Manager.Resources
                     // before the folder's children load.
                     viewModel.IsSelected = _isItemSelected;
                     // The handler is async void, so only this try block catches a failure from
-                    // LoadChildrens. Exceptions are logged and never reach the caller.
-                    await explorer.LoadChildrens(viewModel, pane);
+                    // LoadChildren. Exceptions are logged and never reach the caller.
+                    await explorer.LoadChildren(viewModel, pane);
                     return;
                 }
 
