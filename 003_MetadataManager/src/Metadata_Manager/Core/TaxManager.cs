@@ -42,7 +42,6 @@ namespace Metadata_Manager.Core
 
                     foreach (DataRow row in dtExtractedMetaData.Rows)
                     {
-                        TreeViewItem itemSelected = selectedItem;
                         string storeName = row[Resources.Files.Strings.IMPORTINGFILEHEADER_STORENAME].ToString();
                         string groupName = row[Resources.Files.Strings.IMPORTINGFILEHEADER_GROUPNAME].ToString();
                         string termName = row[Resources.Files.Strings.IMPORTINGFILEHEADER_TERMSETNAME].ToString();
@@ -58,8 +57,6 @@ namespace Metadata_Manager.Core
                                 var termStores = TaxonomySession.GetTaxonomySession(taxClientContext).TermStores;
                                 taxClientContext.Load(termStores);
                                 taxClientContext.ExecuteQuery();
-
-                                var username = (termStores.Context.Credentials as NetworkCredential)?.UserName;
 
                                 // Rows without a group name are skipped whole, even when later
                                 // columns hold term set or term names.
@@ -130,7 +127,7 @@ namespace Metadata_Manager.Core
                                                 // not from the sheet. Convert.ToInt16 throws if the
                                                 // value is not a number in the Int16 range, and the
                                                 // outer catch then ends the whole import.
-                                                int languageID = Convert.ToInt16(itemSelected.Language);
+                                                int languageID = Convert.ToInt16(selectedItem.Language);
                                                 termSetToImport = groupingToImport.CreateTermSet(termName, id, languageID);
                                                 taxClientContext.ExecuteQuery();
                                             }
@@ -210,7 +207,6 @@ namespace Metadata_Manager.Core
                         var termStores = termSession.TermStores;
                         taxClientContext.Load(termStores);
                         taxClientContext.ExecuteQuery();
-                        var username = (termStores.Context.Credentials as NetworkCredential)?.UserName;
                         dt.Columns.Add(Resources.Files.Strings.IMPORTINGFILEHEADER_STORENAME);//StoreName
                         dt.Columns.Add(Resources.Files.Strings.IMPORTINGFILEHEADER_GROUPNAME);//GroupName
                         dt.Columns.Add(Resources.Files.Strings.IMPORTINGFILEHEADER_TERMSETNAME);//TermSetName
@@ -464,10 +460,7 @@ namespace Metadata_Manager.Core
                         if (type == Resources.Files.Strings.TREE_LEVEL_TERMSET)
                         {
                             TermStore termstore = TaxonomySession.GetTaxonomySession(clientContext).TermStores.GetByName(selectedItem.StoreName);
-                            Guid termGroupId = selectedItem.ID;
                             TermGroup group = termstore.GetGroup(selectedItem.GroupID);
-                            string gName = selectedItem.TermSetName;
-                            string termName1 = selectedItem.Title;
                             TermSet termSet = group.TermSets.GetByName(selectedItem.TermSetName);
                             int ID = Convert.ToInt16(selectedItem.Language);
                             Guid ID1 = System.Guid.NewGuid();
@@ -477,10 +470,7 @@ namespace Metadata_Manager.Core
                         else if (type == Resources.Files.Strings.TREE_LEVEL_TERM)
                         {
                             TermStore termstore = TaxonomySession.GetTaxonomySession(clientContext).TermStores.GetByName(selectedItem.StoreName);
-                            Guid termGroupId = selectedItem.ID;
                             TermGroup termGroup = termstore.GetGroup(selectedItem.GroupID);
-                            string gName = selectedItem.TermSetName;
-                            string termName1 = selectedItem.Title;
                             Term term = termGroup.TermSets.GetByName(selectedItem.TermSetName).Terms.GetByName(selectedItem.Title);
                             int ID = Convert.ToInt16(selectedItem.Language);
                             Guid ID1 = System.Guid.NewGuid();
