@@ -377,10 +377,10 @@ namespace Metadata_Manager.Core
                         // Only the description and group are changed. The name and parent
                         // arguments are not applied. Update(true) pushes the change down to
                         // content types that inherit from this one.
-                        ContentType info = web.ContentTypes.GetByName(contentTypeName);
-                        info.Description = description;
-                        info.Group = group;
-                        info.Update(true);
+                        ContentType contentType = web.ContentTypes.GetByName(contentTypeName);
+                        contentType.Description = description;
+                        contentType.Group = group;
+                        contentType.Update(true);
                         web.Update();
                         clientContext.ExecuteQuery();
                         return true;
@@ -433,8 +433,8 @@ namespace Metadata_Manager.Core
                         TermStore store = TaxonomySession.GetTaxonomySession(clientContext).TermStores.GetByName(selectedItem.StoreName);
                         TermGroup group = store.GetGroup(selectedItem.ID);
                         Guid newGuid = Guid.NewGuid();
-                        int number = Convert.ToInt16(selectedItem.Language);
-                        group.CreateTermSet(termSetName, newGuid, number);
+                        int languageID = Convert.ToInt16(selectedItem.Language);
+                        group.CreateTermSet(termSetName, newGuid, languageID);
                         clientContext.ExecuteQuery();
                         return true;
                     }
@@ -462,9 +462,9 @@ namespace Metadata_Manager.Core
                             TermStore termstore = TaxonomySession.GetTaxonomySession(clientContext).TermStores.GetByName(selectedItem.StoreName);
                             TermGroup group = termstore.GetGroup(selectedItem.GroupID);
                             TermSet termSet = group.TermSets.GetByName(selectedItem.TermSetName);
-                            int ID = Convert.ToInt16(selectedItem.Language);
-                            Guid ID1 = System.Guid.NewGuid();
-                            termSet.CreateTerm(termName, ID, ID1);
+                            int languageID = Convert.ToInt16(selectedItem.Language);
+                            Guid termId = System.Guid.NewGuid();
+                            termSet.CreateTerm(termName, languageID, termId);
                             clientContext.ExecuteQuery();
                         }
                         else if (type == Resources.Files.Strings.TREE_LEVEL_TERM)
@@ -472,9 +472,9 @@ namespace Metadata_Manager.Core
                             TermStore termstore = TaxonomySession.GetTaxonomySession(clientContext).TermStores.GetByName(selectedItem.StoreName);
                             TermGroup termGroup = termstore.GetGroup(selectedItem.GroupID);
                             Term term = termGroup.TermSets.GetByName(selectedItem.TermSetName).Terms.GetByName(selectedItem.Title);
-                            int ID = Convert.ToInt16(selectedItem.Language);
-                            Guid ID1 = System.Guid.NewGuid();
-                            term.CreateTerm(termName, ID, ID1);
+                            int languageID = Convert.ToInt16(selectedItem.Language);
+                            Guid termId = System.Guid.NewGuid();
+                            term.CreateTerm(termName, languageID, termId);
                             clientContext.ExecuteQuery();
                         }
                         // An unmatched type creates nothing but still returns true.
