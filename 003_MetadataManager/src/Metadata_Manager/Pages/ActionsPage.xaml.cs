@@ -45,7 +45,6 @@ namespace Metadata_Manager.Pages
         }
         private SPOnlineClaimsContext _context;
         private string _targetPath;
-        private SPOnlineClaimsContext context;
         private string _userName;
         private static bool _isSignalRInitiated;
         private int _authentication;
@@ -1178,12 +1177,11 @@ namespace Metadata_Manager.Pages
 
                     if (_context != null)
                     {
-                        context = _context;
                         var SelectedItem = (TreeViewItem)_explorerPage.TaxTreeView.SelectedItem;
                         _explorerViewModel.StatusMessage = GenericResources.UpdatingStoreSetting + SelectedItem.Title + GenericResources.CreatingMessage;
 
                         //client context for taxonomy session
-                        using (var clientContext = context.CreateClientContext())
+                        using (var clientContext = _context.CreateClientContext())
                         {
                             var termStores = Microsoft.SharePoint.Client.Taxonomy.TaxonomySession.GetTaxonomySession(clientContext).TermStores;
                             clientContext.Load(termStores);
@@ -1253,10 +1251,9 @@ namespace Metadata_Manager.Pages
 
                     if (_context != null)
                     {
-                        context = _context;
 
                         //client context for taxonomy session
-                        using (var clientContext = context.CreateClientContext())
+                        using (var clientContext = _context.CreateClientContext())
                         {
 
                             var termStores = Microsoft.SharePoint.Client.Taxonomy.TaxonomySession.GetTaxonomySession(clientContext).TermStores;
@@ -1384,12 +1381,11 @@ namespace Metadata_Manager.Pages
 
                     if (_context != null)
                     {
-                        context = _context;
                         var selectedItem = (TreeViewItem)_explorerPage.TaxTreeView.SelectedItem;
                         _explorerViewModel.StatusMessage = GenericResources.UpdatingTermMessage + selectedItem.Title + GenericResources.CreatingMessage;
 
                         //client context for taxonomy session
-                        using (var clientContext = context.CreateClientContext())
+                        using (var clientContext = _context.CreateClientContext())
                         {
                             var termStores = Microsoft.SharePoint.Client.Taxonomy.TaxonomySession.GetTaxonomySession(clientContext).TermStores;
                             clientContext.Load(termStores);
@@ -1480,12 +1476,11 @@ namespace Metadata_Manager.Pages
                 {
                     if (_context != null)
                     {
-                        context = _context;
                         var selectedItem = (TreeViewItem)_explorerPage.TaxTreeView.SelectedItem;
                         _explorerViewModel.StatusMessage = GenericResources.UpdatingTermMessage + selectedItem.Title + GenericResources.CreatingMessage;
 
                         //client context for taxonomy session
-                        using (var clientContext = context.CreateClientContext())
+                        using (var clientContext = _context.CreateClientContext())
                         {
                             var termStores = Microsoft.SharePoint.Client.Taxonomy.TaxonomySession.GetTaxonomySession(clientContext).TermStores;
                             clientContext.Load(termStores);
