@@ -251,7 +251,7 @@ namespace Metadata_Manager.Pages
         private System.Tuple<string, bool> CreateJobFolder(string actionName)
         {
             string actionType = string.Empty;
-            bool isproceed = true;
+            bool hasNoList = true;
             try
             {
                 string rootPath = Common.Product.ProjectsFolderPath;
@@ -293,11 +293,11 @@ namespace Metadata_Manager.Pages
                     XmlAttribute attrNavType = xmlDoc.CreateAttribute(GenericResources.itemType);
                     attrNavType.Value = item.ItemType.ToString();
                     actionType = attrNavType.Value;
-                    // One list among the items is enough for isproceed to turn false. It never
+                    // One list among the items is enough for hasNoList to turn false. It never
                     // turns back to true.
                     if(actionType== Enums.ExplorerItemType.List.ToString())
                     {
-                        isproceed = false;
+                        hasNoList = false;
                     }
                     NavigationItem.Attributes.Append(attrNavType);
 
@@ -323,7 +323,7 @@ namespace Metadata_Manager.Pages
                 }
 
                 xmlDoc.Save(filePath);
-                return new System.Tuple<string, bool>(_targetPath, isproceed);
+                return new System.Tuple<string, bool>(_targetPath, hasNoList);
             }
             catch (Exception e)
             {
@@ -331,7 +331,7 @@ namespace Metadata_Manager.Pages
                // No folder for this run: an earlier run's folder must not be handed on.
                _targetPath = null;
             }
-            return new System.Tuple<string, bool>(_targetPath, isproceed); 
+            return new System.Tuple<string, bool>(_targetPath, hasNoList); 
         }
         public void RunListSettingsUpdate(ExplorerViewModel model)
         {
@@ -676,13 +676,13 @@ namespace Metadata_Manager.Pages
                 dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
                 dispatcherTimer.Interval = new TimeSpan(0, 0, 2);
                 (((ExplorerPage)GenericResources.GetParent(e.OriginalSource, typeof(ExplorerPage))).DataContext as ExplorerViewModel).ActionsVisibility = Visibility.Collapsed;
-                var window_new = Application.Current.MainWindow as MainWindow;
-                window_new.ActionBorder.Visibility = Visibility.Collapsed;
+                var mainWindow = Application.Current.MainWindow as MainWindow;
+                mainWindow.ActionBorder.Visibility = Visibility.Collapsed;
                 // RunningJobsCount is kept as text. A non-numeric value makes int.Parse throw,
                 // which is logged, and the counter is not changed.
-                var model_running = int.Parse((window_new.StackBorder.DataContext as ButtonMainViewModel).RunningJobsCount);
-                (window_new.StackBorder.DataContext as ButtonMainViewModel).RunningJobsCount = (model_running + 1).ToString();
-                window_new.StartAnimation();
+                var runningJobs = int.Parse((mainWindow.StackBorder.DataContext as ButtonMainViewModel).RunningJobsCount);
+                (mainWindow.StackBorder.DataContext as ButtonMainViewModel).RunningJobsCount = (runningJobs + 1).ToString();
+                mainWindow.StartAnimation();
                 dispatcherTimer.Start();
 
             }
@@ -730,10 +730,10 @@ namespace Metadata_Manager.Pages
                     if (Wf.MessageBox.Show($"Would you like to terminate {_actionName} job?", "Terminate?", Wf.MessageBoxButtons.YesNo, Wf.MessageBoxIcon.Question) == Wf.DialogResult.Yes)
                     {
                       LogService.ActiveLogWriter.WriteLine(Guid.Empty, GenericResources.MetadataManager,GenericResources.MessageClosePath_MouseLeftButtonDown, GenericResources.MessageEndMultiExe);
-                        var _executeNode = NodeRegistrar.GetExecutiveNode(_jobFolder);
-                        if (_executeNode != null)
+                        var executiveNode = NodeRegistrar.GetExecutiveNode(_jobFolder);
+                        if (executiveNode != null)
                         {
-                            _executeNode.Client.Invoke("Terminate", _jobFolder);
+                            executiveNode.Client.Invoke("Terminate", _jobFolder);
                         }
                     }
                 }
@@ -1092,10 +1092,10 @@ namespace Metadata_Manager.Pages
                         else { CurrentSelectedItem = (TreeViewItem)_moveTermSet.MoveTaxTreeView.SelectedItem; }
                         // A move is a copy followed by deleting the source, and the delete happens
                         // only when the copy reported success.
-                        var isDelete = expPage.Copy(SelectedItem, CurrentSelectedItem, UpdateButton.Tag.ToString());
+                        var isCopied = expPage.Copy(SelectedItem, CurrentSelectedItem, UpdateButton.Tag.ToString());
                         if (UpdateButton.Tag.ToString() == GenericResources.TermSetMove || UpdateButton.Tag.ToString() == GenericResources.TermGroupMove||UpdateButton.Tag.ToString() == GenericResources.TermStoreMove)
                         {
-                            if (isDelete)
+                            if (isCopied)
                                 _explorerPage.Delete(UpdateButton.Tag.ToString());
                         }
                         (expPage.DataContext as ExplorerViewModel).ActionsVisibility = Visibility.Collapsed;
