@@ -47,7 +47,7 @@ namespace Metadata_Manager.Pages
                 VersionTextBox.Text = Common.Product.Version;
 
                 OSTextBox.Text = fullOsName.ToString();
-                ServicePackTextBox.Text = ServicePack.ToString();
+                ServicePackTextBox.Text = ServicePack;
                 
             }
             catch (Exception ex)
@@ -180,7 +180,7 @@ namespace Metadata_Manager.Pages
                 // Inverted result: true means the address does NOT match the e-mail pattern.
                 // Callers rely on this, so SendButton_Click negates it. Only trailing whitespace
                 // is trimmed, so leading spaces still reach the pattern.
-                if ((Regex.IsMatch(EmailTextBox.Text.TrimEnd().ToString(), Messages.Restrictions.EmailExpression)) == false)
+                if ((Regex.IsMatch(EmailTextBox.Text.TrimEnd(), Messages.Restrictions.EmailExpression)) == false)
                 {
                     return true;
                 }
@@ -307,13 +307,13 @@ namespace Metadata_Manager.Pages
                     // lists afterwards anyway.
                     MAPI _mapi = new MAPI();
 
-                    if (string.IsNullOrWhiteSpace(AttachmentTxtBox.Text.ToString()))
+                    if (string.IsNullOrWhiteSpace(AttachmentTxtBox.Text))
                     {
                         //to add a recipient for the support email
                         _mapi.AddRecipientTo(Messages.Email.ToAddress);
                         //To send mail without attachment to helpdesk, which has only one mail id.
                         _mapi.SendMailPopup(Messages.Email.SubjectContent, Messages.Email.Body.HtmlBodyDisplay + CompanyTextBox.Text
-                                         + Messages.Email.Body.Phone + EmailTextBox.Text + Messages.Email.Body.Name + fullname.ToString()
+                                         + Messages.Email.Body.Phone + EmailTextBox.Text + Messages.Email.Body.Name + fullname
                                          + Messages.Email.Body.CompanyName + UserStatusTextBox.Text + Messages.Email.Body.Products + ProductsTextBox.Text
                                          + Messages.Email.Body.Version + VersionTextBox.Text + Messages.Email.Body.OperatingSystem + OSTextBox.Text
                                          + Messages.Email.Body.ServicePack + ServicePackTextBox.Text + Messages.Email.Body.Description + ProblemDescriptionTextBox.Text ?? "");
@@ -345,7 +345,7 @@ namespace Metadata_Manager.Pages
                         _mapi.AddRecipientTo(Messages.Email.ToAddress);
                         //To send mail with attachment to helpdesk, which has only one mail id.
                         _mapi.SendMailPopup(Messages.Email.SubjectContent, Messages.Email.Body.HtmlBodyDisplay + CompanyTextBox.Text
-                                         + Messages.Email.Body.Phone + EmailTextBox.Text + Messages.Email.Body.Name + fullname.ToString()
+                                         + Messages.Email.Body.Phone + EmailTextBox.Text + Messages.Email.Body.Name + fullname
                                          + Messages.Email.Body.CompanyName + UserStatusTextBox.Text + Messages.Email.Body.Products + ProductsTextBox.Text
                                          + Messages.Email.Body.Version + VersionTextBox.Text + Messages.Email.Body.OperatingSystem + OSTextBox.Text
                                          + Messages.Email.Body.ServicePack + ServicePackTextBox.Text + Messages.Email.Body.Description + ProblemDescriptionTextBox.Text ?? "");
@@ -377,7 +377,7 @@ namespace Metadata_Manager.Pages
             return body.Replace(Messages.Email.HtmlBody.HtmlTag, _firstStyleTag)
                 .Replace(Messages.Email.HtmlBody.HeadTag, _secondStyleTag)
                 .Replace(Messages.Email.HtmlBody.BodyTag, _bodyStyle)
-                .Replace(Messages.Email.HtmlBody.BodyHeaderTag, _headerElement).ToString();
+                .Replace(Messages.Email.HtmlBody.BodyHeaderTag, _headerElement);
         }
 
         ///<summary>
@@ -822,7 +822,7 @@ namespace Metadata_Manager.Pages
                 IntPtr ptr = pRecips;
                 foreach (MapiRecipDesc recip in m_recipients)
                 {
-                    Marshal.StructureToPtr(recip, (IntPtr)ptr, false);
+                    Marshal.StructureToPtr(recip, ptr, false);
                     // Each recipient is written at the next multiple of the struct size.
                     ptr += mapiDescSize;
                 }
@@ -866,7 +866,7 @@ namespace Metadata_Manager.Pages
                     mapiFileDesc.name = Path.GetFileName(strAttachment);
                     mapiFileDesc.path = strAttachment;
 
-                    Marshal.StructureToPtr(mapiFileDesc, (IntPtr)ptr, false);
+                    Marshal.StructureToPtr(mapiFileDesc, ptr, false);
                     ptr += mapiFileDescSize;
                 }
                 fileCount = m_attachments.Count;
@@ -892,7 +892,7 @@ namespace Metadata_Manager.Pages
                     {
                         // This frees the strings StructureToPtr allocated for each entry before
                         // the block itself is freed.
-                        Marshal.DestroyStructure((IntPtr)ptr, typeof(MapiRecipDesc));
+                        Marshal.DestroyStructure(ptr, typeof(MapiRecipDesc));
                         ptr += size;
                     }
                     Marshal.FreeHGlobal(msg.recips);
@@ -905,7 +905,7 @@ namespace Metadata_Manager.Pages
 
                     for (int i = 0; i < msg.fileCount; i++)
                     {
-                        Marshal.DestroyStructure((IntPtr)ptr, typeof(MapiFileDesc));
+                        Marshal.DestroyStructure(ptr, typeof(MapiFileDesc));
                         ptr += size;
                     }
 

@@ -485,7 +485,7 @@ namespace Metadata_Manager.Windows
                     NetworkCredential sCredentials = (NetworkCredential)UserCredentials;
                     _userName = sCredentials.UserName;
                     _password = sCredentials.Password;
-                    Credentials = (ICredentials)sCredentials;
+                    Credentials = sCredentials;
                     Result = true;
                 }
                 else if (authenticationMode == 0)
@@ -493,7 +493,7 @@ namespace Metadata_Manager.Windows
                     NetworkCredential sCredentials = (NetworkCredential)UserCredentials;
                     _userName = String.Format("{0}\\{1}",sCredentials.Domain,sCredentials.UserName);
                     _password = sCredentials.Password;
-                    Credentials = (ICredentials)sCredentials;
+                    Credentials = sCredentials;
                     Result = true;
                 }
                 else

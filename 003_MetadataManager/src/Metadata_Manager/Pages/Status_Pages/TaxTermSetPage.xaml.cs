@@ -109,7 +109,7 @@ namespace Metadata_Manager.Pages.Status_Pages
                     // example, "Finance" gives SelectionStart 7.
                     ui.ToList()[1].Focus();
                     (ui.ToList()[1] as TextBox).SelectionStart = (ui.ToList()[1] as TextBox).Text.Length;
-                    FocusManager.SetFocusedElement(MainGrid, ui.ToList()[1] as IInputElement);
+                    FocusManager.SetFocusedElement(MainGrid, ui.ToList()[1]);
                 }));
             }
             catch (Exception ex)

@@ -88,7 +88,7 @@ namespace Metadata_Manager.Pages.Status_Pages
                 {
                     ui.ToList()[1].Focus();
                     (ui.ToList()[1] as TextBox).SelectionStart = (ui.ToList()[1] as TextBox).Text.Length;
-                    FocusManager.SetFocusedElement(MainGrid, ui.ToList()[1] as IInputElement);
+                    FocusManager.SetFocusedElement(MainGrid, ui.ToList()[1]);
                 }));
             }
             catch (Exception ex)
