@@ -538,8 +538,7 @@ namespace Metadata_Manager.Windows
                     // verify-connection message.
                     if (_spContext == null || _spContext.Web == null || string.IsNullOrEmpty(_spContext.Web.Title))
                     {
-                        string strError = String.Format(Pelvera.BrivoLix.Windows.Metadata_Manager_Help.ErrorMessages.VerifyConnection, _url);
-                        _connectionError = strError;
+                        _connectionError = String.Format(Pelvera.BrivoLix.Windows.Metadata_Manager_Help.ErrorMessages.VerifyConnection, _url);
                         result = false;
                     }
                     else
@@ -563,8 +562,7 @@ namespace Metadata_Manager.Windows
                         }
                         if (_targetList == null)
                         {
-                            string strError = String.Format(Pelvera.BrivoLix.Windows.Metadata_Manager_Help.ErrorMessages.VerifyConnection, _url);
-                            _connectionError = strError;
+                            _connectionError = String.Format(Pelvera.BrivoLix.Windows.Metadata_Manager_Help.ErrorMessages.VerifyConnection, _url);
                             result = false;
                         }
                         else if (_authentication != 3 && UserCredentials != CredentialCache.DefaultCredentials)
@@ -585,8 +583,7 @@ namespace Metadata_Manager.Windows
                 LogService.ActiveLogWriter.WriteError(Guid.Empty, "Metadata Manager Windows Client", "ConnectSharePoint call failed.", ex.Message);
                 // Every exception during sign-in or list lookup ends here. The context is dropped
                 // so Button_Click cannot close with a partly built one.
-                string strError = string.Format("Ensure that '{0}' is a valid SharePoint list URL and requires access.", _url);
-                _connectionError = strError;
+                _connectionError = string.Format("Ensure that '{0}' is a valid SharePoint list URL and requires access.", _url);
                 _spContext = null;
                 result = false;
             }
