@@ -140,14 +140,14 @@ namespace Metadata_Manager.Windows
         {
             get
             {
-                string DomainName = string.Empty;
-                string UserName = string.Empty;
-                System.Security.SecureString SecureString = new System.Security.SecureString();
+                string domainName = string.Empty;
+                string userName = string.Empty;
+                System.Security.SecureString securePassword = new System.Security.SecureString();
                 string password = PasswordTextBox.Password;
                 for (int i = 0; i < password.Length; i++)
                 {
                     char c = password[i];
-                    SecureString.AppendChar(c);
+                    securePassword.AppendChar(c);
                 }
                 int index = AuthenticationComboBox.SelectedIndex;
                 // Each read rebuilds the credential from the current controls. This first branch
@@ -166,9 +166,9 @@ namespace Metadata_Manager.Windows
                     // paired with the box's content.
                     if (credentials == CredentialCache.DefaultCredentials)
                     {
-                        if (exProfileManager.GetUserAndDomainName(ProfileList.Text.Trim(), out UserName, out DomainName))
+                        if (exProfileManager.GetUserAndDomainName(ProfileList.Text.Trim(), out userName, out domainName))
                         {
-                            return new NetworkCredential(UserName, SecureString, DomainName);
+                            return new NetworkCredential(userName, securePassword, domainName);
                         }
                         else
                         {
@@ -182,9 +182,9 @@ namespace Metadata_Manager.Windows
                 }
                 else
                 {
-                    if (exProfileManager.GetUserAndDomainName(ProfileList.Text.Trim(), out UserName, out DomainName))
+                    if (exProfileManager.GetUserAndDomainName(ProfileList.Text.Trim(), out userName, out domainName))
                     {
-                        return new NetworkCredential(UserName, SecureString, DomainName);
+                        return new NetworkCredential(userName, securePassword, domainName);
                     }
                 }
                 // Reached when the account name cannot be split; the process's own credentials are
