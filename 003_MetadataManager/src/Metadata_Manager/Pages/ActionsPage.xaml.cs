@@ -467,7 +467,7 @@ namespace Metadata_Manager.Pages
                 UpdateButton.Tag = GenericResources.CreateStore + title;
                 UpdateButton.Content = GenericResources.Create;
 
-                string contentType = GenericResources.eitModeCreateContentType;
+                string contentType = GenericResources.EditModeCreateContentType;
                 _cTypesSettingsPage = new CTypesSettingsPage((DataContext as ActionsViewModel), _context)
                 {
                     cTypeMethod = contentType
@@ -605,10 +605,10 @@ namespace Metadata_Manager.Pages
             try
             {
                
-                    HeaderBlock.Text = GenericResources.inport;
+                    HeaderBlock.Text = GenericResources.ImportTaxonomy;
                 
 
-                UpdateButton.Tag = GenericResources.inport;
+                UpdateButton.Tag = GenericResources.ImportTaxonomy;
 
                 UpdateButton.Content = GenericResources.Import;
                 _importTermSet = new ImportTermSet((DataContext as ActionsViewModel), _context);
@@ -616,7 +616,7 @@ namespace Metadata_Manager.Pages
             }
             catch (Exception e)
             {
-                LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.inport, e.Message);
+                LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.ImportTaxonomy, e.Message);
             }
         }
         internal void Export(String type, SPOnlineClaimsContext _spContext)
@@ -879,7 +879,7 @@ namespace Metadata_Manager.Pages
                     try
                     {
                         var model = _inventoryPage.DataContext as SettingsViewModel;
-                        _explorerViewModel.StatusMessage = GenericResources.ActionListStated; ; ;
+                        _explorerViewModel.StatusMessage = GenericResources.ActionListStarted; ; ;
                         //update visibility
                         (DataContext as ActionsViewModel).AddMarkVisibility= Visibility.Visible;
                         (DataContext as ActionsViewModel).CrossMarkVisibility= Visibility.Collapsed;
@@ -1044,7 +1044,7 @@ namespace Metadata_Manager.Pages
                         _explorerViewModel.StatusVisibility = Visibility.Collapsed;
                         return;
                     }
-                    catch (Exception ex) { LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageCreateJobrrorMoreClose, ex.Message); return; }
+                    catch (Exception ex) { LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageCreateJobErrorMoreClose, ex.Message); return; }
                 }
                 if (UpdateButton.Tag.ToString() == GenericResources.TermStoreCopy || UpdateButton.Tag.ToString() == GenericResources.TermGroupCopy ||
                   UpdateButton.Tag.ToString() == GenericResources.TermSetCopy || UpdateButton.Tag.ToString() == GenericResources.TermStoreMove ||
@@ -1055,17 +1055,17 @@ namespace Metadata_Manager.Pages
                         var SelectedItem = (TreeViewItem)expPage.TaxTreeView.SelectedItem;
                         if (UpdateButton.Tag.ToString() == GenericResources.TermStoreCopy)
                         {
-                            _explorerViewModel.StatusMessage = GenericResources.CopingOfTermStore + SelectedItem.Title + GenericResources.CreatingMessage;
+                            _explorerViewModel.StatusMessage = GenericResources.CopyingOfTermStore + SelectedItem.Title + GenericResources.CreatingMessage;
                         }
                         else if (UpdateButton.Tag.ToString() == GenericResources.TermGroupCopy)
                         {
 
-                            _explorerViewModel.StatusMessage = GenericResources.CopingOfTermGroup + SelectedItem.Title + GenericResources.CreatingMessage;
+                            _explorerViewModel.StatusMessage = GenericResources.CopyingOfTermGroup + SelectedItem.Title + GenericResources.CreatingMessage;
                         }
                         else if (UpdateButton.Tag.ToString() == GenericResources.TermSetCopy)
                         {
 
-                            _explorerViewModel.StatusMessage = GenericResources.copingOfTermSet + SelectedItem.Title + GenericResources.CreatingMessage;
+                            _explorerViewModel.StatusMessage = GenericResources.CopyingOfTermSet + SelectedItem.Title + GenericResources.CreatingMessage;
                         }
                         else if (UpdateButton.Tag.ToString() == GenericResources.TermStoreMove)
                         {
@@ -1110,7 +1110,7 @@ namespace Metadata_Manager.Pages
                     catch (Exception ex) { LogService.ActiveLogWriter.WriteError(Guid.Empty, GenericResources.MetadataManager, GenericResources.MessageCopyORMoveJobError, ex.Message); return; }
                 }
 
-                if (UpdateButton.Tag.ToString() == GenericResources.inport)
+                if (UpdateButton.Tag.ToString() == GenericResources.ImportTaxonomy)
                 {
                     var selectedItem = _explorerPage.TaxTreeView.SelectedItem as TreeViewItem;
                    

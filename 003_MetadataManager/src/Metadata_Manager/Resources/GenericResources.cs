@@ -69,7 +69,7 @@ namespace Metadata_Manager.Resources
         /// </summary>
         public const string CreateTermSet = CreateStore + TermString;
         public const string CTypesNew = CreateStore + ContentTypeString;
-        public const string eitModeCreateContentType = "New_Content_Type";
+        public const string EditModeCreateContentType = "New_Content_Type";
 
         public const string CopyStore = "Copy ";
         public const string MoveStore = "Move ";
@@ -91,7 +91,7 @@ namespace Metadata_Manager.Resources
         public const string TaxTermSet = "Term Set Settings";
         public const string TaxTermSettings = "Term Settings";
         public const string CTypesSettings = "Content Type Settings";
-        public const string inport = "Import Taxonomy";
+        public const string ImportTaxonomy = "Import Taxonomy";
         public const string ExportTaxonomy = "Export Taxonomy";
         public const string ActionExportTaxonomy = "Export Taxonomy";
 
@@ -99,7 +99,7 @@ namespace Metadata_Manager.Resources
 
         #region Status and notification texts
 
-        public const string ActionListStated = "List settings update started...";
+        public const string ActionListStarted = "List settings update started...";
         public const string MessageBulkUpdateStarted = "Metadata update started...";
         public const string ActionExportStarted = "Metadata export started...";
         public const string MessageFileName = "Please choose a file name.";
@@ -110,9 +110,9 @@ namespace Metadata_Manager.Resources
         public const string TermGroupMessage = "Creating term group ";
         public const string termSetMessage = "Creating term set ";
         public const string CreatingTermMessage = "Creating content type ";
-        public const string CopingOfTermStore = "Copying term store ";
-        public const string CopingOfTermGroup = "Copying term group ";
-        public const string copingOfTermSet = "Copying term set ";
+        public const string CopyingOfTermStore = "Copying term store ";
+        public const string CopyingOfTermGroup = "Copying term group ";
+        public const string CopyingOfTermSet = "Copying term set ";
         public const string MovingOfTermStore = "Moving term store ";
         public const string MovingOfTermGroup = "Moving term group ";
         public const string MovingOfTermSet = "Moving term set ";
@@ -155,7 +155,7 @@ namespace Metadata_Manager.Resources
         public const string MessageClosePath_MouseLeftButtonDown = "ClosePath_MouseLeftButtonDown";
         public const string MessageEndMultiExe = "Terminate requested for the running job.";
         public const string MessageUpdateButton_Click = "UpdateButton_Click";
-        public const string MessageCreateJobrrorMoreClose = "Create";
+        public const string MessageCreateJobErrorMoreClose = "Create";
         public const string MessageCopyORMoveJobError = "CopyOrMove";
         public const string MessageContentType = "CreateContentType";
         public const string UpdateContentTypes = "UpdateContentType";

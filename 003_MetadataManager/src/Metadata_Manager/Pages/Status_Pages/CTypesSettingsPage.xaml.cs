@@ -99,7 +99,7 @@ namespace Metadata_Manager.Pages.Status_Pages
                 }
                 // Only the exact string "New_Content_Type" selects the blank form; any other
                 // value, including the empty default, edits the first selected node.
-                if (cTypeMethName == Metadata_Manager.Resources.GenericResources.eitModeCreateContentType)
+                if (cTypeMethName == Metadata_Manager.Resources.GenericResources.EditModeCreateContentType)
                 {
                     // A new content type hides the parent group label and combo box and starts
                     // with every bound field empty.
