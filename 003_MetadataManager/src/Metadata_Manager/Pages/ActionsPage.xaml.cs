@@ -879,7 +879,7 @@ namespace Metadata_Manager.Pages
                     try
                     {
                         var model = _inventoryPage.DataContext as SettingsViewModel;
-                        _explorerViewModel.StatusMessage = GenericResources.ActionListStarted; ; ;
+                        _explorerViewModel.StatusMessage = GenericResources.ActionListStarted;
                         //update visibility
                         (DataContext as ActionsViewModel).AddMarkVisibility= Visibility.Visible;
                         (DataContext as ActionsViewModel).CrossMarkVisibility= Visibility.Collapsed;
