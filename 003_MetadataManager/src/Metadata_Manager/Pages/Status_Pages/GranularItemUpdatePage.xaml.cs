@@ -113,7 +113,7 @@ namespace Metadata_Manager.Pages.Status_Pages
                                         CheckboxVisibility = Visibility.Visible,
                                         ColumnName = field.Required ? field.DisplayName + "*" : field.DisplayName,
                                         ColumnType = field.FieldType,
-                                        IsYesValue = (cacheItem.ValueText == "1") ? true : false
+                                        IsYesValue = cacheItem.ValueText == "1"
                                     });
                                 }
                                 else

@@ -94,7 +94,7 @@ namespace Metadata_Manager.Pages.Status_Pages
                     // property, so the mixed text must be assigned after the boolean, never
                     // before.
                     _settingsModel.Title = "-- Mixed Value --";
-                    _settingsModel.Description = (string.IsNullOrEmpty("-- Mixed Value --") ? "No Description" : "-- Mixed Value --");
+                    _settingsModel.Description = "-- Mixed Value --";
                     _settingsModel.TemplateName = "-- Mixed Value --";
                     _settingsModel.RequireCheckout = false;
                     _settingsModel.RequireCheckoutText = "-- Mixed Value --";
