@@ -32,8 +32,8 @@ namespace Metadata_Manager
 		{
 	        try
 	        {
-				Exception cAux = e.Exception;
-				MessageBox.Show(cAux.Message + "\r\n" + cAux.StackTrace);
+				Exception exception = e.Exception;
+				MessageBox.Show(exception.Message + "\r\n" + exception.StackTrace);
 	        }
 	        catch (Exception)
 	        {

@@ -124,13 +124,13 @@ namespace Metadata_Manager.Pages
         {
             try
             {
-                string _bspexp = Messages.Restrictions.FirstAndLastExpression;  
-                string _spName = Messages.Restrictions.SpaceExpression;  
+                string firstAndLastExpression = Messages.Restrictions.FirstAndLastExpression;  
+                string spaceExpression = Messages.Restrictions.SpaceExpression;  
                     
                 // The name is rejected if it matches either restriction pattern. An empty name
                 // matches neither unless the patterns accept empty input, so emptiness is checked
                 // separately in the LostFocus handler.
-                if (Regex.IsMatch(FirstNameTextBox.Text, _bspexp) == true || Regex.IsMatch(FirstNameTextBox.Text, _spName) == true) 
+                if (Regex.IsMatch(FirstNameTextBox.Text, firstAndLastExpression) == true || Regex.IsMatch(FirstNameTextBox.Text, spaceExpression) == true) 
                 {
                     return false;
                 }
@@ -151,11 +151,11 @@ namespace Metadata_Manager.Pages
         {
             try
             {
-                string _bspexp = Messages.Restrictions.FirstAndLastExpression; 
-                string _spName = Messages.Restrictions.SpaceExpression;  
+                string firstAndLastExpression = Messages.Restrictions.FirstAndLastExpression; 
+                string spaceExpression = Messages.Restrictions.SpaceExpression;  
                     
                 // Same rule as FirstNameValidation, applied to the last name.
-                if (Regex.IsMatch(LastNameTextBox.Text, _bspexp) == true || Regex.IsMatch(LastNameTextBox.Text, _spName) == true) 
+                if (Regex.IsMatch(LastNameTextBox.Text, firstAndLastExpression) == true || Regex.IsMatch(LastNameTextBox.Text, spaceExpression) == true) 
                 {
                     return false;
                 }

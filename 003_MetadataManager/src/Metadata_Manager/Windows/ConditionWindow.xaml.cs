@@ -99,8 +99,8 @@ namespace Metadata_Manager.Windows
             {
                 var listCache = list.Item as SPListCache;
                 var listUrl = await listCache.AbsoluteUrl;
-                var fc = await listCache.Fields;
-                foreach (var field in fc)
+                var fields = await listCache.Fields;
+                foreach (var field in fields)
                 {
                     _fields.Add(field.DisplayName);
                 }
