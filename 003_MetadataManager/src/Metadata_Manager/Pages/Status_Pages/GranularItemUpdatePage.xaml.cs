@@ -86,8 +86,8 @@ namespace Metadata_Manager.Pages.Status_Pages
                                         userCache = await list.ParentWeb.Context.SiteUserInfoList;
                                         if (userCache != null)
                                         {
-                                            var items1 = userCache.ResolvedPrincipals.Values.Select(v => v.Title);
-                                            cbItems = new ObservableCollection<string>(items1.ToList<string>());
+                                            var userTitles = userCache.ResolvedPrincipals.Values.Select(v => v.Title);
+                                            cbItems = new ObservableCollection<string>(userTitles.ToList<string>());
                                         }
                                     }
 
@@ -167,8 +167,8 @@ namespace Metadata_Manager.Pages.Status_Pages
                                     userCache = await list.ParentWeb.Context.SiteUserInfoList;
                                     if (userCache != null)
                                     {
-                                        var items1 = userCache.ResolvedPrincipals.Values.Select(v => v.Title);
-                                        cbItems = new ObservableCollection<string>(items1.ToList<string>());
+                                        var userTitles = userCache.ResolvedPrincipals.Values.Select(v => v.Title);
+                                        cbItems = new ObservableCollection<string>(userTitles.ToList<string>());
                                     }
                                 }
                                 _itemsModel.UpdateItems.Add(new UpdateItem()
@@ -234,21 +234,21 @@ namespace Metadata_Manager.Pages.Status_Pages
 
     public class ItemsViewModel : ViewModelBase
     {
-        private ObservableCollection<UpdateItem> _sideBarItems;
+        private ObservableCollection<UpdateItem> _updateItems;
 
         string _listStatusMessage = "Select Options to update";
         string _itemStatusMessage = "Select items to update";
 
         public ItemsViewModel()
         {
-            _sideBarItems = new ObservableCollection<UpdateItem>();
+            _updateItems = new ObservableCollection<UpdateItem>();
 
         }
 
         public ObservableCollection<UpdateItem> UpdateItems
         {
-            get { return _sideBarItems; }
-            set { _sideBarItems = value; OnPropertyChanged("UpdateItems"); }
+            get { return _updateItems; }
+            set { _updateItems = value; OnPropertyChanged("UpdateItems"); }
         }
 
         public string ListStatusMessage

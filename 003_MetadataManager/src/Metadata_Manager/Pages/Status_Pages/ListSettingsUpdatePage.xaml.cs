@@ -145,17 +145,17 @@ namespace Metadata_Manager.Pages.Status_Pages
 
                 // Relies on XAML order: in each edited cell the TextBlock must be declared before
                 // the TextBox, because index 0 is hidden and index 1 is shown.
-                var uiel = MainGrid.Children.Cast<UIElement>().Where(uie => Grid.GetRow(uie) == currentRow && Grid.GetColumn(uie) == currentColumn);
-                uiel.ToList()[0].Visibility = Visibility.Hidden;
-                uiel.ToList()[1].Visibility = Visibility.Visible;
+                var cellElements = MainGrid.Children.Cast<UIElement>().Where(uie => Grid.GetRow(uie) == currentRow && Grid.GetColumn(uie) == currentColumn);
+                cellElements.ToList()[0].Visibility = Visibility.Hidden;
+                cellElements.ToList()[1].Visibility = Visibility.Visible;
 
                 // Focus is deferred to ContextIdle so the TextBox has become visible and laid out
                 // before it takes focus; focusing at once can fail on a hidden element.
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, new Action(delegate ()
                 {
-                    uiel.ToList()[1].Focus();
-                    (uiel.ToList()[1] as TextBox).SelectionStart = (uiel.ToList()[1] as TextBox).Text.Length;
-                    System.Windows.Input.FocusManager.SetFocusedElement(MainGrid, uiel.ToList()[1]);
+                    cellElements.ToList()[1].Focus();
+                    (cellElements.ToList()[1] as TextBox).SelectionStart = (cellElements.ToList()[1] as TextBox).Text.Length;
+                    System.Windows.Input.FocusManager.SetFocusedElement(MainGrid, cellElements.ToList()[1]);
 
                 }));
             }
@@ -183,9 +183,9 @@ namespace Metadata_Manager.Pages.Status_Pages
                 }
                 // Uses the same row/column rule as Path_MouseLeftButtonDown, so both must change
                 // together.
-                var uiel = MainGrid.Children.Cast<UIElement>().Where(uie => Grid.GetRow(uie) == currentRow && Grid.GetColumn(uie) == currentColumn);
+                var cellElements = MainGrid.Children.Cast<UIElement>().Where(uie => Grid.GetRow(uie) == currentRow && Grid.GetColumn(uie) == currentColumn);
                 (e.Source as TextBox).Visibility= Visibility.Hidden;
-                uiel.ToList()[0].Visibility = Visibility.Visible;
+                cellElements.ToList()[0].Visibility = Visibility.Visible;
             }
             catch (Exception ex)
             {

@@ -25,7 +25,7 @@ namespace Metadata_Manager.Pages.Status_Pages
         /// Counts index-0 selections made while the store has a default language. The first one
         /// skips the reload, because Page_Loaded already filled the lists.
         /// </summary>
-        int counttime;
+        int defaultSelectionCount;
         private ActionsViewModel _actionsViewModel;
         private TreeViewItem _settingsModel;
         private readonly SPOnlineClaimsContext _context;
@@ -86,11 +86,11 @@ namespace Metadata_Manager.Pages.Status_Pages
                     cblang.Items.Add(item.Language);
                 if (!TargetList.Items.Contains(item.Language))
                     TargetList.Items.Add(item.Language);
-                foreach (int codename in item.SelectedLanguages)
+                foreach (int languageCode in item.SelectedLanguages)
                 {
-                    if (!SourceList.Items.Contains(codename) && item.Language != Convert.ToString(codename))
+                    if (!SourceList.Items.Contains(languageCode) && item.Language != Convert.ToString(languageCode))
                     {
-                        SourceList.Items.Add(codename);
+                        SourceList.Items.Add(languageCode);
                     }
 
                 }
@@ -117,20 +117,20 @@ namespace Metadata_Manager.Pages.Status_Pages
                 if (LanguageSelection.SelectedIndex == 0)
                 {
 
-                    if (counttime > 0)
+                    if (defaultSelectionCount > 0)
                     {
                         SourceList.Items.Clear();
-                        foreach (int codename in item.SelectedLanguages)
+                        foreach (int languageCode in item.SelectedLanguages)
                         {
-                            if (!SourceList.Items.Contains(codename) && item.Language != Convert.ToString(codename))
+                            if (!SourceList.Items.Contains(languageCode) && item.Language != Convert.ToString(languageCode))
                             {
-                                SourceList.Items.Add(codename);
+                                SourceList.Items.Add(languageCode);
                             }
                         }
                         TargetList.Items.Add(item.Language);
                     }
                     if (item.Language != null)
-                        counttime++;
+                        defaultSelectionCount++;
 
                 }
                 else

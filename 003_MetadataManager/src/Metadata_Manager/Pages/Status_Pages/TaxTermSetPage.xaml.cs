@@ -57,15 +57,15 @@ namespace Metadata_Manager.Pages.Status_Pages
             {
                 // Only the first child node is read. An empty ChildNodes throws, is logged, and
                 // leaves every field blank.
-                ExplorerItem items = _actionsViewModel.ChildNodes[0];
-                _settingsModel.Title = items.SelectedItem;
-                _settingsModel.ID = items.ID;
-                _settingsModel.UserName = items.UserName;
-                _settingsModel.Description = items.Description;
-                _settingsModel.Contact = items.Contact;
+                ExplorerItem item = _actionsViewModel.ChildNodes[0];
+                _settingsModel.Title = item.SelectedItem;
+                _settingsModel.ID = item.ID;
+                _settingsModel.UserName = item.UserName;
+                _settingsModel.Description = item.Description;
+                _settingsModel.Contact = item.Contact;
                 // Policy true selects "Open" (option 2) and false selects "Closed" (option 1).
                 // Both buttons are set explicitly rather than left to the shared GroupName.
-                if (items.Policy)
+                if (item.Policy)
                 {
                     Radiobuttonoption2.IsChecked = true;
                     Radiobuttonoption1.IsChecked = false;

@@ -45,18 +45,18 @@ namespace Metadata_Manager.Pages.Status_Pages
             {
                 // Only the first child node is read. An empty ChildNodes throws, is logged, and
                 // leaves the fields blank.
-                ExplorerItem items = _actionsViewModel.ChildNodes[0];
-                _settingsModel.Title = items.SelectedItem;
-                _settingsModel.ID = items.ID;
-                _settingsModel.ParentName = items.ParentName;
-                _settingsModel.UserName = items.UserName;
-                _settingsModel.TermSetName = items.TermSetName;
-                _settingsModel.Description = items.Description;
-                _settingsModel.Labels = items.Labels;
+                ExplorerItem item = _actionsViewModel.ChildNodes[0];
+                _settingsModel.Title = item.SelectedItem;
+                _settingsModel.ID = item.ID;
+                _settingsModel.ParentName = item.ParentName;
+                _settingsModel.UserName = item.UserName;
+                _settingsModel.TermSetName = item.TermSetName;
+                _settingsModel.Description = item.Description;
+                _settingsModel.Labels = item.Labels;
                 // The node's language is appended to the language combo box, which the XAML
                 // declares with no items. A page loaded again does not append it twice.
-                if (!this.cblang.Items.Contains(items.Language))
-                    this.cblang.Items.Add(items.Language);
+                if (!this.cblang.Items.Contains(item.Language))
+                    this.cblang.Items.Add(item.Language);
             }
             catch (Exception ex)
             {
