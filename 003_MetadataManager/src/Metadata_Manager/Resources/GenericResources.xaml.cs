@@ -132,17 +132,17 @@ namespace Metadata_Manager.Resources
                 // checkbox, the row's ExplorerItem comes from the nearest enclosing Grid.
                 if (sender is CheckBox)
                 {
-                    var viewModel1 = (GetParent(e.OriginalSource, typeof(Grid)) as Grid).DataContext as ExplorerItem;
+                    var item = (GetParent(e.OriginalSource, typeof(Grid)) as Grid).DataContext as ExplorerItem;
                     ExplorerPage explorer = (ExplorerPage)GetParent(e.OriginalSource, typeof(ExplorerPage));
-                    _isItemSelected = viewModel1.IsSelected;
-                    viewModel1.IsSelected = !viewModel1.IsSelected;
+                    _isItemSelected = item.IsSelected;
+                    item.IsSelected = !item.IsSelected;
                 }
                 else
                 {
-                    var viewModel1 = (sender as Grid).DataContext as ExplorerItem;
+                    var item = (sender as Grid).DataContext as ExplorerItem;
                     ExplorerPage explorer = (ExplorerPage)GetParent(e.OriginalSource, typeof(ExplorerPage));
-                    _isItemSelected = viewModel1.IsSelected;
-                    viewModel1.IsSelected = !viewModel1.IsSelected;
+                    _isItemSelected = item.IsSelected;
+                    item.IsSelected = !item.IsSelected;
                 }
 
 
@@ -162,9 +162,9 @@ namespace Metadata_Manager.Resources
                 // _isItemSelected.
                 if (e.Key == Key.Space)
                 {
-                    var viewModel1 = (sender as Grid).DataContext as ExplorerItem;
+                    var item = (sender as Grid).DataContext as ExplorerItem;
                     ExplorerPage explorer = (ExplorerPage)GetParent(e.OriginalSource, typeof(ExplorerPage));
-                    viewModel1.IsSelected = !viewModel1.IsSelected;
+                    item.IsSelected = !item.IsSelected;
                 }
             }
             catch (Exception exception)
@@ -189,15 +189,15 @@ namespace Metadata_Manager.Resources
 
                 if (sender is CheckBox)
                 {
-                    var viewModel1 = (GetParent(e.OriginalSource, typeof(Grid)) as Grid).DataContext as ExplorerViewModel;
+                    var viewModel = (GetParent(e.OriginalSource, typeof(Grid)) as Grid).DataContext as ExplorerViewModel;
                     ExplorerPage explorer = (ExplorerPage)GetParent(e.OriginalSource, typeof(ExplorerPage));
-                    viewModel1.IsSelected = !viewModel1.IsSelected;
+                    viewModel.IsSelected = !viewModel.IsSelected;
                 }
                 else
                 {
-                    var viewModel1 = (sender as Grid).DataContext as ExplorerViewModel;
+                    var viewModel = (sender as Grid).DataContext as ExplorerViewModel;
                     ExplorerPage explorer = (ExplorerPage)GetParent(e.OriginalSource, typeof(ExplorerPage));
-                    viewModel1.IsSelected = !viewModel1.IsSelected;
+                    viewModel.IsSelected = !viewModel.IsSelected;
                 }
             }
             catch (Exception exception)
@@ -213,9 +213,9 @@ namespace Metadata_Manager.Resources
             {
                 if (e.Key == Key.Space)
                 {
-                    var viewModel1 = (sender as Grid).DataContext as ExplorerViewModel;
+                    var viewModel = (sender as Grid).DataContext as ExplorerViewModel;
                     ExplorerPage explorer = (ExplorerPage)GetParent(e.OriginalSource, typeof(ExplorerPage));
-                    viewModel1.IsSelected = !viewModel1.IsSelected;
+                    viewModel.IsSelected = !viewModel.IsSelected;
                 }
             }
             catch (Exception exception)
