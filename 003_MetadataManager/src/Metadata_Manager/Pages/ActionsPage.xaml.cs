@@ -49,7 +49,7 @@ namespace Metadata_Manager.Pages
         private static bool _isSignalRInitiated;
         private int _authentication;
         private ExplorerViewModel _explorerViewModel;
-        private ListSettingsUpdatePage _inventoryPage;
+        private ListSettingsUpdatePage _listSettingsPage;
         private BulkItemUpdatePage _bulkUpdatePage;
         private ExportMetadataUpdatePage _metadataUpdatePage;
         private GranularItemUpdatePage _granularUpdatePage;
@@ -348,8 +348,8 @@ namespace Metadata_Manager.Pages
                 // explorer shows a no-list notification and the action panel closes.
                 if(!returnvalue.Item2)
                 {
-                    _inventoryPage = new ListSettingsUpdatePage((DataContext as ActionsViewModel));
-                    ProgressFrame.Navigate(_inventoryPage);
+                    _listSettingsPage = new ListSettingsUpdatePage((DataContext as ActionsViewModel));
+                    ProgressFrame.Navigate(_listSettingsPage);
                 }
                 else
                 {
@@ -878,7 +878,7 @@ namespace Metadata_Manager.Pages
                 {
                     try
                     {
-                        var model = _inventoryPage.DataContext as SettingsViewModel;
+                        var model = _listSettingsPage.DataContext as SettingsViewModel;
                         _explorerViewModel.StatusMessage = GenericResources.ActionListStarted;
                         //update visibility
                         (DataContext as ActionsViewModel).AddMarkVisibility= Visibility.Visible;
