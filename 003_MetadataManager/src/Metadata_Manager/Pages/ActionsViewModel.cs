@@ -9,9 +9,9 @@ namespace Metadata_Manager.Pages
         private ObservableCollection<ExplorerItem> childNodes;
 
         private System.Windows.Visibility _crossMarkVisibility;
-        private System.Windows.Visibility _addMarkVisbility = Visibility.Collapsed;
-        private System.Windows.Visibility _noItemsVisbility;
-        private System.Windows.Visibility _ItemsVisbility = Visibility.Collapsed;
+        private System.Windows.Visibility _addMarkVisibility = Visibility.Collapsed;
+        private System.Windows.Visibility _noItemsVisibility;
+        private System.Windows.Visibility _itemsVisibility = Visibility.Collapsed;
 
         private string _info = "";
         private string _information = "";
@@ -52,11 +52,11 @@ namespace Metadata_Manager.Pages
         {
             get
             {
-                return _addMarkVisbility;
+                return _addMarkVisibility;
             }
             set
             {
-                _addMarkVisbility = value;
+                _addMarkVisibility = value;
                 this.OnPropertyChanged("AddMarkVisibility");
             }
         }
@@ -65,11 +65,11 @@ namespace Metadata_Manager.Pages
         {
             get
             {
-                return _noItemsVisbility;
+                return _noItemsVisibility;
             }
             set
             {
-                _noItemsVisbility = value;
+                _noItemsVisibility = value;
                 this.OnPropertyChanged("NoItemsVisibility");
             }
         }
@@ -78,11 +78,11 @@ namespace Metadata_Manager.Pages
         {
             get
             {
-                return _ItemsVisbility;
+                return _itemsVisibility;
             }
             set
             {
-                _ItemsVisbility = value;
+                _itemsVisibility = value;
                 this.OnPropertyChanged("ItemsVisibility");
             }
         }

@@ -6,8 +6,8 @@ namespace Metadata_Manager.Pages
     public class StatusViewModel : ViewModelBase
     {
 
-        System.Windows.Visibility _noItemsVisbility;
-        System.Windows.Visibility _ItemsVisbility = Visibility.Collapsed;
+        System.Windows.Visibility _noItemsVisibility;
+        System.Windows.Visibility _itemsVisibility = Visibility.Collapsed;
         string _total = "";
         string _url = "";
         string _sitesCount = "";
@@ -102,11 +102,11 @@ namespace Metadata_Manager.Pages
         {
             get
             {
-                return _noItemsVisbility;
+                return _noItemsVisibility;
             }
             set
             {
-                _noItemsVisbility = value;
+                _noItemsVisibility = value;
                 OnPropertyChanged("NoItemsVisibility");
             }
         }
@@ -115,11 +115,11 @@ namespace Metadata_Manager.Pages
         {
             get
             {
-                return _ItemsVisbility;
+                return _itemsVisibility;
             }
             set
             {
-                _ItemsVisbility = value;
+                _itemsVisibility = value;
                 OnPropertyChanged("ItemsVisibility");
             }
         }
