@@ -58,7 +58,7 @@ namespace Core
                 // A failed connect is swallowed inside Connect, so the job still starts without a
                 // live hub.
                 Connect();
-                jobRunner = new JobRunner(this, Startup.ProjectName, Startup.FirstParameter, Startup.SecondParameter, Startup.ConcurrencyLimit, Startup.ThirdParameter);
+                jobRunner = new JobRunner(this, Startup.ProjectName, Startup.ActionName, Startup.UserName, Startup.Authentication, Startup.SiteUrl);
                 //CancelToken
                 cancellationTokenSource = new CancellationTokenSource();
                 cancellationToken = cancellationTokenSource.Token;

@@ -11,14 +11,14 @@ namespace Core
 {
     public class Startup
     {
-        internal static string FirstParameter = "";
-        internal static string SecondParameter = "";
+        internal static string ActionName = "";
+        internal static string UserName = "";
         internal static string ProjectName = "";
-        internal static string ThirdParameter = "";
+        internal static string SiteUrl = "";
         /// <summary>
         /// Zero until Init parses the fifth argument.
         /// </summary>
-        internal static int ConcurrencyLimit = 0;
+        internal static int Authentication = 0;
         /// <summary>
         /// Only 25, 50, 75 and 100 map to a set limit in MaxConnections.
         /// </summary>
@@ -57,7 +57,7 @@ namespace Core
             }
         }
 
-        private static void delegateTimeout(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+        private static void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             e.Handled = true;
         }
@@ -88,12 +88,12 @@ namespace Core
             {
                 Common.Product.ProjectName = args[0];
                 ProjectName = Common.Product.ProjectName;
-                FirstParameter = args[1];
-                SecondParameter = args[2];
-                ThirdParameter = args[3];
+                ActionName = args[1];
+                UserName = args[2];
+                SiteUrl = args[3];
                 // A non-numeric fifth argument throws here and is reported by the message box in
                 // Main.
-                ConcurrencyLimit = int.Parse(args[4]);
+                Authentication = int.Parse(args[4]);
             }
             else
             {
