@@ -105,17 +105,17 @@ namespace Common.Constant
         public const string Boolean = "Boolean";
         public const string Number = "Number";
         public const string Currency = "Currency";
-        public const string Item = "Integer";
-        public const string HTMLField = "Note";
+        public const string Integer = "Integer";
+        public const string Note = "Note";
         public const string URL = "URL";
         public const string Image = "Image";
         public const string DateTime = "DateTime";
-        public const string DateTimeFieldType = "PublishingScheduleStartDateFieldType";
-        public const string DateOnly = "PublishingScheduleEndDateFieldType";
+        public const string PublishingScheduleStartDate = "PublishingScheduleStartDateFieldType";
+        public const string PublishingScheduleEndDate = "PublishingScheduleEndDateFieldType";
 
         public const string TaxonomyPrefix = "Taxonomy";
         public const string Taxonomy = "TaxonomyFieldType";
-        public const string TaxonomyFieldType = "TaxonomyFieldTypeMulti";
+        public const string TaxonomyMulti = "TaxonomyFieldTypeMulti";
 
         /// <summary>
         /// The lookup-id prefix a taxonomy value may carry; the related note field is written
@@ -124,19 +124,19 @@ namespace Common.Constant
         public const string TaxonomyValueMarker = "-1;#";
 
         // Single-value choice fields: a delimited value must hold one entry.
-        public const string UserMulti = "Choice";
-        public const string UserMultiFieldType = "OutcomeChoice";
+        public const string Choice = "Choice";
+        public const string OutcomeChoice = "OutcomeChoice";
 
         // Multi-value choices, rejoined with delimiters at both ends.
-        public const string Lookup_Multi = "MultiChoice";
+        public const string MultiChoice = "MultiChoice";
 
         // Lookups, resolved to the looked-up item's id.
         public const string Lookup_Single = "Lookup";
-        public const string UserSingle = "LookupMulti";
+        public const string LookupMulti = "LookupMulti";
 
         // People, resolved through the site's users to "id;#login".
-        public const string Lookup_MultiLookup = "User";
-        public const string UserMultiLookup = "UserMulti";
+        public const string User = "User";
+        public const string UserMulti = "UserMulti";
     }
 
     public static class CommonVariable

@@ -588,7 +588,7 @@ lookupWebId, lookupList, lookupField, value));
             switch (fieldType)
             {
                 case Metadata.Taxonomy:
-                case Metadata.TaxonomyFieldType:
+                case Metadata.TaxonomyMulti:
                     {
                         TaxonomyService service = new TaxonomyService(field.ParentList.ParentWeb.Context, field);
                         var term = service.GetTerm(value.Trim());
@@ -631,7 +631,7 @@ lookupWebId, lookupList, lookupField, value));
                     break;
                 case Metadata.Number:
                 case Metadata.Currency:
-                case Metadata.Item:
+                case Metadata.Integer:
                     {
                         double numValue;
                         await field.ParentList.ParentWeb.TimeZone;
@@ -677,8 +677,8 @@ lookupWebId, lookupList, lookupField, value));
                         break;
                     }
                 case Metadata.DateTime:
-                case Metadata.DateTimeFieldType:
-                case Metadata.DateOnly:
+                case Metadata.PublishingScheduleStartDate:
+                case Metadata.PublishingScheduleEndDate:
                     if (!string.IsNullOrEmpty(value))
                     {
 
@@ -724,8 +724,8 @@ lookupWebId, lookupList, lookupField, value));
                     }
                     compiledValue = value;
                     break;
-                case Metadata.UserMulti:
-                case Metadata.UserMultiFieldType:
+                case Metadata.Choice:
+                case Metadata.OutcomeChoice:
                     {
                         if (!string.IsNullOrEmpty(value))
                         {
@@ -764,7 +764,7 @@ lookupWebId, lookupList, lookupField, value));
                         compiledValue = value;
                         break;
                     }
-                case Metadata.Lookup_Multi:
+                case Metadata.MultiChoice:
                     {
                         // Trim values and remove blank values
                         if (value != null & value != string.Empty)
@@ -882,7 +882,7 @@ lookupWebId, lookupList, lookupField, value));
                         }
                         break;
                     }
-                case Metadata.UserSingle:
+                case Metadata.LookupMulti:
                     {
                         if (value.StartsWith(Constant.DELIMITTER) && value.EndsWith(Constant.DELIMITTER))
                         {
@@ -935,7 +935,7 @@ lookupWebId, lookupList, lookupField, value));
 
                         break;
                     }
-                case Metadata.Lookup_MultiLookup:
+                case Metadata.User:
                     {
                         if (!string.IsNullOrEmpty(value.Trim()))
                         {
@@ -994,7 +994,7 @@ lookupWebId, lookupList, lookupField, value));
                         compiledValue = value;
                         break;
                     }
-                case Metadata.UserMultiLookup:
+                case Metadata.UserMulti:
                     {
                         if (value.StartsWith(Constant.DELIMITTER) && value.EndsWith(Constant.DELIMITTER))
                         {
@@ -1044,7 +1044,7 @@ lookupWebId, lookupList, lookupField, value));
                         compiledValue = value;
                         break;
                     }
-                case Metadata.HTMLField:
+                case Metadata.Note:
                     {
                         value = value.Replace(Constant.ENTERCHAR, Environment.NewLine);
                         compiledValue = value;
@@ -1177,7 +1177,7 @@ lookupWebId, lookupList, lookupField, value));
                                 // An empty compiled value is normally left out so the item keeps
                                 // its current value. Only these field types are sent empty on
                                 // purpose, which clears them on the server.
-                                if (field.FieldType == "Thumbnail" || field.FieldType == Metadata.HTMLField || field.FieldType == Metadata.Number || field.FieldType == Metadata.Currency || field.FieldType == Metadata.Item)
+                                if (field.FieldType == "Thumbnail" || field.FieldType == Metadata.Note || field.FieldType == Metadata.Number || field.FieldType == Metadata.Currency || field.FieldType == Metadata.Integer)
                                 {
                                     metadataCollection.Add(attribute.Name, computedField);
                                 }
@@ -1416,7 +1416,7 @@ lookupWebId, lookupList, lookupField, value));
                                     {
                                         // Same rule as the single-item update: empty values are
                                         // skipped except for these field types, which are cleared.
-                                        if (field.FieldType == "Thumbnail" || field.FieldType == Metadata.HTMLField || field.FieldType == Metadata.Number || field.FieldType == Metadata.Currency || field.FieldType == Metadata.Item)
+                                        if (field.FieldType == "Thumbnail" || field.FieldType == Metadata.Note || field.FieldType == Metadata.Number || field.FieldType == Metadata.Currency || field.FieldType == Metadata.Integer)
                                         {
                                             metadataCollection.Add(field.InternalName, computedField);
                                         }
