@@ -729,16 +729,16 @@ lookupWebId, lookupList, lookupField, value));
                     {
                         if (!string.IsNullOrEmpty(value))
                         {
-                            string userID = value;
+                            string choiceValue = value;
                             value = string.Empty;
                             try
                             {
                                 // Both checks use the non-short-circuit &, so all sides are always
-                                // evaluated. A delimited user value must hold exactly one entry.
+                                // evaluated. A delimited choice value must hold exactly one entry.
                                 // More than one sets the number error and clears the value.
-                                if (userID.StartsWith(Constant.DELIMITTER) & userID.EndsWith(Constant.DELIMITTER))
+                                if (choiceValue.StartsWith(Constant.DELIMITTER) & choiceValue.EndsWith(Constant.DELIMITTER))
                                 {
-                                    string[] splValue = RpcText.SplitRpcMultiValueString(userID);
+                                    string[] splValue = RpcText.SplitRpcMultiValueString(choiceValue);
                                     if (splValue != null & splValue.Length != 0)
                                     {
                                         if (splValue.Length == 1)
@@ -753,12 +753,12 @@ lookupWebId, lookupList, lookupField, value));
                                 }
                                 else
                                 {
-                                    value = userID.Trim();
+                                    value = choiceValue.Trim();
                                 }
                             }
                             catch (Exception)
                             {
-                                value = userID;
+                                value = choiceValue;
                             }
                         }
                         compiledValue = value;
@@ -896,27 +896,27 @@ lookupWebId, lookupList, lookupField, value));
                         {
                             foreach (var singleValue in multivalues)
                             {
-                                int userID = -1;
+                                int lookupID = -1;
                                 if (singleValue.TrimEnd() != string.Empty)
                                 {
                                     if ((int)field.ParentList.ParentWeb.Context.Version >= (int)SharePointFromVersion.SharePoint2013)
                                     {
-                                        userID = await ResolveLookupIdAsync(field, singleValue.TrimEnd());
+                                        lookupID = await ResolveLookupIdAsync(field, singleValue.TrimEnd());
                                     }
                                     else
                                     {
-                                        userID = await ResolveLookupIdViaClientAsync(field, singleValue.TrimEnd());
+                                        lookupID = await ResolveLookupIdViaClientAsync(field, singleValue.TrimEnd());
                                     }
                                     if (errorMessage != string.Empty && !errorMessage.EndsWith(Environment.NewLine))
                                     {
                                         errorMessage += Environment.NewLine;
                                     }
-                                    if (userID != -1)
+                                    if (lookupID != -1)
                                     {
                                         // Each resolved id is wrapped in its own delimiters. For
                                         // example, ids 4 and 7 give
                                         // DELIMITTER+"4"+DELIMITTER+DELIMITTER+"7"+DELIMITTER.
-                                        resultedValue += Constant.DELIMITTER + userID.ToString() + Constant.DELIMITTER;
+                                        resultedValue += Constant.DELIMITTER + lookupID.ToString() + Constant.DELIMITTER;
 
                                     }
                                     else
