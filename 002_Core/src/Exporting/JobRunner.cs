@@ -1143,7 +1143,7 @@ lookupWebId, lookupList, lookupField, value));
                     SPListCache getMetadataList = await context.Web.GetListByIdAsync(new Guid(metadataListCheckID));
                     IList<SPFieldCache> fieldCache = await getMetadataList.Fields;
                     Dictionary<string, string> metadataCollection = new Dictionary<string, string>();
-                    List<string> metadataDateTimeList = new List<string>();
+                    List<string> multiLineFields = new List<string>();
 
                     SPItemCache listItem = await getMetadataList.GetItemByIdAsync(metadataItemID);
                     foreach (XmlAttribute attribute in settingNode.Attributes)
@@ -1189,7 +1189,7 @@ lookupWebId, lookupList, lookupField, value));
                                 // treat them differently from plain values.
                                 if (field.FieldType.ToUpper().Contains(CommonVariable.MultilineFieldType))
                                 {
-                                    metadataDateTimeList.Add(attribute.Name);
+                                    multiLineFields.Add(attribute.Name);
                                 }
                             }
                         }
@@ -1198,7 +1198,7 @@ lookupWebId, lookupList, lookupField, value));
                             LogService.ActiveLogWriter.WriteLine(Guid.Empty, LogMessage.MessageSectionError, MethodInfo.GetCurrentMethod(), ex.Message);
                         }
                     }
-                    await listItem.UpdateMetadata(metadataCollection, metadataDateTimeList);
+                    await listItem.UpdateMetadata(metadataCollection, multiLineFields);
                     await Application.Current.Dispatcher.BeginInvoke((Action)delegate { _IJobRunnerUpdate.Update(new SignalR { ActionName = Parameter.updateFilesMetadata, TaskName = _taskName, ProcessedItems = string.Format(Messages.LoadListsProgress, currentlistCount, totallistCount), URL = metadataListCheckURL }); });
                 }
             }
@@ -1221,7 +1221,7 @@ lookupWebId, lookupList, lookupField, value));
                 {
                     SPListCache getMetadataList = await context.Web.GetListByIdAsync(new Guid(metadataListCheckID));
                     Dictionary<string, string> metadataCollection = new Dictionary<string, string>();
-                    List<string> metadataDateTimeList = new List<string>();
+                    List<string> multiLineFields = new List<string>();
                     // totalItems is read from ItemCount once, before the walk, so items added
                     // during the run are not counted in it.
                     int totalItems = getMetadataList.ItemCount;
@@ -1238,7 +1238,7 @@ lookupWebId, lookupList, lookupField, value));
                         {
                             metadataCollection[attribute.Name] = attribute.Value;
                         }
-                        await spItem.UpdateMetadata(metadataCollection, metadataDateTimeList);
+                        await spItem.UpdateMetadata(metadataCollection, multiLineFields);
                         // The item counter starts at 0 and is raised before the report, so the
                         // first report after one item reads 1 of totalItems and the last reads
                         // ItemCount of ItemCount.
@@ -1344,7 +1344,7 @@ lookupWebId, lookupList, lookupField, value));
                             // next.
                             SPListCache getMetadataList = await context.Web.GetListByIdAsync(new Guid(metadataListCheckID));
                             Dictionary<string, string> metadataCollection = new Dictionary<string, string>();
-                            List<string> metadataDateTimeList = new List<string>();
+                            List<string> multiLineFields = new List<string>();
                             IList<SPFieldCache> fieldCache = await getMetadataList.Fields;
                             // The item is looked up by its URL first and falls back to the ID
                             // column only when the URL lookup returns null. If the URL is not
@@ -1426,7 +1426,7 @@ lookupWebId, lookupList, lookupField, value));
                                         metadataCollection.Add(field.InternalName, computedField);
                                         if (field.FieldType.ToUpper().Contains(CommonVariable.MultilineFieldType))
                                         {
-                                            metadataDateTimeList.Add(field.InternalName);
+                                            multiLineFields.Add(field.InternalName);
                                         }
                                     }
                                 }
@@ -1435,7 +1435,7 @@ lookupWebId, lookupList, lookupField, value));
                                     LogService.ActiveLogWriter.WriteLine(Guid.Empty, LogMessage.MessageSectionError, MethodInfo.GetCurrentMethod(), ex.Message);
                                 }
                             }
-                            await listItem.UpdateMetadata(metadataCollection, metadataDateTimeList);
+                            await listItem.UpdateMetadata(metadataCollection, multiLineFields);
                         }
                     }
                     await Application.Current.Dispatcher.BeginInvoke((Action)delegate { _IJobRunnerUpdate.Update(new SignalR { ActionName = Parameter.editMetadataORC, TaskName = _taskName, ProcessedLists = string.Format(Messages.LoadListsProgress, currentlistCount, totallistCount), URL = metadataListCheckURL }); });
