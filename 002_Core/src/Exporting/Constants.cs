@@ -20,8 +20,8 @@ namespace Common.Constant
 
         // Attributes of the settings Item: the export's target folder or the bulk update's
         // spreadsheet, the export's version option and the spreadsheet's sheet.
-        public const string WriteJobStatus = "File";
-        public const string WriteProcessDetails = "latestVersionOnly";
+        public const string File = "File";
+        public const string LatestVersionOnly = "latestVersionOnly";
         public const string SheetName = "Sheet";
 
         /// <summary>

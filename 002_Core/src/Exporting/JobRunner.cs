@@ -1267,14 +1267,14 @@ lookupWebId, lookupList, lookupField, value));
                 bool references = await ConnectToSPOSite(metadataListCheckURL);
                 if (references && context != null)
                 {
-                    // For exports, WriteJobStatus is passed on to the collator as its first
-                    // argument. WriteProcessDetails must parse as an integer, or int.Parse throws
+                    // For exports, File is passed on to the collator as its first
+                    // argument. LatestVersionOnly must parse as an integer, or int.Parse throws
                     // and this list is only logged.
-                    string sid = settingNode.Attributes[Parameter.WriteJobStatus].Value;
-                    int setLogDetails = int.Parse(settingNode.Attributes[Parameter.WriteProcessDetails].Value);
+                    string targetLocation = settingNode.Attributes[Parameter.File].Value;
+                    int versionOption = int.Parse(settingNode.Attributes[Parameter.LatestVersionOnly].Value);
                     // A whole-list export passes false and an empty id list, so every item of the
                     // list is exported.
-                    await collator.StartExport(sid, context, _cancelTokenSource, metadataListCheckURL, _userName, _userName, _authentication, _IJobRunnerUpdate, _taskName, false, new List<string>(), setLogDetails);
+                    await collator.StartExport(targetLocation, context, _cancelTokenSource, metadataListCheckURL, _userName, _userName, _authentication, _IJobRunnerUpdate, _taskName, false, new List<string>(), versionOption);
                     await Application.Current.Dispatcher.BeginInvoke((Action)delegate { _IJobRunnerUpdate.Update(new SignalR { ActionName = Parameter.exportMetadataFiles, TaskName = _taskName, ProcessedLists = string.Format(Messages.LoadListsProgress, currentlistCount, totallistCount), URL = metadataListCheckURL }); });
                 }
             }
@@ -1295,12 +1295,12 @@ lookupWebId, lookupList, lookupField, value));
                 bool references = await ConnectToSPOSite(metadataListCheckURL);
                 if (references && context != null)
                 {
-                    string sid = settingNode.Attributes[Parameter.WriteJobStatus].Value;
-                    int setLogDetails = int.Parse(settingNode.Attributes[Parameter.WriteProcessDetails].Value);
+                    string targetLocation = settingNode.Attributes[Parameter.File].Value;
+                    int versionOption = int.Parse(settingNode.Attributes[Parameter.LatestVersionOnly].Value);
                     LogService.ActiveLogWriter.WriteLine(Guid.Empty, LogMessage.MessageSectionError, MethodInfo.GetCurrentMethod(), Messages.ExportStarted);
                     // A selected-items export passes true with the grouped item ids, so only those
                     // items of the list are exported.
-                    await collator.StartExport(sid, context, _cancelTokenSource, metadataListCheckURL, _userName, _userName, _authentication, _IJobRunnerUpdate, _taskName, true, itemIds, setLogDetails);
+                    await collator.StartExport(targetLocation, context, _cancelTokenSource, metadataListCheckURL, _userName, _userName, _authentication, _IJobRunnerUpdate, _taskName, true, itemIds, versionOption);
                     LogService.ActiveLogWriter.WriteLine(Guid.Empty, LogMessage.MessageSectionError, MethodInfo.GetCurrentMethod(), Messages.ExportCompleted);
                     await Application.Current.Dispatcher.BeginInvoke((Action)delegate { _IJobRunnerUpdate.Update(new SignalR { ActionName = Parameter.exportMetadataFiles, TaskName = _taskName, ProcessedLists = string.Format(Messages.LoadListsProgress, currentlistCount, totallistCount), URL = metadataListCheckURL }); });
                 }
@@ -1322,9 +1322,9 @@ lookupWebId, lookupList, lookupField, value));
                 bool references = await ConnectToSPOSite(metadataListCheckURL);
                 if (references && context != null)
                 {
-                    // For this action the WriteJobStatus attribute carries the path of the
-                    // metadata spreadsheet, not a status value.
-                    string metadataFilePath = settingNode.Attributes[Parameter.WriteJobStatus].Value;
+                    // For this action the File attribute carries the path of the
+                    // metadata spreadsheet.
+                    string metadataFilePath = settingNode.Attributes[Parameter.File].Value;
                     string metadataSheetName = settingNode.Attributes[Parameter.SheetName].Value;
                     // The first child of the settings node must hold the selected column names as
                     // child elements. Without it, columnsNode is null and the run fails on the
