@@ -311,7 +311,7 @@ namespace Core.Exporting
                 // Mode 2 builds claims cookies from the stored user name and password, and needs
                 // _iCreds to be a NetworkCredential. Mode 3 gets cookies through
                 // SPOnlineClaimsContext. Any other mode leaves cookieContainer as it was.
-                if (_authentication == 2)
+                if (_authentication == (int)SPAuthenticationMode.MsOnline)
                 {
                     MsOnlineClaimsHelper helper = new MsOnlineClaimsHelper(_siteurl, ((NetworkCredential)_iCreds).UserName, ((NetworkCredential)_iCreds).Password);
                     cookieContainer = helper.CookieContainer;
