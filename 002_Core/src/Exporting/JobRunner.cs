@@ -379,8 +379,8 @@ namespace Core.Exporting
         {
             try
             {
-                bool references = await ConnectToSPOSite(metadataListCheckURL);
-                if (references && context != null)
+                bool isConnected = await ConnectToSPOSite(metadataListCheckURL);
+                if (isConnected && context != null)
                 {
                     SPListCache getMetadataList = await context.Web.GetListByIdAsync(new Guid(metadataListCheckID));
                     Dictionary<string, string> listProperties = new Dictionary<string, string>();
@@ -1137,8 +1137,8 @@ lookupWebId, lookupList, lookupField, value));
         {
             try
             {
-                bool references = await ConnectToSPOSite(metadataListCheckURL);
-                if (references && context != null)
+                bool isConnected = await ConnectToSPOSite(metadataListCheckURL);
+                if (isConnected && context != null)
                 {
                     SPListCache getMetadataList = await context.Web.GetListByIdAsync(new Guid(metadataListCheckID));
                     IList<SPFieldCache> fieldCache = await getMetadataList.Fields;
@@ -1216,8 +1216,8 @@ lookupWebId, lookupList, lookupField, value));
         {
             try
             {
-                bool references = await ConnectToSPOSite(metadataListCheckURL);
-                if (references && context != null)
+                bool isConnected = await ConnectToSPOSite(metadataListCheckURL);
+                if (isConnected && context != null)
                 {
                     SPListCache getMetadataList = await context.Web.GetListByIdAsync(new Guid(metadataListCheckID));
                     Dictionary<string, string> metadataCollection = new Dictionary<string, string>();
@@ -1264,8 +1264,8 @@ lookupWebId, lookupList, lookupField, value));
         {
             try
             {
-                bool references = await ConnectToSPOSite(metadataListCheckURL);
-                if (references && context != null)
+                bool isConnected = await ConnectToSPOSite(metadataListCheckURL);
+                if (isConnected && context != null)
                 {
                     // For exports, File is passed on to the collator as its first
                     // argument. LatestVersionOnly must parse as an integer, or int.Parse throws
@@ -1292,8 +1292,8 @@ lookupWebId, lookupList, lookupField, value));
         {
             try
             {
-                bool references = await ConnectToSPOSite(metadataListCheckURL);
-                if (references && context != null)
+                bool isConnected = await ConnectToSPOSite(metadataListCheckURL);
+                if (isConnected && context != null)
                 {
                     string targetLocation = settingNode.Attributes[Parameter.File].Value;
                     int versionOption = int.Parse(settingNode.Attributes[Parameter.LatestVersionOnly].Value);
@@ -1319,8 +1319,8 @@ lookupWebId, lookupList, lookupField, value));
         {
             try
             {
-                bool references = await ConnectToSPOSite(metadataListCheckURL);
-                if (references && context != null)
+                bool isConnected = await ConnectToSPOSite(metadataListCheckURL);
+                if (isConnected && context != null)
                 {
                     // For this action the File attribute carries the path of the
                     // metadata spreadsheet.
