@@ -53,22 +53,22 @@ namespace Core.Exporting
         /// <summary>
         /// GetTermSets' list of term store ids, for one term store.
         /// </summary>
-        public const string ConditionTermStoreName = "<sspIds><sspId>{0}</sspId></sspIds>";
+        public const string TermStoreIdList = "<sspIds><sspId>{0}</sspId></sspIds>";
 
         /// <summary>
         /// GetTermSets' list of term set ids, for one term set.
         /// </summary>
-        public const string ConditionTermSetName = "<termSetIds><termSetId>{0}</termSetId></termSetIds>";
+        public const string TermSetIdList = "<termSetIds><termSetId>{0}</termSetId></termSetIds>";
 
         /// <summary>
         /// GetTermSets' client time stamps: none held, so the whole term set is answered.
         /// </summary>
-        public const string SourceCultureTypeIsSimplifiedChinese = "<timeStamps><timeStamp>0</timeStamp></timeStamps>";
+        public const string NoClientTimeStamps = "<timeStamps><timeStamp>0</timeStamp></timeStamps>";
 
         /// <summary>
         /// GetTermSets' client versions: 0, the term set is not held yet.
         /// </summary>
-        public const string SimplifiedChineseIsSimplifiedChinese = "<versions><version>0</version></versions>";
+        public const string NoClientVersions = "<versions><version>0</version></versions>";
 
         #endregion
 

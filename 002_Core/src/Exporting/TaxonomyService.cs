@@ -343,22 +343,22 @@ namespace Core.Exporting
                 if (!this.context.TryGetTermSetCache(new Guid(TermSetId), out termSetXml)
                     || string.IsNullOrWhiteSpace(termSetXml))
                 {
-                    var culture = Strings.SourceCultureTypeIsSimplifiedChinese;
-                    var lcid = Strings.SimplifiedChineseIsSimplifiedChinese;
-                    var termStoreName = string.Format(Strings.ConditionTermStoreName, TermStoreId);
-                    var termSetName = string.Format(Strings.ConditionTermSetName, TermSetId);
+                    var clientTimeStamps = Strings.NoClientTimeStamps;
+                    var clientVersions = Strings.NoClientVersions;
+                    var sharedServiceIds = string.Format(Strings.TermStoreIdList, TermStoreId);
+                    var termSetIds = string.Format(Strings.TermSetIdList, TermSetId);
                     var url = this.parentWeb.Url.TrimEnd('/');
-                    // A zero timestamp requests the full listing rather than changes only.
-                    var lastTimeStamp = 0;
-                    string termSets = null;
+                    // lcid 0 asks for the term store's default language.
+                    var lcid = 0;
+                    string serverTimeStamps = null;
 
                     using (var wsdl = new Taxonomywebservice())
                     {
                         wsdl.Url = string.Format(Strings.TaxonomyWebService, url);
                         wsdl.Credentials = this.context.Handler.Credentials;
                         wsdl.CookieContainer = this.context.Handler.CookieContainer;
-                        termSetXml = wsdl.GetTermSets(termStoreName, termSetName, lastTimeStamp, culture, lcid,
-                            out termSets);
+                        termSetXml = wsdl.GetTermSets(sharedServiceIds, termSetIds, lcid, clientTimeStamps, clientVersions,
+                            out serverTimeStamps);
 
                         // update the cache
                         this.context.UpdateTermSetCache(new Guid(TermSetId), termSetXml);
