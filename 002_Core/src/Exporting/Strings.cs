@@ -18,9 +18,9 @@ namespace Core.Exporting
         public const string TryAddTermAPISteps = "TryAddTerm";
         public const string GetTermSetsAPI = "GetTermSets";
         public const string CleanTermSetXmlAPI = "CleanTermSetCache";
-        public const string EnterpiseManagedMetadataSearchFieldError = "SearchTermFromSharePoint";
+        public const string SearchTermFromSharePointAPI = "SearchTermFromSharePoint";
         public const string NowCreateTermSteps = "Creating the missing terms failed:";
-        public const string XPathNagivatorIsNullError = "The XPath navigator is null.";
+        public const string XPathNavigatorIsNullError = "The XPath navigator is null.";
 
         #endregion
 
@@ -29,12 +29,12 @@ namespace Core.Exporting
         /// <summary>
         /// Separates the levels of a term path as the runner's input writes it: "Europe/France".
         /// </summary>
-        public const string PathSeperator = "/";
+        public const string PathSeparator = "/";
 
         /// <summary>
         /// Separates the levels of a parent path in the web service's answer (TM a40).
         /// </summary>
-        public const string DblPathSeperator = ";";
+        public const string ParentPathSeparator = ";";
 
         /// <summary>
         /// Parent path and label.
@@ -85,12 +85,12 @@ namespace Core.Exporting
         /// <summary>
         /// The term set memberships of a single term (T as the document).
         /// </summary>
-        public const string XPahtLabel = "/wssterms:T/wssterms:TMS/wssterms:TM";
+        public const string TermMembershipsXPath = "/wssterms:T/wssterms:TMS/wssterms:TM";
 
         /// <summary>
         /// The term set memberships of the terms of a GetTermsByLabel answer.
         /// </summary>
-        public const string InThezSSchemaPath = "//wssterms:TermStore/wssterms:T/wssterms:TMS/wssterms:TM";
+        public const string TermsByLabelMembershipsXPath = "//wssterms:TermStore/wssterms:T/wssterms:TMS/wssterms:TM";
 
         /// <summary>
         /// Memberships {0} in the term set {1}.
@@ -105,7 +105,7 @@ namespace Core.Exporting
         /// <summary>
         /// The default label of a term (T as the document), read without namespace prefixes.
         /// </summary>
-        public const string Xpath_s_term = "//*[local-name()='TL'][@a31='true']";
+        public const string DefaultLabelXPath = "//*[local-name()='TL'][@a31='true']";
 
         /// <summary>
         /// TM: the parent path.

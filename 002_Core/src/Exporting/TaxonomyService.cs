@@ -94,7 +94,7 @@ namespace Core.Exporting
                     // Any path separator in the value switches to path matching, so "a/b" is
                     // treated as a term path while "b" is a label.
                     var searchType =
-                        value.IndexOf(Strings.PathSeperator) < 0
+                        value.IndexOf(Strings.PathSeparator) < 0
                             ? TaxonomySearchType.SearchByLabel
                             : TaxonomySearchType.SearchByAbsoluteTermPath;
 
@@ -134,13 +134,13 @@ namespace Core.Exporting
                     // Drops the first path segment and tries again, then drops a second, so a path
                     // that starts with term store or term set names can still match, for example
                     // "Store/Set/Term" tried as "Set/Term" and then "Term".
-                    possibleTerm = possibleTerm.Substring(possibleTerm.IndexOf(Strings.PathSeperator) + 1);
+                    possibleTerm = possibleTerm.Substring(possibleTerm.IndexOf(Strings.PathSeparator) + 1);
                     if (SearchTermFromConfigFile(possibleTerm, searchType, out result))
                     {
                         return result;
                     }
 
-                    possibleTerm = possibleTerm.Substring(possibleTerm.IndexOf(Strings.PathSeperator) + 1);
+                    possibleTerm = possibleTerm.Substring(possibleTerm.IndexOf(Strings.PathSeparator) + 1);
                     if (SearchTermFromConfigFile(possibleTerm, searchType, out result))
                     {
                         return result;
@@ -238,7 +238,7 @@ namespace Core.Exporting
                             var flag = true;
                             // Empty segments are removed, so "/a//b/" creates "a" then "b", and a
                             // path with no segments creates nothing and returns false.
-                            var values = unavailableTermPath.Split(new[] { Strings.PathSeperator },
+                            var values = unavailableTermPath.Split(new[] { Strings.PathSeparator },
                                 StringSplitOptions.RemoveEmptyEntries);
                             var lcid = termStore.DefaultLanguage;
                             foreach (var v in values)
@@ -403,19 +403,19 @@ namespace Core.Exporting
             this.fromCache = true;
 
             // absolute path or abstract path
-            if (value.IndexOf(Strings.PathSeperator) >= 0 || (searchType == TaxonomySearchType.SearchByAbsoluteTermPath))
+            if (value.IndexOf(Strings.PathSeparator) >= 0 || (searchType == TaxonomySearchType.SearchByAbsoluteTermPath))
             {
-                var idx = value.LastIndexOf(Strings.PathSeperator);
+                var idx = value.LastIndexOf(Strings.PathSeparator);
                 if (idx > -1)
                 {
                     taxonomyTerm = value.Substring(idx + 1);
 
                     path = value.Substring(0, idx).Trim();
-                    if (path.StartsWith(Strings.PathSeperator))
+                    if (path.StartsWith(Strings.PathSeparator))
                     {
                         path = path.Substring(1);
                     }
-                    wssTermPath = path.Replace(Strings.PathSeperator, Strings.DblPathSeperator);
+                    wssTermPath = path.Replace(Strings.PathSeparator, Strings.ParentPathSeparator);
                 }
             }
 
@@ -452,7 +452,7 @@ namespace Core.Exporting
                             if (current != null && current.MoveToParent() && current.MoveToParent())
                             {
                                 var labelXmlContext = current.OuterXml; // set wssterm as the focus
-                                term = SearchTerm(labelXmlContext, Strings.XPahtLabel, taxonomyTerm, wssTermPath,
+                                term = SearchTerm(labelXmlContext, Strings.TermMembershipsXPath, taxonomyTerm, wssTermPath,
                                     searchType, TermSetId);
                             }
                         }
@@ -480,7 +480,7 @@ namespace Core.Exporting
                 wsdl.CookieContainer = this.context.Handler.CookieContainer;
                 // Exact label match for up to 100 results.
                 var results = wsdl.GetTermsByLabel(taxonomyTerm, 0, StringMatchOption.ExactMatch, 100, "", false);
-                return SearchTerm(results, Strings.InThezSSchemaPath, taxonomyTerm, wssTermPath, searchType,
+                return SearchTerm(results, Strings.TermsByLabelMembershipsXPath, taxonomyTerm, wssTermPath, searchType,
                     termSetId);
             }
         }
@@ -524,7 +524,7 @@ namespace Core.Exporting
                         {
                             var id = navigatorXmlTerm.GetAttribute(Strings.TaxID, "");
                             var termLabel = String.Empty;
-                            var taxonomyPath = Find_s_term(navigatorXmlTerm.OuterXml, Strings.Xpath_s_term);
+                            var taxonomyPath = Find_s_term(navigatorXmlTerm.OuterXml, Strings.DefaultLabelXPath);
                             // Terms without a parent path use their label as the path, otherwise
                             // the label is appended to the parent path after the double separators
                             // are turned back into single ones.
@@ -534,8 +534,8 @@ namespace Core.Exporting
                             }
                             else
                             {
-                                termLabel = string.Format(Strings.TermPath, termPath.Replace(Strings.DblPathSeperator,
-                                    Strings.PathSeperator), taxonomyPath);
+                                termLabel = string.Format(Strings.TermPath, termPath.Replace(Strings.ParentPathSeparator,
+                                    Strings.PathSeparator), taxonomyPath);
                             }
                             result = new Term(taxonomyPath, id, termLabel);
                         }
@@ -588,7 +588,7 @@ namespace Core.Exporting
                             // don't search the terms from the root since the inefficacy when the term is too deeper,
                             // such as fowllowing format as a/b/c, only search the last node
                             var trimmedValue = value.Trim();
-                            var idx = trimmedValue.LastIndexOf(Strings.PathSeperator);
+                            var idx = trimmedValue.LastIndexOf(Strings.PathSeparator);
                             var searchValue = idx > -1
                                 ? trimmedValue.Substring(idx + 1)
                                 : trimmedValue;
@@ -629,7 +629,7 @@ namespace Core.Exporting
                 catch (Exception ex)
                 {
                     LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName,
-                                    Strings.EnterpiseManagedMetadataSearchFieldError, ex.Message);
+                                    Strings.SearchTermFromSharePointAPI, ex.Message);
                 }
             }
 

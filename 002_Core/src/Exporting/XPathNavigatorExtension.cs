@@ -27,7 +27,7 @@ namespace Core.Exporting
         {
             if (navi == null)
             {
-                throw new ArgumentNullException(parameterName, Strings.XPathNagivatorIsNullError);
+                throw new ArgumentNullException(parameterName, Strings.XPathNavigatorIsNullError);
             }
 
             return navi;
