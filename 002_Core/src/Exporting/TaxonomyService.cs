@@ -489,7 +489,7 @@ namespace Core.Exporting
         /// The XPath filters by term set id, and by parent path when one is given; the first match
         /// wins.
         /// </summary>
-        private Term SearchTerm(string xmlContext, string xPath, string taxonomyTeam, string wssTermPath,
+        private Term SearchTerm(string xmlContext, string xPath, string taxonomyTerm, string wssTermPath,
             TaxonomySearchType searchType,
             string termSetId)
         {
@@ -518,26 +518,26 @@ namespace Core.Exporting
                     XPathNavigator navigatorXmlTerm = navigator.SelectSingleNode(xPathExpr);
                     if (navigatorXmlTerm != null)
                     {
-                        var termPath = navigatorXmlTerm.GetAttribute(Strings.Path, "");
+                        var parentPath = navigatorXmlTerm.GetAttribute(Strings.Path, "");
                         if (navigatorXmlTerm != null && navigatorXmlTerm.MoveToParent() &&
                             navigatorXmlTerm.MoveToParent()) // move focus to s resultset
                         {
                             var id = navigatorXmlTerm.GetAttribute(Strings.TaxID, "");
-                            var termLabel = String.Empty;
-                            var taxonomyPath = Find_s_term(navigatorXmlTerm.OuterXml, Strings.DefaultLabelXPath);
+                            var termPath = String.Empty;
+                            var termLabel = FindDefaultLabel(navigatorXmlTerm.OuterXml, Strings.DefaultLabelXPath);
                             // Terms without a parent path use their label as the path, otherwise
-                            // the label is appended to the parent path after the double separators
-                            // are turned back into single ones.
-                            if (String.IsNullOrEmpty(termPath))
+                            // the label is appended to the parent path after its parent path
+                            // separators are turned into path separators.
+                            if (String.IsNullOrEmpty(parentPath))
                             {
-                                termLabel = taxonomyPath;
+                                termPath = termLabel;
                             }
                             else
                             {
-                                termLabel = string.Format(Strings.TermPath, termPath.Replace(Strings.ParentPathSeparator,
-                                    Strings.PathSeparator), taxonomyPath);
+                                termPath = string.Format(Strings.TermPath, parentPath.Replace(Strings.ParentPathSeparator,
+                                    Strings.PathSeparator), termLabel);
                             }
-                            result = new Term(taxonomyPath, id, termLabel);
+                            result = new Term(termLabel, id, termPath);
                         }
                     }
                 }
@@ -546,7 +546,7 @@ namespace Core.Exporting
             return result;
         }
 
-        private string Find_s_term(string wssTerm, string xPathExpression)
+        private string FindDefaultLabel(string wssTerm, string xPathExpression)
         {
             var sTermValue = string.Empty;
             using (var stringReader = new StringReader(wssTerm))
