@@ -233,9 +233,9 @@ namespace Core.Exporting
                     {
                         try
                         {
-                            var value = null as string;
-                            var term_ = null as Microsoft.SharePoint.Client.Taxonomy.Term;
-                            var flag = true;
+                            var createdLabel = null as string;
+                            var createdTerm = null as Microsoft.SharePoint.Client.Taxonomy.Term;
+                            var isFirstSegment = true;
                             // Empty segments are removed, so "/a//b/" creates "a" then "b", and a
                             // path with no segments creates nothing and returns false.
                             var values = unavailableTermPath.Split(new[] { Strings.PathSeparator },
@@ -243,35 +243,35 @@ namespace Core.Exporting
                             var lcid = termStore.DefaultLanguage;
                             foreach (var v in values)
                             {
-                                if (flag)
+                                if (isFirstSegment)
                                 {
-                                    flag = false;
+                                    isFirstSegment = false;
                                     // Decided only for the first segment; later segments nest
                                     // under the term created just before.
                                     if (TermExist(parentTerm))
                                     {
-                                        term_ = parentTerm.CreateTerm(v, lcid, Guid.NewGuid());
+                                        createdTerm = parentTerm.CreateTerm(v, lcid, Guid.NewGuid());
                                     }
                                     else
                                     {
-                                        term_ = termSet.CreateTerm(v, lcid, Guid.NewGuid());
+                                        createdTerm = termSet.CreateTerm(v, lcid, Guid.NewGuid());
                                     }
                                 }
                                 else
                                 {
-                                    term_ = term_.CreateTerm(v, lcid, Guid.NewGuid());
+                                    createdTerm = createdTerm.CreateTerm(v, lcid, Guid.NewGuid());
                                 }
-                                context.Load(term_);
-                                value = v;
+                                context.Load(createdTerm);
+                                createdLabel = v;
                             }
                             // All created terms are sent in one batch, so a failure such as an
                             // existing label leaves term null.
                             termStore.CommitAll();
                             context.ExecuteQuery();
 
-                            if (!string.IsNullOrWhiteSpace(value))
+                            if (!string.IsNullOrWhiteSpace(createdLabel))
                             {
-                                term = new Term(value, term_.Id.ToString(), term_.PathOfTerm);
+                                term = new Term(createdLabel, createdTerm.Id.ToString(), createdTerm.PathOfTerm);
                             }
                         }
                         catch (Exception ex)
