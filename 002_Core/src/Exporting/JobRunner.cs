@@ -123,8 +123,8 @@ namespace Core.Exporting
                         // Every node must carry URL and ID attributes. If one is missing, the
                         // indexer returns null and the NullReferenceException ends the whole
                         // action in the outer catch, skipping the lists that follow.
-                        string metadataListUrl = node.Attributes[OUpdateProperties.URL].Value.ToString();
-                        string metadataListID = node.Attributes[OUpdateProperties.ID].Value.ToString();
+                        string metadataListUrl = node.Attributes[OUpdateProperties.URL].Value;
+                        string metadataListID = node.Attributes[OUpdateProperties.ID].Value;
                         // Lists are processed one at a time and in document order. Each call
                         // reconnects, so the shared context always points at the list's own site.
                         // A list that fails is logged inside the call, and the loop goes on.
@@ -151,12 +151,12 @@ namespace Core.Exporting
                         totallistCount = itemNodes.Count;
                         foreach (XmlNode node in itemNodes)
                         {
-                            string URL = node.Attributes[OUpdateProperties.URL].Value.ToString();
-                            string listID = node.Attributes[OUpdateProperties.ID].Value.ToString();
+                            string URL = node.Attributes[OUpdateProperties.URL].Value;
+                            string listID = node.Attributes[OUpdateProperties.ID].Value;
                             // Here WEBID is passed where UpdateFilesAndFoldersMetadata expects a
                             // web id. In the Filelist loop below, the same attribute is used as
                             // the item id.
-                            string webID = node.Attributes[OUpdateProperties.WEBID].Value.ToString();
+                            string webID = node.Attributes[OUpdateProperties.WEBID].Value;
                             await UpdateFilesAndFoldersMetadata(URL, listID, webID, _taskName, settingsNode);
                             currentlistCount++;
                         }
@@ -170,11 +170,11 @@ namespace Core.Exporting
                         totallistCount = nodes.Count;
                         foreach (XmlNode node in nodes)
                         {
-                            string URL = node.Attributes[OUpdateProperties.URL].Value.ToString();
-                            string listID = node.Attributes[OUpdateProperties.ID].Value.ToString();
+                            string URL = node.Attributes[OUpdateProperties.URL].Value;
+                            string listID = node.Attributes[OUpdateProperties.ID].Value;
                             // For Filelist nodes the WEBID attribute is used as the item id of a
                             // single item.
-                            string webID = node.Attributes[OUpdateProperties.WEBID].Value.ToString();
+                            string webID = node.Attributes[OUpdateProperties.WEBID].Value;
                             await UpdateMetadataValue(URL, listID, webID, _taskName, settingsNode);
                             currentlistCount++;
                         }
@@ -206,8 +206,8 @@ namespace Core.Exporting
                     });
                     foreach (XmlNode node in nodes)
                     {
-                        string URL = node.Attributes[OUpdateProperties.URL].Value.ToString();
-                        string listID = node.Attributes[OUpdateProperties.ID].Value.ToString();
+                        string URL = node.Attributes[OUpdateProperties.URL].Value;
+                        string listID = node.Attributes[OUpdateProperties.ID].Value;
                         await ExportMetadata(URL, listID, _taskName, settingsNode);
                         currentlistCount++;
                     }
@@ -226,10 +226,10 @@ namespace Core.Exporting
                         string metadataItemIDs = "";
                         foreach (XmlNode node in singleNode)
                         {
-                            metadataListUrl = node.Attributes[OUpdateProperties.URL].Value.ToString();
-                            metadataListID = node.Attributes[OUpdateProperties.ID].Value.ToString();
+                            metadataListUrl = node.Attributes[OUpdateProperties.URL].Value;
+                            metadataListID = node.Attributes[OUpdateProperties.ID].Value;
                             // For item nodes the WEBID attribute holds the item id, not a web id.
-                            metadataItemIDs = node.Attributes[OUpdateProperties.WEBID].Value.ToString();
+                            metadataItemIDs = node.Attributes[OUpdateProperties.WEBID].Value;
                             itemids.Add(metadataItemIDs);
                             // The counter goes up once per item, but the list-level loop above
                             // already counted one per list. Progress therefore runs over
@@ -263,9 +263,9 @@ namespace Core.Exporting
                     });
                     foreach (XmlNode node in nodes)
                     {
-                        string metadataListUrl = node.Attributes[OUpdateProperties.URL].Value.ToString();
-                        string metadataListID = node.Attributes[OUpdateProperties.ID].Value.ToString();
-                        string metadataListORC = node.Attributes[OUpdateProperties.MANAGE].Value.ToString();
+                        string metadataListUrl = node.Attributes[OUpdateProperties.URL].Value;
+                        string metadataListID = node.Attributes[OUpdateProperties.ID].Value;
+                        string metadataListORC = node.Attributes[OUpdateProperties.MANAGE].Value;
                         await UpdateMetadataValueByORC(metadataListUrl, metadataListID, metadataListORC, _taskName, settingsNode);
                         currentlistCount++;
                     }
