@@ -37,9 +37,9 @@ namespace Common.Constant
     public static class OUpdateProperties
     {
         public const string URL = "URL";
-        public const string ID = "ListID";
-        public const string WEBID = "ItemID";
-        public const string MANAGE = "itemType";
+        public const string ListID = "ListID";
+        public const string ItemID = "ItemID";
+        public const string ItemType = "itemType";
         public const string RestStatus = "RestStatus";
         public const string XPath = "XPath";
         public const string WriteProperties = "WriteProperties";

@@ -124,7 +124,7 @@ namespace Core.Exporting
                         // indexer returns null and the NullReferenceException ends the whole
                         // action in the outer catch, skipping the lists that follow.
                         string metadataListUrl = node.Attributes[OUpdateProperties.URL].Value;
-                        string metadataListID = node.Attributes[OUpdateProperties.ID].Value;
+                        string metadataListID = node.Attributes[OUpdateProperties.ListID].Value;
                         // Lists are processed one at a time and in document order. Each call
                         // reconnects, so the shared context always points at the list's own site.
                         // A list that fails is logged inside the call, and the loop goes on.
@@ -152,11 +152,11 @@ namespace Core.Exporting
                         foreach (XmlNode node in itemNodes)
                         {
                             string URL = node.Attributes[OUpdateProperties.URL].Value;
-                            string listID = node.Attributes[OUpdateProperties.ID].Value;
-                            // Here WEBID is passed where UpdateFilesAndFoldersMetadata expects a
+                            string listID = node.Attributes[OUpdateProperties.ListID].Value;
+                            // Here ItemID is passed where UpdateFilesAndFoldersMetadata expects a
                             // web id. In the Filelist loop below, the same attribute is used as
                             // the item id.
-                            string webID = node.Attributes[OUpdateProperties.WEBID].Value;
+                            string webID = node.Attributes[OUpdateProperties.ItemID].Value;
                             await UpdateFilesAndFoldersMetadata(URL, listID, webID, _taskName, settingsNode);
                             currentlistCount++;
                         }
@@ -171,11 +171,11 @@ namespace Core.Exporting
                         foreach (XmlNode node in nodes)
                         {
                             string URL = node.Attributes[OUpdateProperties.URL].Value;
-                            string listID = node.Attributes[OUpdateProperties.ID].Value;
-                            // For Filelist nodes the WEBID attribute is used as the item id of a
+                            string listID = node.Attributes[OUpdateProperties.ListID].Value;
+                            // For Filelist nodes the ItemID attribute is used as the item id of a
                             // single item.
-                            string webID = node.Attributes[OUpdateProperties.WEBID].Value;
-                            await UpdateMetadataValue(URL, listID, webID, _taskName, settingsNode);
+                            string itemID = node.Attributes[OUpdateProperties.ItemID].Value;
+                            await UpdateMetadataValue(URL, listID, itemID, _taskName, settingsNode);
                             currentlistCount++;
                         }
                     }
@@ -207,7 +207,7 @@ namespace Core.Exporting
                     foreach (XmlNode node in nodes)
                     {
                         string URL = node.Attributes[OUpdateProperties.URL].Value;
-                        string listID = node.Attributes[OUpdateProperties.ID].Value;
+                        string listID = node.Attributes[OUpdateProperties.ListID].Value;
                         await ExportMetadata(URL, listID, _taskName, settingsNode);
                         currentlistCount++;
                     }
@@ -216,7 +216,7 @@ namespace Core.Exporting
                     // exported once, with all of its selected item ids together. Inside a group,
                     // the URL kept is the one from the last node, so every node of a list is
                     // expected to carry the same URL.
-                    List<List<XmlNode>> itemList = new List<XmlNode>(itemNodes.Cast<XmlNode>()).GroupBy(p => p.Attributes[OUpdateProperties.ID].Value).Select(g => g.ToList()).ToList();
+                    List<List<XmlNode>> itemList = new List<XmlNode>(itemNodes.Cast<XmlNode>()).GroupBy(p => p.Attributes[OUpdateProperties.ListID].Value).Select(g => g.ToList()).ToList();
                     foreach (List<XmlNode> singleNode in itemList)
                     {
                         //Get the Item ids
@@ -227,9 +227,9 @@ namespace Core.Exporting
                         foreach (XmlNode node in singleNode)
                         {
                             metadataListUrl = node.Attributes[OUpdateProperties.URL].Value;
-                            metadataListID = node.Attributes[OUpdateProperties.ID].Value;
-                            // For item nodes the WEBID attribute holds the item id, not a web id.
-                            metadataItemIDs = node.Attributes[OUpdateProperties.WEBID].Value;
+                            metadataListID = node.Attributes[OUpdateProperties.ListID].Value;
+                            // For item nodes the ItemID attribute holds the item id, not a web id.
+                            metadataItemIDs = node.Attributes[OUpdateProperties.ItemID].Value;
                             itemids.Add(metadataItemIDs);
                             // The counter goes up once per item, but the list-level loop above
                             // already counted one per list. Progress therefore runs over
@@ -264,8 +264,8 @@ namespace Core.Exporting
                     foreach (XmlNode node in nodes)
                     {
                         string metadataListUrl = node.Attributes[OUpdateProperties.URL].Value;
-                        string metadataListID = node.Attributes[OUpdateProperties.ID].Value;
-                        string metadataListORC = node.Attributes[OUpdateProperties.MANAGE].Value;
+                        string metadataListID = node.Attributes[OUpdateProperties.ListID].Value;
+                        string metadataListORC = node.Attributes[OUpdateProperties.ItemType].Value;
                         await UpdateMetadataValueByORC(metadataListUrl, metadataListID, metadataListORC, _taskName, settingsNode);
                         currentlistCount++;
                     }
