@@ -96,27 +96,27 @@ namespace Core.Exporting
         {
             try
             {
-                string jpath = Path.Combine(_taskName, Parameter.EditProperties);
-                string jSpath = Path.Combine(_taskName, Parameter.TaskSettings);
-                XmlDocument jobSettingsXML = new XmlDocument();
+                string itemsPath = Path.Combine(_taskName, Parameter.EditProperties);
+                string settingsPath = Path.Combine(_taskName, Parameter.TaskSettings);
+                XmlDocument itemsXml = new XmlDocument();
                 // A missing job or settings file leaves an empty document. The node lists are then
                 // empty, and settingsNode is null. With empty lists, no list work runs and the job
                 // is only marked complete.
-                if (File.Exists(jpath))
+                if (File.Exists(itemsPath))
                 {
-                    jobSettingsXML.Load(jpath);
+                    itemsXml.Load(itemsPath);
                 }
                 XmlDocument settingsXml = new XmlDocument();
-                if (File.Exists(jSpath))
+                if (File.Exists(settingsPath))
                 {
-                    settingsXml.Load(jSpath);
+                    settingsXml.Load(settingsPath);
                 }
                 // settingsNode is shared by every list in the job, so all lists get the same
                 // values.
                 XmlNode settingsNode = settingsXml.SelectSingleNode(Parameter.SettingsPath);
                 if (_actionName == Parameter.editMetadataAction)
                 {
-                    XmlNodeList nodes = jobSettingsXML.SelectNodes(Parameter.siteProperties);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.siteProperties);
                     totallistCount = nodes.Count;
                     foreach (XmlNode node in nodes)
                     {
@@ -144,8 +144,8 @@ namespace Core.Exporting
                 }
                 else if (_actionName == Parameter.updateFilesMetadata)
                 {
-                    XmlNodeList nodes = jobSettingsXML.SelectNodes(Parameter.Filelist);
-                    XmlNodeList itemNodes = jobSettingsXML.SelectNodes(Parameter.siteProperties);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.Filelist);
+                    XmlNodeList itemNodes = itemsXml.SelectNodes(Parameter.siteProperties);
                     if (itemNodes != null && itemNodes.Count > 0)
                     {
                         totallistCount = itemNodes.Count;
@@ -190,8 +190,8 @@ namespace Core.Exporting
                 }
                 else if (_actionName == Parameter.exportMetadataFiles)
                 {
-                    XmlNodeList nodes = jobSettingsXML.SelectNodes(Parameter.siteProperties);
-                    XmlNodeList itemNodes = jobSettingsXML.SelectNodes(Parameter.Filelist);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.siteProperties);
+                    XmlNodeList itemNodes = itemsXml.SelectNodes(Parameter.Filelist);
                     // The total is counted before any work starts, so the first report can show 1
                     // of that total before anything has been processed.
                     totallistCount = nodes.Count + itemNodes.Count;
@@ -250,7 +250,7 @@ namespace Core.Exporting
                 }
                 else if (_actionName == Parameter.editMetadataORC)
                 {
-                    XmlNodeList nodes = jobSettingsXML.SelectNodes(Parameter.siteProperties);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.siteProperties);
                     totallistCount = nodes.Count;
                     await Application.Current.Dispatcher.BeginInvoke((Action)delegate
                     {
