@@ -9,8 +9,8 @@ namespace Common.Constant
         public const string EditProperties = Defaults.ItemsFileName;
         public const string TaskSettings = Defaults.InputFileName;
         public const string SettingsPath = "/ItemList/Item";
-        public const string siteProperties = "/NavigationList/NavigationItem[@itemType='List']";
-        public const string Filelist = "/NavigationList/NavigationItem[@itemType='Item']";
+        public const string ListNodes = "/NavigationList/NavigationItem[@itemType='List']";
+        public const string ItemNodes = "/NavigationList/NavigationItem[@itemType='Item']";
 
         // The action names the GUI starts the runner with.
         public const string editMetadataAction = "List Settings Update";

@@ -116,7 +116,7 @@ namespace Core.Exporting
                 XmlNode settingsNode = settingsXml.SelectSingleNode(Parameter.SettingsPath);
                 if (_actionName == Parameter.editMetadataAction)
                 {
-                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.siteProperties);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.ListNodes);
                     totallistCount = nodes.Count;
                     foreach (XmlNode node in nodes)
                     {
@@ -144,8 +144,8 @@ namespace Core.Exporting
                 }
                 else if (_actionName == Parameter.updateFilesMetadata)
                 {
-                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.Filelist);
-                    XmlNodeList itemNodes = itemsXml.SelectNodes(Parameter.siteProperties);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.ItemNodes);
+                    XmlNodeList itemNodes = itemsXml.SelectNodes(Parameter.ListNodes);
                     if (itemNodes != null && itemNodes.Count > 0)
                     {
                         totallistCount = itemNodes.Count;
@@ -154,15 +154,15 @@ namespace Core.Exporting
                             string URL = node.Attributes[OUpdateProperties.URL].Value;
                             string listID = node.Attributes[OUpdateProperties.ListID].Value;
                             // Here ItemID is passed where UpdateFilesAndFoldersMetadata expects a
-                            // web id. In the Filelist loop below, the same attribute is used as
+                            // web id. In the item node loop below, the same attribute is used as
                             // the item id.
                             string webID = node.Attributes[OUpdateProperties.ItemID].Value;
                             await UpdateFilesAndFoldersMetadata(URL, listID, webID, _taskName, settingsNode);
                             currentlistCount++;
                         }
                     }
-                    // Whole-list updates (siteProperties nodes) run first, then single-item
-                    // updates (Filelist nodes). The counter is reset to 1 and the total replaced,
+                    // Whole-list updates (list nodes) run first, then single-item
+                    // updates (item nodes). The counter is reset to 1 and the total replaced,
                     // so the progress count restarts for the second phase.
                     if (nodes != null && nodes.Count > 0)
                     {
@@ -172,7 +172,7 @@ namespace Core.Exporting
                         {
                             string URL = node.Attributes[OUpdateProperties.URL].Value;
                             string listID = node.Attributes[OUpdateProperties.ListID].Value;
-                            // For Filelist nodes the ItemID attribute is used as the item id of a
+                            // For item nodes the ItemID attribute is used as the item id of a
                             // single item.
                             string itemID = node.Attributes[OUpdateProperties.ItemID].Value;
                             await UpdateMetadataValue(URL, listID, itemID, _taskName, settingsNode);
@@ -190,8 +190,8 @@ namespace Core.Exporting
                 }
                 else if (_actionName == Parameter.exportMetadataFiles)
                 {
-                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.siteProperties);
-                    XmlNodeList itemNodes = itemsXml.SelectNodes(Parameter.Filelist);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.ListNodes);
+                    XmlNodeList itemNodes = itemsXml.SelectNodes(Parameter.ItemNodes);
                     // The total is counted before any work starts, so the first report can show 1
                     // of that total before anything has been processed.
                     totallistCount = nodes.Count + itemNodes.Count;
@@ -250,7 +250,7 @@ namespace Core.Exporting
                 }
                 else if (_actionName == Parameter.editMetadataORC)
                 {
-                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.siteProperties);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.ListNodes);
                     totallistCount = nodes.Count;
                     await Application.Current.Dispatcher.BeginInvoke((Action)delegate
                     {
