@@ -144,12 +144,12 @@ namespace Core.Exporting
                 }
                 else if (_actionName == Parameter.updateFilesMetadata)
                 {
-                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.ItemNodes);
-                    XmlNodeList itemNodes = itemsXml.SelectNodes(Parameter.ListNodes);
-                    if (itemNodes != null && itemNodes.Count > 0)
+                    XmlNodeList itemNodes = itemsXml.SelectNodes(Parameter.ItemNodes);
+                    XmlNodeList nodes = itemsXml.SelectNodes(Parameter.ListNodes);
+                    if (nodes != null && nodes.Count > 0)
                     {
-                        totallistCount = itemNodes.Count;
-                        foreach (XmlNode node in itemNodes)
+                        totallistCount = nodes.Count;
+                        foreach (XmlNode node in nodes)
                         {
                             string URL = node.Attributes[OUpdateProperties.URL].Value;
                             string listID = node.Attributes[OUpdateProperties.ListID].Value;
@@ -164,11 +164,11 @@ namespace Core.Exporting
                     // Whole-list updates (list nodes) run first, then single-item
                     // updates (item nodes). The counter is reset to 1 and the total replaced,
                     // so the progress count restarts for the second phase.
-                    if (nodes != null && nodes.Count > 0)
+                    if (itemNodes != null && itemNodes.Count > 0)
                     {
                         currentlistCount = 1;
-                        totallistCount = nodes.Count;
-                        foreach (XmlNode node in nodes)
+                        totallistCount = itemNodes.Count;
+                        foreach (XmlNode node in itemNodes)
                         {
                             string URL = node.Attributes[OUpdateProperties.URL].Value;
                             string listID = node.Attributes[OUpdateProperties.ListID].Value;
