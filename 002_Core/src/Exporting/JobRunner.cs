@@ -79,8 +79,8 @@ namespace Core.Exporting
                 // window from ending that application.
                 if (Application.Current == null)
                 {
-                    Application apt = new Application();
-                    apt.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                    Application application = new Application();
+                    application.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 }
             }
             catch (Exception ex)
@@ -350,8 +350,8 @@ namespace Core.Exporting
                     context = await SPOnlineClaimsContext.CreateContextAsync(url, cookieContainer);
                     if (Application.Current == null)
                     {
-                        Application apt = new Application();
-                        apt.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                        Application application = new Application();
+                        application.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                     }
                 }
                 else
