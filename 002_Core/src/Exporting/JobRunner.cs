@@ -489,7 +489,7 @@ lookupWebId, lookupList, lookupField, value));
 
                     // With no match, FirstOrDefault gives null, and the indexer throws. The catch
                     // turns that into -1.
-                    return int.Parse(Queryable.FirstOrDefault(items)[Metadata.ID].ToString());
+                    return int.Parse(items.FirstOrDefault()[Metadata.ID].ToString());
                 }
             }
             catch (Exception ex)
