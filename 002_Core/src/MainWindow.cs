@@ -87,11 +87,11 @@ namespace Core
             {
                 _serverConnection.Dispose();
             }
-            var dict = new Dictionary<string, string>();
-            dict.Add(Constants.UserTypeKey, Constants.UserType);
-            dict.Add(Constants.AppId, Constants.AppIdValue);
+            var queryString = new Dictionary<string, string>();
+            queryString.Add(Constants.UserTypeKey, Constants.UserType);
+            queryString.Add(Constants.AppId, Constants.AppIdValue);
 
-            _serverConnection = new HubConnection(Common.SignalRHub.HubUrl + Constants.HubString, dict);
+            _serverConnection = new HubConnection(Common.SignalRHub.HubUrl + Constants.HubString, queryString);
             _serverConnection.Headers.Add(Constants.NodeName, Startup.ProjectName);
             _serverConnection.Headers.Add(Constants.JobId, Common.Product.JobId.ToString());
 
