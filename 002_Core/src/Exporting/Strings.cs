@@ -15,11 +15,11 @@ namespace Core.Exporting
         public const string ThisClassName = "TaxonomyService";
         public const string SearchTermAPI = "GetTerm";
         public const string TermSetOpenAPI = "TermSetOpen";
-        public const string TryAddTermAPISteps = "TryAddTerm";
+        public const string TryAddTermAPI = "TryAddTerm";
         public const string GetTermSetsAPI = "GetTermSets";
         public const string CleanTermSetXmlAPI = "CleanTermSetCache";
         public const string SearchTermFromSharePointAPI = "SearchTermFromSharePoint";
-        public const string NowCreateTermSteps = "Creating the missing terms failed:";
+        public const string CreateTermsError = "Creating the missing terms failed:";
         public const string XPathNavigatorIsNullError = "The XPath navigator is null.";
 
         #endregion

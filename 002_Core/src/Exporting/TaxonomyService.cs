@@ -281,19 +281,19 @@ namespace Core.Exporting
                             {
                                 if (!parentTerm.ServerObjectIsNull.Value)
                                 {
-                                    LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName, Strings.TryAddTermAPISteps,
-                                   Strings.NowCreateTermSteps, parentTerm.PathOfTerm, unavailableTermPath, ex.Message);
+                                    LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName, Strings.TryAddTermAPI,
+                                   Strings.CreateTermsError, parentTerm.PathOfTerm, unavailableTermPath, ex.Message);
                                 }
                                 else
                                 {
-                                    LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName, Strings.TryAddTermAPISteps,
-                                   Strings.NowCreateTermSteps, unavailableTermPath, ex.Message);
+                                    LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName, Strings.TryAddTermAPI,
+                                   Strings.CreateTermsError, unavailableTermPath, ex.Message);
                                 }
                             }
                             else
                             {
-                                LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName, Strings.TryAddTermAPISteps,
-                                    Strings.NowCreateTermSteps, unavailableTermPath, ex.Message);
+                                LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName, Strings.TryAddTermAPI,
+                                    Strings.CreateTermsError, unavailableTermPath, ex.Message);
                             }
                         }
                         finally
@@ -306,7 +306,7 @@ namespace Core.Exporting
             }
             catch (Exception ex)
             {
-                LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName, Strings.TryAddTermAPISteps,
+                LogService.ActiveLogWriter.WriteError(this.pInvokeId, Strings.ThisClassName, Strings.TryAddTermAPI,
                     ex.Message);
             }
 
