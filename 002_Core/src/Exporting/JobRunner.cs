@@ -422,7 +422,7 @@ lookupWebId, lookupList, lookupField, value));
                 if (!field.ParentList.ParentWeb.ID.Equals(new Guid(lookupWebId)))
                 {
                     LogService.ActiveLogWriter.WriteError(Guid.Empty, Messages.DiagnosticMessageSection, MethodInfo.GetCurrentMethod(),
-                      string.Format(DMMJobRunner.Resources.Messages.ErrorUserFieldResolveFromOtherWeb, lookupField));
+                      string.Format(Messages.ErrorUserFieldResolveFromOtherWeb, lookupField));
                     return -1;
                 }
                 // The value is URI-escaped and put into an OData string literal of a $filter on
